@@ -1,0 +1,15 @@
+using System.Text.Json;
+
+namespace AlvaTo.Service.Backend;
+
+internal static class ProctoringTeacherIdentityPayloadPolicy
+{
+    public static string? Resolve(JsonElement payload)
+    {
+        // Tries teacherId, then teacherClientId, then fromClientId; returns null when none is
+        // present.
+        return MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherId", includeProperties: false)
+            ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherClientId", includeProperties: false)
+            ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "fromClientId", includeProperties: false);
+    }
+}

@@ -1,0 +1,9 @@
+namespace AlvaTo.Student.UI.Checkin;
+
+public enum DisplayCheckOutcome
+{
+    Ok,
+    Requesting,
+    Blocked,
+    Fallback,
+}

@@ -1,0 +1,8 @@
+namespace AlvaTo.Student.UI.Checkin.Meditation;
+
+public enum MeditationPhase
+{
+    Video,
+    Breathing,
+    Waiting,
+}

@@ -1,0 +1,8 @@
+namespace AlvaTo.Student.UI.Lockdown;
+
+public interface ILockdownOverlayView
+{
+    void Show();
+
+    void CloseWithAnimation();
+}
