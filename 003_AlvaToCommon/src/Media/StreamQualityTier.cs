@@ -6,9 +6,11 @@ namespace AlvaTo.Common.Media;
 public enum StreamQualityTier
 {
     /// <summary>Baseline tier.</summary>
-    Baseline = 0,
-    /// <summary>Tier used by proctoring workloads.</summary>
-    Proctoring = 1,
-    /// <summary>Priority tier.</summary>
-    Priority = 2,
+    Normal = 0,
+    /// <summary>Between the baseline and a boost.</summary>
+    Balanced = 1,
+    /// <summary>Priority tier, requested by a teacher's boost.</summary>
+    Boost = 2,
+    /// <summary>Highest tier, used by proctoring workloads.</summary>
+    Max = 3,
 }

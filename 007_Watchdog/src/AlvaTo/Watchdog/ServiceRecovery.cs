@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.ServiceProcess;
+using TimeoutException = System.TimeoutException;
 
 namespace AlvaTo.Watchdog;
 

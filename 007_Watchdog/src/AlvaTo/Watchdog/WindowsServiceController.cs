@@ -131,9 +131,9 @@ public sealed class WindowsServiceController : IServiceController
 
         public void RequestStop()
         {
-            // waitForCompletion is false, so the call returns at once and ServiceRecovery polls
-            // for Stopped within its own deadline.
-            this.service.Stop(waitForCompletion: false);
+            // Stop only sends the control and returns at once; ServiceRecovery polls for Stopped
+            // within its own deadline.
+            this.service.Stop();
         }
 
         public void Start()
