@@ -10,16 +10,19 @@ public static class RpcEnvelopeExtensions
     /// <summary>Camel-case names for parameters, shared by both ends of the pipe.</summary>
     public static JsonSerializerOptions CamelCaseOptions { get; } = new(JsonSerializerDefaults.Web);
 
-    /// <summary>Creates an envelope whose parameters are <paramref name="params"/> serialized to JSON.</summary>
+    /// <summary>
+    /// Creates an envelope of kind <paramref name="type"/> whose parameters are
+    /// <paramref name="payload"/> serialized to JSON.
+    /// </summary>
     public static RpcEnvelope WithParams<T>(
         this string id,
-        string kind,
+        string type,
         string method,
-        T @params,
+        T payload,
         JsonSerializerOptions? options = null)
     {
-        var element = JsonSerializer.SerializeToElement(@params, options ?? CamelCaseOptions);
-        return new RpcEnvelope(id, kind, method, element);
+        var element = JsonSerializer.SerializeToElement(payload, options ?? CamelCaseOptions);
+        return new RpcEnvelope(id, type, method, element);
     }
 
     /// <summary>Reads one envelope; throws <see cref="JsonException"/> when the bytes are not one.</summary>
