@@ -27,7 +27,8 @@ public static class UrlPolicyDomainNormalizer
         var at = text.LastIndexOf('@');
         if (at >= 0) text = text[(at + 1)..];
 
-        var colon = text.IndexOf(':');
+        // A bracketed IPv6 literal keeps its colons; otherwise a colon starts the port.
+        var colon = text.StartsWith('[') ? text.IndexOf(']') + 1 : text.IndexOf(':');
         if (colon >= 0) text = text[..colon];
 
         text = text.Trim().TrimEnd('.');
