@@ -111,7 +111,7 @@ public sealed class ProctoringWebPolicySynchronizer : IAsyncDisposable
     {
         while (true)
         {
-            ProctoringSessionSnapshot snapshot; long requestVersion;
+            (ProctoringSessionSnapshot? Session, long Generation) snapshot; long requestVersion;
             lock (_gate)
             {
                 snapshot = _sessions.GetSnapshot();

@@ -56,7 +56,7 @@ public sealed class CheckinPhotoUploader : ICheckinPhotoUploader
 
         var owner = _session.GetSnapshot();
         // The generation captured here is the one every later StillCurrent check compares against.
-        if (!Matches(owner.Snapshot, sessionId, clientId))
+        if (!Matches(owner.Session, sessionId, clientId))
             return new CheckinPhotoUploadResult(false, "session_mismatch");
 
         string? token = await _tokens.GetAsync(ct).ConfigureAwait(false);
@@ -129,7 +129,7 @@ public sealed class CheckinPhotoUploader : ICheckinPhotoUploader
     {
         var currentIdentity = _session.GetSnapshot();
         return currentIdentity.Generation == generation &&
-               Matches(currentIdentity.Snapshot, sessionId, clientId);
+               Matches(currentIdentity.Session, sessionId, clientId);
     }
 
     private static bool Matches(ProctoringSessionSnapshot? current, string sessionId, string clientId) =>

@@ -52,10 +52,10 @@ public sealed class CheckinSubmissionService : IDisposable
         // against these values.
         var owner = _session.GetSnapshot();
         long consentGeneration = _consent.GetSnapshot().Generation;
-        if (!Matches(owner.Snapshot, submission))
+        if (!Matches(owner.Session, submission))
             return Rejected("session_mismatch");
 
-        bool SameOwner() { var current = _session.GetSnapshot(); return current.Generation == owner.Generation && Matches(current.Snapshot, submission) && _consent.GetSnapshot().Generation == consentGeneration; }
+        bool SameOwner() { var current = _session.GetSnapshot(); return current.Generation == owner.Generation && Matches(current.Session, submission) && _consent.GetSnapshot().Generation == consentGeneration; }
 
         // Cancelled only when session or consent moves away from the captured owner, which aborts
         // an in-flight upload.

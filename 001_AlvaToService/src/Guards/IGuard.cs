@@ -2,12 +2,6 @@ using System;
 
 namespace AlvaTo.Service.Guards;
 
-public interface IStrictModeGuard
-{
-    string GuardId { get; }
-    void ApplyStrictMode(bool strict);
-}
-
 /// <summary>
 /// Guard contract that receives the server policy mode
 /// Idle/FocusTime/Proctoring.

@@ -17,12 +17,3 @@ internal enum WatchdogServiceState
 internal readonly record struct WatchdogServiceSnapshot(
     WatchdogServiceState State,
     int? ProcessId);
-
-internal interface IWatchdogRecoveryRuntime
-{
-    WatchdogServiceSnapshot QueryRegisteredService(
-        string serviceName, string expectedExecutablePath);
-    int? FindExactProcessId(string executablePath);
-    int? StartRegisteredService(string serviceName, string expectedExecutablePath);
-    int? StartDirectProcess(string executablePath);
-}

@@ -38,7 +38,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
 
     // v4.0.42: 모드 인식 (FocusTime / Proctoring / None).
     private PolicyEngine? _policyEngine;
-    private PolicyMode _mode = PolicyMode.None;
+    private PolicyMode _mode = PolicyMode.Idle;
     private string? _lastCurrentProcessSweepSignature;
 
     private EventHandler<ProcessStartObservation>? _handler;
@@ -276,7 +276,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
     {
         // A null signature means no sweep: no engine, mode None, or FocusTime with an empty block
         // list.
-        if (_policyEngine is null || _mode == PolicyMode.None)
+        if (_policyEngine is null || _mode == PolicyMode.Idle)
         {
             return null;
         }
@@ -325,7 +325,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
             }
 
             string reason;
-            if (engine is not null && mode != PolicyMode.None)
+            if (engine is not null && mode != PolicyMode.Idle)
             {
                 ImmutableHashSet<string> blocked = engine.BlockedProcesses;
                 ImmutableHashSet<string> allowed = engine.AllowedProcesses;
@@ -381,7 +381,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
             // No caller token exists in an event handler, so publishing is not cancellable.
             await _eventBus.PublishAsync(evt, CancellationToken.None).ConfigureAwait(false);
             // The tamper event is sent only under an active mode, in addition to the kill event.
-            if (mode != PolicyMode.None)
+            if (mode != PolicyMode.Idle)
             {
                 RpcEnvelope tamperEvt = RpcEnvelopeExtensions.WithParams(
                     Guid.NewGuid().ToString("N"),

@@ -49,9 +49,9 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
     private async Task<RpcEnvelope> StartShareAsync(RpcEnvelope request, CancellationToken ct)
     {
         var owner = _sessions.GetSnapshot();
-        if (!IsAllowed(request.Params, owner.Current))
+        if (!IsAllowed(request.Params, owner.Session))
             return Denied(request);
-        var share = await _startShare(owner.Current!.SessionId, ct).ConfigureAwait(false);
+        var share = await _startShare(owner.Session!.SessionId, ct).ConfigureAwait(false);
         // The share start is awaited, so the session can change meanwhile. The generation captured
         // before the await must still be current, or the share result is replaced by a denial.
         if (!StillAllowed(request.Params, owner.Generation))
@@ -73,7 +73,7 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
     private async Task<RpcEnvelope> SubmitAsync(RpcEnvelope request, CancellationToken ct)
     {
         var owner = _sessions.GetSnapshot();
-        if (!IsAllowed(request.Params, owner.Current))
+        if (!IsAllowed(request.Params, owner.Session))
             return Denied(request);
         CheckinSubmission submission;
         try
@@ -87,14 +87,14 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
             return Denied(request);
         }
         // The screen sender must report ready for this exact session and client before submitting.
-        if (!ShareReady(owner.Current!))
+        if (!ShareReady(owner.Session!))
             return ShareDenied(request);
         var result = await _submissions.SubmitAsync(submission, ct).ConfigureAwait(false);
         if (!StillAllowed(request.Params, owner.Generation))
             return Denied(request);
         // Checked again because the sender can stop during the awaited submission. If it has
         // stopped, the reply is an error even though SubmitAsync has already completed.
-        if (!ShareReady(owner.Current!))
+        if (!ShareReady(owner.Session!))
             return ShareDenied(request);
         return Reply(request, "response", result);
     }
@@ -104,7 +104,7 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
         var current = _sessions.GetSnapshot();
         // Comparing generations catches a session that was replaced, even one with the same id,
         // between the two snapshots.
-        return current.Generation == generation && IsAllowed(payload, current.Current);
+        return current.Generation == generation && IsAllowed(payload, current.Session);
     }
 
     /// <summary>

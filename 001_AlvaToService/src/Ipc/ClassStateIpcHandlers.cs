@@ -73,7 +73,7 @@ public sealed class ClassStateIpcHandlers : IHostedService
         CancellationToken ct)
     {
         // Class on means Interactive and class off means AutoGuard.
-        var mode = active ? PolicyMode.Interactive : PolicyMode.AutoGuard;
+        var mode = active ? PolicyMode.FocusTime : PolicyMode.Idle;
         // The transition is held until the method returns, so the policy check, class flag and
         // guard updates are not interleaved with another mode change.
         using var transition = await _policy.AcquireModeTransitionAsync(ct).ConfigureAwait(false);

@@ -21,5 +21,5 @@ public interface ILocalIpcServer : IAsyncDisposable
     /// envelope for its request.
     /// </summary>
     void Register(string method, Func<RpcEnvelope, CancellationToken, Task<RpcEnvelope>> handler);
-    Task BroadcastEventAsync(RpcEnvelope evt, CancellationToken ct);
+    Task BroadcastEventAsync(RpcEnvelope evt, CancellationToken ct = default);
 }

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using AlvaTo.BehaviorAnalysis;
 using AlvaTo.BehaviorAnalysis.Dsl;
 using Serilog;
 
@@ -349,7 +350,7 @@ public sealed class PolicyEngine : IDisposable
     }
 
     /// <summary>
-    /// interactive PolicyMode (<see cref="PolicyMode.Idle"/> / <see cref="PolicyMode.Test"/>)
+    /// interactive PolicyMode (<see cref="PolicyMode.Idle"/> / <see cref="PolicyMode.FocusTime"/>)
     /// 만 적용한다. 현재 Proctoring 이면 strict 우선 유지하고 거부한다.
     /// emergency recovery 중에는 Idle 만 허용한다.
     /// </summary>
@@ -362,7 +363,7 @@ public sealed class PolicyEngine : IDisposable
     internal bool TrySetInteractiveModeWithinTransition(PolicyMode mode, string reason)
     {
         // Idle / Test 외의 mode 는 본 경로로 진입 불가 — 별도 호출자만 허용.
-        if (mode != PolicyMode.Idle && mode != PolicyMode.Test)
+        if (mode != PolicyMode.Idle && mode != PolicyMode.FocusTime)
         {
             return false;
         }

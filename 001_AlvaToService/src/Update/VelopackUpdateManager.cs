@@ -104,7 +104,7 @@ public sealed class VelopackUpdateManager : IUpdateManager, IInterruptedUpdateRe
             }
         }
         // Velopack downloads internally (no progress callback)
-        await _manager.DownloadUpdatesAsync(_pending, ct: ct).ConfigureAwait(false);
+        await _manager.DownloadUpdatesAsync(_pending, cancelToken: ct).ConfigureAwait(false);
         // The fresh download is validated again, and a failure here throws to the caller.
         ValidateTargetPackage(targetPath, _pending.TargetFullRelease, verifyFeedBinding: true);
         _logger.Information("업데이트 패키지 다운로드 완료");
