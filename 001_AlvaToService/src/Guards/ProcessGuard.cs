@@ -349,7 +349,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
                 lock (_policyLock) { snapshot = _policy; }
                 outcome = snapshot.ShouldKill(obs.ProcessName)
                     ? KillOutcome.Terminate
-                    : KillOutcome.Skip;
+                    : KillOutcome.Ignore;
                 reason = snapshot.StrictMode ? "legacy.strict" : "legacy.deny";
             }
 

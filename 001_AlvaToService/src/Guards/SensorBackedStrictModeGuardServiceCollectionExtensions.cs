@@ -26,31 +26,31 @@ public static class SensorBackedStrictModeGuardServiceCollectionExtensions
             sp.GetRequiredService<ISensorBus>(),
             sp.GetRequiredService<IEventBus>(),
             sp.GetRequiredService<ILogger>(),
-            strictMode: false));
+            initialStrictMode: false));
 
         AddStrictGuard(services, sp => new UsbGuard(
             sp.GetRequiredService<ISensorBus>(),
             sp.GetRequiredService<IEventBus>(),
             sp.GetRequiredService<ILogger>(),
-            strictMode: false));
+            initialStrictMode: false));
 
         AddStrictGuard(services, sp => new ClipboardGuard(
             sp.GetRequiredService<ISensorBus>(),
             sp.GetRequiredService<IEventBus>(),
             sp.GetRequiredService<ILogger>(),
-            strictMode: false));
+            initialStrictMode: false));
 
         AddStrictGuard(services, sp => new RemoteControlGuard(
             sp.GetRequiredService<ISensorBus>(),
             sp.GetRequiredService<IEventBus>(),
             sp.GetRequiredService<ILogger>(),
-            strictMode: false));
+            initialStrictMode: false));
 
         AddStrictGuard(services, sp => new VirtualCameraGuard(
             sp.GetRequiredService<ISensorBus>(),
             sp.GetRequiredService<IEventBus>(),
             sp.GetRequiredService<ILogger>(),
-            strictMode: false));
+            initialStrictMode: false));
 
         // HotkeyEventGuard is registered here as a singleton and hosted service only, not as
         // IStrictModeGuard.

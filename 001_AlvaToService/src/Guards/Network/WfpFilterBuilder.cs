@@ -44,11 +44,11 @@ public static class WfpFilterBuilder {
         builder.Add(new WfpFilterSpec(
             Action: WfpAction.Block,
             Destination: null,
-            DestinationPrefixLength: 0,
-            Port: HttpsPort,
+            PrefixLength: 0,
+            RemotePort: HttpsPort,
             Protocol: WfpProtocol.Tcp,
             Weight: BlockWeight,
-            DisplayName: "alvato.block.https.wildcard"));
+            Description: "alvato.block.https.wildcard"));
 
         // Both loops share this set. The port and protocol are part of the key, so an IP on both
         // lists gets an HTTPS and a DNS permit, while repeats within one list are skipped by their
@@ -62,11 +62,11 @@ public static class WfpFilterBuilder {
             builder.Add(new WfpFilterSpec(
                 Action: WfpAction.Permit,
                 Destination: ip,
-                DestinationPrefixLength: prefix,
-                Port: HttpsPort,
+                PrefixLength: prefix,
+                RemotePort: HttpsPort,
                 Protocol: WfpProtocol.Tcp,
                 Weight: PermitWeight,
-                DisplayName: $"alvato.allow.https.{ip}"));
+                Description: $"alvato.allow.https.{ip}"));
         }
 
         foreach (var ip in dnsServers) {
@@ -76,11 +76,11 @@ public static class WfpFilterBuilder {
             builder.Add(new WfpFilterSpec(
                 Action: WfpAction.Permit,
                 Destination: ip,
-                DestinationPrefixLength: prefix,
-                Port: DnsPort,
+                PrefixLength: prefix,
+                RemotePort: DnsPort,
                 Protocol: WfpProtocol.Udp,
                 Weight: PermitWeight,
-                DisplayName: $"alvato.allow.dns.{ip}"));
+                Description: $"alvato.allow.dns.{ip}"));
         }
 
         return builder.ToImmutable();
@@ -104,11 +104,11 @@ public static class WfpFilterBuilder {
             builder.Add(new WfpFilterSpec(
                 Action: WfpAction.Block,
                 Destination: ip,
-                DestinationPrefixLength: prefix,
-                Port: HttpsPort,
+                PrefixLength: prefix,
+                RemotePort: HttpsPort,
                 Protocol: WfpProtocol.Any,
                 Weight: BlockWeight,
-                DisplayName: $"alvato.focustime.block.https.{ip}"));
+                Description: $"alvato.focustime.block.https.{ip}"));
         }
         return builder.ToImmutable();
     }

@@ -5,7 +5,7 @@ namespace AlvaTo.Service.Guards.Network;
 /// </summary>
 public sealed record WfpFilterSpec(
     WfpAction Action,
-    System.Net.IPAddress Destination,
+    System.Net.IPAddress? Destination,
     int PrefixLength,
     int? RemotePort,
     WfpProtocol Protocol,

@@ -253,7 +253,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
 
             // 개발·점검 창구는 항상 개방 — 해당 도메인이 조회된 IP는 필터 원천에서 제외한다.
             var devSafeDomains =
-                NetworkDevelopmentBypassPolicy.ResolveDomains(configuredDomains: null);
+                NetworkDevelopmentBypassPolicy.ResolveDomains(reader: null);
             var devSafe = devSafeDomains.Length == 0
                 ? Array.Empty<IPAddress>()
                 : await _dnsCache.ResolveAllAsync(devSafeDomains, ct).ConfigureAwait(false);
