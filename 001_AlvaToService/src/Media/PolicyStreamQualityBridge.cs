@@ -1,3 +1,4 @@
+using AlvaTo.Common.Media;
 using AlvaTo.Service.Policy;
 using Serilog;
 

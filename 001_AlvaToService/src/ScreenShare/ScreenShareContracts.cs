@@ -45,6 +45,11 @@ internal enum ProctoringViewRequestTransition
 public enum ScreenShareMode
 {
     /// <summary>
+    /// No share mode applies (nothing is being shared). It lies outside PolicyMode's numbers, so a
+    /// cast from PolicyMode never yields it.
+    /// </summary>
+    None = -1,
+    /// <summary>
     /// These numbers match PolicyMode, so keep the two enums aligned.
     /// </summary>
     Idle = 0,

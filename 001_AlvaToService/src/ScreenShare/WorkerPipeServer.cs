@@ -120,7 +120,10 @@ public sealed class WorkerPipeServer : IWorkerControlChannel, Microsoft.Extensio
     /// </summary>
     private async Task<Connection> AcceptOnceAsync(CancellationToken ct)
     {
-        var pipe = NamedPipeServerStreamAcl.Create(
+        // 파이프 ACL 은 Windows 전용 — 그 외 OS 에서는 같은 설정의 ACL 없는 pipe 를 만든다.
+        var pipe = !OperatingSystem.IsWindows()
+            ? new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096)
+            : NamedPipeServerStreamAcl.Create(
             _pipeName,
             PipeDirection.InOut,
             maxNumberOfServerInstances: 1,
