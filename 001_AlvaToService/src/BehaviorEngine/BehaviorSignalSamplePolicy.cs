@@ -57,19 +57,19 @@ internal static class BehaviorSignalSamplePolicy
     {
         "gaze.pitch" or "gaze.yaw" => BehaviorModality.Gaze,
         "headPose.pitch" => BehaviorModality.HeadPose,
-        "presence.faceCount" or "presence.in_frame" => BehaviorModality.Face,
+        "presence.faceCount" or "presence.in_frame" => BehaviorModality.Presence,
         "hand.detected.in_writing_zone" => BehaviorModality.Hand,
-        "audio.voiced" => BehaviorModality.Audio,
-        "os.foreground.ours" or "os.focus.on_app" => BehaviorModality.Os,
+        "audio.voiced" => BehaviorModality.Voice,
+        "os.foreground.ours" or "os.focus.on_app" => BehaviorModality.Foreground,
         "object.phone.visible"
             or "object.watch.visible"
             or "object.paper.visible"
             or "object.earbud.visible"
-            or "hand.detected.holding_paper" => BehaviorModality.Object,
+            or "hand.detected.holding_paper" => BehaviorModality.Objects,
         "keystrokes.last200ms" => BehaviorModality.Keyboard,
-        "face.partial" or "face.hidden" => BehaviorModality.ExtendedBehavior,
+        "face.partial" or "face.hidden" => BehaviorModality.FaceAppearance,
         "hotkey.screenshot.observed" => BehaviorModality.Hotkey,
-        _ => BehaviorModality.Face | BehaviorModality.Hand | BehaviorModality.Audio | BehaviorModality.Gaze | BehaviorModality.HeadPose | BehaviorModality.Object | BehaviorModality.Os | BehaviorModality.Keyboard | BehaviorModality.Hotkey | BehaviorModality.ExtendedBehavior
+        _ => BehaviorModality.Presence | BehaviorModality.Hand | BehaviorModality.Voice | BehaviorModality.Gaze | BehaviorModality.HeadPose | BehaviorModality.Objects | BehaviorModality.Foreground | BehaviorModality.Keyboard | BehaviorModality.Hotkey | BehaviorModality.FaceAppearance
     };
 
     private static IEnumerable<SignalSample> CreateCandidates(BehaviorSnapshot snapshot)
