@@ -154,7 +154,7 @@ public static class Program
             // 하드웨어 우선은 끄고 인코더 cascade 를 사용한다.
             AlvaTo.ScreenShare.Worker.Encoding.EncoderPipeline? pipeline = null;
             pipeline = new EncoderPipeline(device.Device, layers, Log.Logger,
-                preferHardware: false, useEncoderCascade: true);
+                forceSoftware: true);
             await using (pipeline.ConfigureAwait(false))
             {
                 // Configure runs before StartAsync with the same monitor size that the layers were

@@ -64,7 +64,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
             AlvaTo.ScreenShare.Worker.Commands.WorkerStartArgs,
             CancellationToken,
             Task<WorkerMediaSession>> buildPipeline)
-        : this(signaling, logger, null)
+        : this(signaling, logger, statsPublisher: null)
     {
         _buildPipeline = buildPipeline;
     }
@@ -502,7 +502,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
             {
                 localAudioCapturer = new Audio.Wasapi.WasapiCapturer(
                     _log,
-                    includeSystemAudio: args.PauseScreenUntilPinned);
+                    requireEndpoint: args.PauseScreenUntilPinned);
                 int audioFramesSeen = 0;
                 int realAudioFramesLogged = 0;
                 localAudioRouter = (s, pcm) =>

@@ -139,10 +139,10 @@ public sealed class StatsCollector : IDisposable
             double fps = seconds > 0 ? windowFrames / seconds : 0;
             layers.Add(new LayerStats(
                 Rid: kv.Key,
-                CumulativeBytes: cumulative,
+                BytesSent: cumulative,
                 WindowBytes: windowBytes,
-                ActualFps: Math.Round(fps, 2),
-                WindowFrames: windowFrames));
+                Fps: Math.Round(fps, 2),
+                Frames: windowFrames));
         }
         // 고정 순서 (ordinal) — 레이어 표 행이 tick 마다 뒤집히지 않게 한다.
         layers.Sort((a, b) => string.CompareOrdinal(a.Rid, b.Rid));

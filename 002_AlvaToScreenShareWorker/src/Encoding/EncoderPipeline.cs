@@ -49,6 +49,8 @@ public sealed class EncoderPipeline : IAsyncDisposable
     private Task? _disposeTask;
     private Timer? _keepaliveTimer;
     private int _keepaliveRunning;
+    /// <summary>False keeps the layer rates fixed: encoder-control requests may then only ask for keyframes.</summary>
+    private readonly bool _allowDynamicLayerConfiguration;
 
     public event EventHandler<EncodedVideoFrame>? LayerFrameEncoded;
 
@@ -57,13 +59,15 @@ public sealed class EncoderPipeline : IAsyncDisposable
         SimulcastLayerSpec[] layers,
         ILogger logger,
         bool forceSoftware = false,
-        bool startActive = true)
+        bool startActive = true,
+        bool allowDynamicLayerConfiguration = true)
         : this(
             device,
             layers,
             logger,
             (layer, ct) => H264EncoderFactory.CreateAndStartAsync(device, layer, logger, ct, forceSoftware),
-            startActive)
+            startActive,
+            allowDynamicLayerConfiguration)
     {
     }
 
@@ -72,7 +76,8 @@ public sealed class EncoderPipeline : IAsyncDisposable
         SimulcastLayerSpec[] layers,
         ILogger logger,
         Func<SimulcastLayerSpec, CancellationToken, Task<IVideoEncoder>> createEncoder,
-        bool startActive = true)
+        bool startActive = true,
+        bool allowDynamicLayerConfiguration = true)
     {
         ArgumentNullException.ThrowIfNull(device);
         ArgumentNullException.ThrowIfNull(layers);
@@ -86,6 +91,7 @@ public sealed class EncoderPipeline : IAsyncDisposable
         _layers = layers;
         _log = logger.ForContext<EncoderPipeline>();
         _createEncoder = createEncoder;
+        _allowDynamicLayerConfiguration = allowDynamicLayerConfiguration;
         _encoders = new IVideoEncoder[layers.Length];
         _downscalers = new VideoProcessorDownscaler[layers.Length];
         _locks = new SemaphoreSlim[layers.Length];
@@ -133,6 +139,37 @@ public sealed class EncoderPipeline : IAsyncDisposable
         }
 
         _log.Debug("EncoderPipeline external keyframe request unknown layer={Rid}", rid);
+    }
+
+    /// <summary>
+    /// Encoder-control request from the remote peer for one rid: a keyframe request is passed on as
+    /// <see cref="RequestKeyframe"/>, and positive target rates become the layer's target (the
+    /// framerate never above the layer fps), applied to the encoder on its next frame. Rates are
+    /// left alone when dynamic layer configuration is off. Unknown rids are ignored.
+    /// </summary>
+    public void HandleEncoderControl(AlvaTo.WebRTC.WebRtcFactory.EncoderControlRequest request)
+    {
+        if (request.RequestKeyframe)
+        {
+            RequestKeyframe(request.Rid);
+        }
+
+        if (!_allowDynamicLayerConfiguration || (request.TargetBitrateBps <= 0 && request.TargetFramerate <= 0))
+        {
+            return;
+        }
+
+        for (var i = 0; i < _layers.Length; i++)
+        {
+            if (string.Equals(_layers[i].Rid, request.Rid, StringComparison.Ordinal))
+            {
+                var current = _targetRates[i];
+                _targetRates[i] = new NetworkRates(
+                    request.TargetBitrateBps > 0 ? request.TargetBitrateBps : current.BitrateBps,
+                    request.TargetFramerate > 0 ? Math.Min(request.TargetFramerate, Math.Max(1, _layers[i].Fps)) : current.Framerate);
+                return;
+            }
+        }
     }
 
     public void SetActive(bool active)

@@ -9,6 +9,8 @@ using Vortice.DXGI;
 using Vortice.Mathematics;
 using Vortice.MediaFoundation;
 using static Vortice.MediaFoundation.MediaFactory;
+using MapFlags = Vortice.Direct3D11.MapFlags;
+using ResultCode = Vortice.MediaFoundation.ResultCode;
 
 namespace AlvaTo.ScreenShare.Worker.Encoding.MediaFoundation;
 
@@ -671,10 +673,10 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
                 }
 
                 EncodedVideoFrame encoded = new(
-                    Bytes: bytes,
+                    NalUnits: bytes,
                     Timestamp: timestamp,
                     IsKeyFrame: isKey,
-                    Layer: _layer.Rid,
+                    Rid: _layer.Rid,
                     Width: _layer.TargetWidth,
                     Height: _layer.TargetHeight);
 

@@ -176,8 +176,16 @@ internal sealed class MediaFoundationCodecApiHandle : IDisposable
         return TrySetUInt32(property, value);
     }
 
+    /// <summary>
+    /// 임의 bool property 설정 — VT_BOOL (VARIANT_TRUE = 0xFFFF).
+    /// </summary>
+    public bool TrySetBoolProperty(Guid property, bool value)
+    {
+        return TrySetUInt32(property, value ? 0xFFFFu : 0u, VariantTypeBool);
+    }
+
     /// <summary>Raw vtable[9] SetValue 호출 — VARIANT native 호출.</summary>
-    private unsafe bool TrySetUInt32(Guid property, uint value)
+    private unsafe bool TrySetUInt32(Guid property, uint value, ushort variantType = VariantTypeUInt32)
     {
         if (_ptr == nint.Zero)
         {
@@ -191,6 +199,7 @@ internal sealed class MediaFoundationCodecApiHandle : IDisposable
 
         // SetValue(this, const GUID*, VARIANT*) — GUID pointer (param 1) + VARIANT pointer (param 2).
         var variant = CodecApiVariant.UInt32(value);
+        variant.Vt = variantType;
         // Only HRESULT 0 (S_OK) counts as success. Other success codes such as S_FALSE are
         // reported as false.
         int hr = ((delegate* unmanaged[MemberFunction]<nint, Guid*, CodecApiVariant*, int>)setValuePtr)(
