@@ -132,17 +132,6 @@ public static class ProctoringPermissionState
     public const string Pending = "pending";
 }
 
-internal enum ProctoringSessionSettingsApplicationAction
-{
-    Skip = 0,
-    ResetToAllowlist = 1,
-    /// <summary>
-    /// This is the fail-closed choice: all web traffic is blocked rather than left open.
-    /// </summary>
-    FailClosedBlockAllWeb = 2,
-    ApplyWebSettings = 3,
-}
-
 internal enum ProctoringSessionSettingsMissingAction
 {
     /// <summary>

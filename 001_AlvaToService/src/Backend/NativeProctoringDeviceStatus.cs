@@ -30,7 +30,7 @@ public sealed class NativeProctoringDeviceStatus(ProctoringSessionContext sessio
         {
             Owner = owner; Generation = generation;
             MessageType = "PROCTOR_HEARTBEAT"; SessionId = current.SessionId; ClientId = current.ClientId;
-            Data = new { deviceType = "DEVICE_STATUS", features = new { platform = new { os = "Windows", processArchitecture = "Win32", launcher = "windows" } } };
+            Data = new { type = "DEVICE_STATUS", features = new { platform = new { os = "Windows", processArchitecture = "Win32", launcher = "windows" } } };
         }
         /// <summary>
         /// Owner and Generation stay out of the JSON. They exist only for IsCurrent.

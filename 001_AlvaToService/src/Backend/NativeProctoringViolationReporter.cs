@@ -2,6 +2,7 @@ using System.Text.Json;
 using AlvaTo.Common.Events;
 using AlvaTo.Common.Ipc;
 using AlvaTo.Service.Proctoring;
+using Microsoft.Extensions.Hosting;
 using Serilog;
 
 namespace AlvaTo.Service.Backend;
@@ -216,7 +217,7 @@ public sealed class NativeProctoringViolationReporter : IHostedService
         // in step when changing one.
         return new
         {
-            type = ProctorViolationMessageType,
+            messageType = ProctorViolationMessageType,
             sessionId = session.SessionId,
             clientId = session.ClientId,
             data = new
@@ -259,7 +260,7 @@ public sealed class NativeProctoringViolationReporter : IHostedService
 
         return new
         {
-            type = ProctorViolationMessageType,
+            messageType = ProctorViolationMessageType,
             sessionId = session.SessionId,
             clientId = session.ClientId,
             data = new
@@ -285,7 +286,7 @@ public sealed class NativeProctoringViolationReporter : IHostedService
         long observedAtMs = observedAt.ToUnixTimeMilliseconds();
         return new
         {
-            type = ProctorViolationMessageType,
+            messageType = ProctorViolationMessageType,
             sessionId = session.SessionId,
             clientId = session.ClientId,
             data = new

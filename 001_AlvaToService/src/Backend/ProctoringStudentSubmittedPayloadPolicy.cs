@@ -16,7 +16,7 @@ internal static class ProctoringStudentSubmittedPayloadPolicy
             SessionId: MediaServerPayloadSourcePolicy.TryGetString(payload, "sessionId"),
             State: SubmittedState,
             Reason: reason,
-            UnlockTeacherId: MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherId", includeProperties: false)
-                ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherClientId", includeProperties: false));
+            UnlockTeacherId: MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherId", trim: false)
+                ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherClientId", trim: false));
     }
 }

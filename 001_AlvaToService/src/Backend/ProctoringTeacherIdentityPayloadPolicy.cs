@@ -8,8 +8,8 @@ internal static class ProctoringTeacherIdentityPayloadPolicy
     {
         // Tries teacherId, then teacherClientId, then fromClientId; returns null when none is
         // present.
-        return MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherId", includeProperties: false)
-            ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherClientId", includeProperties: false)
-            ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "fromClientId", includeProperties: false);
+        return MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherId", trim: false)
+            ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "teacherClientId", trim: false)
+            ?? MediaServerPayloadSourcePolicy.TryGetString(payload, "fromClientId", trim: false);
     }
 }

@@ -27,19 +27,19 @@ internal static class ProctoringTeacherMessagePayloadPolicy
     {
         // sessionId gets no fallback, so the resolved SessionId may stay null.
         var sessionId = CompactText.Normalize(
-            MediaServerPayloadSourcePolicy.TryGetString(payload, "sessionId", includeProperties: false),
+            MediaServerPayloadSourcePolicy.TryGetString(payload, "sessionId", trim: false),
             MaxTextFieldLength);
         var messageId = CompactText.Normalize(
-            MediaServerPayloadSourcePolicy.TryGetString(payload, "messageId", includeProperties: false),
+            MediaServerPayloadSourcePolicy.TryGetString(payload, "messageId", trim: false),
             MaxTextFieldLength);
         var presetId = CompactText.Normalize(
-            MediaServerPayloadSourcePolicy.TryGetString(payload, "presetId", includeProperties: false),
+            MediaServerPayloadSourcePolicy.TryGetString(payload, "presetId", trim: false),
             MaxTextFieldLength);
         var presetText = CompactText.Normalize(
-            MediaServerPayloadSourcePolicy.TryGetString(payload, "presetText", includeProperties: false),
+            MediaServerPayloadSourcePolicy.TryGetString(payload, "presetText", trim: false),
             MaxTextFieldLength);
         var sentAt = CompactText.Normalize(
-            MediaServerPayloadSourcePolicy.TryGetString(payload, "sentAt", includeProperties: false),
+            MediaServerPayloadSourcePolicy.TryGetString(payload, "sentAt", trim: false),
             MaxTextFieldLength);
 
         // presetText is the only required field; without it, no message is shown or recorded.

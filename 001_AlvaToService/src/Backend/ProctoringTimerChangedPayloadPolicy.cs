@@ -24,7 +24,7 @@ internal static class ProctoringTimerChangedPayloadPolicy
             SessionId: MediaServerPayloadSourcePolicy.TryGetString(payload, "sessionId"),
             Kind: cue.Value.Kind,
             Value: cue.Value.Value,
-            Source: eventName);
+            Reason: eventName);
         return true;
     }
 }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using AlvaTo.Common.Text;
 
 namespace AlvaTo.Service.Backend;
 
