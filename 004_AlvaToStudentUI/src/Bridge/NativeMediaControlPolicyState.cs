@@ -1,5 +1,5 @@
 using AlvaTo.Common.Bridge;
-using FpHostChannel;
+using static AlvaTo.Student.UI.Bridge.FpHostChannel;
 
 namespace AlvaTo.Student.UI.Bridge;
 

@@ -18,5 +18,9 @@ public enum CheckinStep
     Seat,
     ScreenShare,
     Meditation,
+    /// <summary>Camera refused; saved as done so a restore does not reopen the camera steps.</summary>
+    CameraDenied,
+    /// <summary>Camera put off; saved as done like CameraDenied.</summary>
+    CameraLater,
     Completed,
 }

@@ -1056,7 +1056,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
             Render();
             return;
         }
-        if (availability == DeviceAvailability.Available)
+        if (availability == DeviceAvailability.Ready)
         {
             _resumeAfterCamera = null;
             _step = CheckinStep.Greeting;
@@ -1081,7 +1081,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
         // stalled. A camera reporting Available without frames is shown as Unknown.
         if (!PhotoPreviewPolicy.NeedsRetry(_preview.IsRunning, _preview.Availability, _stepClock.Elapsed, PreviewFrameAge))
             return;
-        ShowCameraFailure(_preview.Availability == DeviceAvailability.Available
+        ShowCameraFailure(_preview.Availability == DeviceAvailability.Ready
             ? DeviceAvailability.Unknown : _preview.Availability);
     }
 

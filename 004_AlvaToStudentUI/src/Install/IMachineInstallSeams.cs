@@ -36,15 +36,15 @@ public interface IMachineServiceRuntime
 }
 
 /// <summary>
-/// Same shape as IMachineServiceRuntime but over ServiceRuntimeSnapshot, with delete instead of
+/// Same shape as IMachineServiceRuntime but over MachineServiceSnapshot, with delete instead of
 /// create and configure.
 /// </summary>
 public interface IServiceUninstallRuntime
 {
-    ServiceRuntimeSnapshot Query(string serviceName);
+    MachineServiceSnapshot Query(string serviceName);
     IServiceProcessLease? TryHoldServiceProcess(
         string serviceName,
-        ServiceRuntimeSnapshot expectedSnapshot
+        MachineServiceSnapshot expectedSnapshot
     );
     void RequestStop(string serviceName, int timeoutMilliseconds);
 

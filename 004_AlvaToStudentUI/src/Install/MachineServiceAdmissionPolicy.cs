@@ -48,7 +48,7 @@ public static class MachineServiceRollbackPolicy
             var snapshot = query(definition);
             // Only a service that is absent and not pending deletion is journaled as missing; one
             // marked for delete still exists and goes through the trust checks below.
-            if (snapshot.State == ServiceLifecycleState.NotInstalled &&
+            if (snapshot.State == ServiceLifecycleState.Missing &&
                 !snapshot.IsMarkedForDelete)
             {
                 entries.Add(new MachineServiceRollbackEntry(

@@ -122,7 +122,7 @@ internal sealed class MachineUninstallRollbackExecutor
             state.Services,
             Remaining(budget, stopwatch),
             restoreExternalState);
-        if (result.Outcome != MachineServiceReconcileOutcome.Effective)
+        if (result.Outcome != MachineServiceReconcileOutcome.Succeeded)
         {
             throw new InvalidOperationException(
                 $"Machine uninstall rollback failed ({result.Outcome}: {result.ServiceName}): {result.Message}");

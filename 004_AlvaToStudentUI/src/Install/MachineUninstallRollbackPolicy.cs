@@ -489,6 +489,19 @@ public static partial class MachineUninstallRollbackPolicy
         }
     }
 
+    private static void ValidateFirewall(
+        IReadOnlyList<MachineFirewallRuleState> rules,
+        IReadOnlyCollection<string> expectedNames)
+    {
+        // Only rules under this installer's names may be restored. A name may have any number of
+        // captured rules, none when the rule did not exist before.
+        if (rules.Any(rule => rule is null || !IsBoundedName(rule.Name) ||
+                !expectedNames.Contains(rule.Name!, StringComparer.OrdinalIgnoreCase)))
+        {
+            throw new InvalidDataException("Uninstall journal firewall rules do not match this installer.");
+        }
+    }
+
     private static void ValidateHosts(MachineHostsFileState hosts)
     {
         // A missing hosts file must not carry any contents, descriptor or attributes.

@@ -79,7 +79,7 @@ internal sealed class WindowsMachineUninstallRollbackRuntime
             MachineServiceSnapshot current = _serviceRuntime.Query(serviceName);
             // A service already gone needs no trust check; one that exists must match its
             // definition to be removed.
-            if (current.State != MachineServiceState.Missing &&
+            if (current.State != ServiceLifecycleState.Missing &&
                 !MachineServiceRegistrationPolicy.IsTrustedExisting(definition, current))
             {
                 throw new InvalidOperationException(

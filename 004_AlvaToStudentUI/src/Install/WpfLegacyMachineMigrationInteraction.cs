@@ -78,12 +78,12 @@ internal sealed class WpfLegacyMachineMigrationInteraction(Action existingUserIn
     }
 
     /// <summary>
-    /// Removed and NotPresent both count as confirmed removal. Any outcome not listed falls through
+    /// Removed and AlreadyAbsent both count as confirmed removal. Any outcome not listed falls through
     /// to the generic "partly left or unconfirmed" text.
     /// </summary>
     internal static string ResultText(LegacyMachineMigrationOutcome outcome) => outcome switch
     {
-        LegacyMachineMigrationOutcome.Removed or LegacyMachineMigrationOutcome.NotPresent =>
+        LegacyMachineMigrationOutcome.Removed or LegacyMachineMigrationOutcome.AlreadyAbsent =>
             "구버전 프로그램 파일과 설치 등록의 제거를 확인했습니다.\n새 포커스팡을 실행합니다.",
         LegacyMachineMigrationOutcome.Deferred =>
             "구버전 정리를 보류했습니다.\n구버전 앱을 닫고 다른 설치·업데이트 또는 시험이 끝난 뒤 다시 실행해 주세요.\n관리자 승인을 취소했거나 재부팅이 필요한 경우에도 나중에 다시 시도할 수 있습니다.\n새 포커스팡은 계속 실행합니다.",

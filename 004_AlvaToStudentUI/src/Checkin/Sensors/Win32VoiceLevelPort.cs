@@ -130,7 +130,7 @@ public sealed class Win32VoiceLevelPort : IVoiceLevelPort, IDisposable
                 // await; only the producer that is still current may set availability.
                 if (ReferenceEquals(_producer, producer))
                 {
-                    _availability = producer.IsStarted ? DeviceAvailability.Ready : DeviceAvailability.Error;
+                    _availability = producer.IsStarted ? DeviceAvailability.Ready : DeviceAvailability.Unknown;
                 }
             }
         }

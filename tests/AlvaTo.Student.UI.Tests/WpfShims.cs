@@ -1,0 +1,23 @@
+// Test-side stand-ins for the two WPF classes the linked logic names: the real ones need the
+// WindowsDesktop runtime, which cannot load here.
+namespace AlvaTo.Student.UI.Tray
+{
+    /// <summary>Records the mode line UiModeController writes to the tray.</summary>
+    public sealed class TrayIconController
+    {
+        public List<string> ModeLines { get; } = new();
+
+        public void UpdateModeDisplay(string tooltip, string modeLine) => ModeLines.Add(modeLine);
+    }
+}
+
+namespace AlvaTo.Student.UI.Checkin
+{
+    /// <summary>Only the static progress reset CheckinController falls back to.</summary>
+    public static class CheckinWindow
+    {
+        public static void ClearSavedProgress()
+        {
+        }
+    }
+}
