@@ -20,6 +20,7 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
     private readonly CheckinSubmissionService _submissions;
     private readonly Func<string, CancellationToken, Task<CheckinScreenShareResult>> _startShare;
     private readonly Func<string, CheckinScreenShareResult> _shareStatus;
+    private readonly MutableConsentProvider? _consentProvider;
 
     public CheckinFlowIpcHandlers(
         ILocalIpcServer ipc,
@@ -27,7 +28,8 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
         CheckinConsentState consent,
         CheckinSubmissionService submissions,
         Func<string, CancellationToken, Task<CheckinScreenShareResult>> startShare,
-        Func<string, CheckinScreenShareResult> shareStatus
+        Func<string, CheckinScreenShareResult> shareStatus,
+        MutableConsentProvider? consentProvider = null
     )
     {
         _ipc = ipc;
@@ -36,6 +38,7 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
         _submissions = submissions;
         _startShare = startShare;
         _shareStatus = shareStatus;
+        _consentProvider = consentProvider;
     }
 
     public Task StartAsync(CancellationToken cancellationToken)
@@ -43,6 +46,8 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
         _ipc.Register("proctoring.checkin.screenshare.start", StartShareAsync);
         _ipc.Register("proctoring.checkin.screenshare.status", GetShareAsync);
         _ipc.Register("proctoring.checkin.submit", SubmitAsync);
+        _ipc.Register(ProctoringIpcMethods.CheckinStatus, GetStatusAsync);
+        _ipc.Register(ProctoringIpcMethods.CheckinConsentConfirm, ConfirmConsentAsync);
         return Task.CompletedTask;
     }
 
@@ -97,6 +102,70 @@ public sealed class CheckinFlowIpcHandlers : IHostedService
         if (!ShareReady(owner.Session!))
             return ShareDenied(request);
         return Reply(request, "response", result);
+    }
+
+    /// <summary>
+    /// Status is read before consent, so it does not require confirmed consent. The caller names
+    /// the session, the client or both, and each one named must be the current one; the reply
+    /// always carries the current ids, which callers compare themselves.
+    /// </summary>
+    private Task<RpcEnvelope> GetStatusAsync(RpcEnvelope request, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var sessionId = Text(request.Params, "sessionId");
+        var clientId = Text(request.Params, "clientId");
+        var owner = _sessions.GetSnapshot();
+        if (owner.Session is null
+            || (sessionId is null && clientId is null)
+            || (sessionId is not null && sessionId != owner.Session.SessionId)
+            || (clientId is not null && clientId != owner.Session.ClientId))
+            return Task.FromResult(Denied(request));
+        return Task.FromResult(Reply(request, "response", Status(owner.Session, owner.Generation)));
+    }
+
+    /// <summary>
+    /// Params that do not read as a confirmation get the same authority denial as a refused
+    /// confirmation. An accepted one is answered with the status and announced as
+    /// proctoring.checkin.consent.confirmed, carrying the same status.
+    /// </summary>
+    private async Task<RpcEnvelope> ConfirmConsentAsync(RpcEnvelope request, CancellationToken ct)
+    {
+        var confirmation = CheckinConsentConfirmation.Read(request.Params);
+        if (confirmation is null || !_consent.Confirm(confirmation))
+            return Denied(request);
+        // The session may have moved on since Confirm checked it; the status must be of that one.
+        var owner = _sessions.GetSnapshot();
+        if (owner.Session is null || owner.Generation != confirmation.SessionGeneration)
+            return Denied(request);
+        var status = Status(owner.Session!, owner.Generation);
+        await _ipc.BroadcastEventAsync(
+            RpcEnvelopeExtensions.WithParams<object>(
+                Guid.NewGuid().ToString("N"), "event", ProctoringIpcMethods.CheckinConsentConfirmed, status,
+                RpcEnvelopeExtensions.CamelCaseOptions),
+            ct).ConfigureAwait(false);
+        return Reply(request, "response", status);
+    }
+
+    /// <summary>
+    /// The check-in status of the current session. The consent fields are null when no consent
+    /// provider was given.
+    /// </summary>
+    private object Status(ProctoringSessionSnapshot session, long generation)
+    {
+        var consent = _consentProvider?.GetSnapshot();
+        return new
+        {
+            sessionId = session.SessionId,
+            clientId = session.ClientId,
+            sessionGeneration = generation,
+            state = session.State,
+            consentConfirmed = _consent.IsConfirmed(session.SessionId),
+            photoAccepted = session.ClientId is { } client && _submissions.HasAcceptedPhoto(session.SessionId, client),
+            micAnalysis = consent?.Consent.MicAnalysis,
+            behaviorReporting = consent?.Consent.BehaviorReporting,
+            consentGeneration = consent?.Generation,
+            sensorConsent = consent?.Consent,
+        };
     }
 
     private bool StillAllowed(JsonElement payload, long generation)

@@ -504,8 +504,10 @@ public sealed class LocalIpcServer : ILocalIpcServer, IAsyncDisposable
                 // as the instance limit.
                 _connectionSlots.Wait(stopToken);
                 connectionSlotHeld = true;
-                var serverSecurity = _securityPolicy.BuildServerSecurity();
-                server = NamedPipeServerStreamAcl.Create(
+                // Pipe ACLs are Windows-only; elsewhere the same pipe is created without an ACL.
+                server = !OperatingSystem.IsWindows()
+                    ? new NamedPipeServerStream(PipeName, PipeDirection.InOut, _maxConcurrentConnections, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096)
+                    : NamedPipeServerStreamAcl.Create(
                     PipeName,
                     PipeDirection.InOut,
                     _maxConcurrentConnections,
@@ -513,7 +515,7 @@ public sealed class LocalIpcServer : ILocalIpcServer, IAsyncDisposable
                     PipeOptions.Asynchronous,
                     inBufferSize: 4096,
                     outBufferSize: 4096,
-                    pipeSecurity: serverSecurity);
+                    pipeSecurity: _securityPolicy.BuildServerSecurity());
                 SetListeningServer(server);
 
                 server.WaitForConnection();

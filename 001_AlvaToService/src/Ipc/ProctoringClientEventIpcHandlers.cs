@@ -29,9 +29,13 @@ public sealed class ProctoringClientEventIpcHandlers : IHostedService
     {
         _ipc.Register("proctoring.webNavigationBlocked", HandleWebNavigationBlockedAsync);
         _ipc.Register("proctoring.checkin.completed", HandleCheckinCompletedAsync);
-        _logger.Information("ProctoringClientEventIpcHandlers: {Blocked} / {Checkin} registered",
+        _ipc.Register("proctor.streamRequested", HandleStreamRequestedAsync);
+        _ipc.Register("web.clientEvent", HandleWebClientEventAsync);
+        _logger.Information("ProctoringClientEventIpcHandlers: {Blocked} / {Checkin} / {Stream} / {Client} registered",
             "proctoring.webNavigationBlocked",
-            "proctoring.checkin.completed");
+            "proctoring.checkin.completed",
+            "proctor.streamRequested",
+            "web.clientEvent");
         return Task.CompletedTask;
     }
 
@@ -86,6 +90,44 @@ public sealed class ProctoringClientEventIpcHandlers : IHostedService
         await _events.PublishAsync(eventEnv, ct).ConfigureAwait(false);
         return BuildOk(req.Id, "proctoring.webNavigationBlocked", new { accepted = true });
     }
+
+    /// <summary>
+    /// The UI sends this as a notification and ignores the reply. teacherId and sessionId must be
+    /// non-blank strings; only those two are published.
+    /// </summary>
+    private async Task<RpcEnvelope> HandleStreamRequestedAsync(RpcEnvelope req, CancellationToken ct)
+    {
+        var teacherId = Text(req.Params, "teacherId");
+        var sessionId = Text(req.Params, "sessionId");
+        if (string.IsNullOrWhiteSpace(teacherId) || string.IsNullOrWhiteSpace(sessionId))
+            return BuildError(req.Id, "proctor.streamRequested", "bad_request", "teacherId and sessionId are required.");
+        var eventEnv = Guid.NewGuid().ToString("N").WithParams(
+            "event", "proctor.streamRequested", new { teacherId, sessionId });
+        await _events.PublishAsync(eventEnv, ct).ConfigureAwait(false);
+        return BuildOk(req.Id, "proctor.streamRequested", new { accepted = true });
+    }
+
+    /// <summary>
+    /// The UI sends the web page's event as the JSON text eventJson, as a notification. The text
+    /// is published as received, without parsing.
+    /// </summary>
+    private async Task<RpcEnvelope> HandleWebClientEventAsync(RpcEnvelope req, CancellationToken ct)
+    {
+        var eventJson = Text(req.Params, "eventJson");
+        if (eventJson is null)
+            return BuildError(req.Id, "web.clientEvent", "bad_request", "eventJson (string) is required.");
+        var eventEnv = Guid.NewGuid().ToString("N").WithParams(
+            "event", "web.clientEvent", new { eventJson });
+        await _events.PublishAsync(eventEnv, ct).ConfigureAwait(false);
+        return BuildOk(req.Id, "web.clientEvent", new { accepted = true });
+    }
+
+    private static string? Text(JsonElement payload, string name) =>
+        payload.ValueKind == JsonValueKind.Object
+        && payload.TryGetProperty(name, out var value)
+        && value.ValueKind == JsonValueKind.String
+            ? value.GetString()
+            : null;
 
     private static RpcEnvelope BuildOk(string id, string method, object payload)
         => id.WithParams("response", method, payload);
