@@ -297,7 +297,7 @@ internal static class Program
     private static void AddBehavior(IServiceCollection services, Logger logger)
     {
         services.AddSingleton<BehaviorStateMachine>();
-        services.AddSingleton<IEvidenceCollector>(sp => new ContextSnapshotEvidenceCollector(logger));
+        services.AddSingleton<IEvidenceCollector>(sp => new ContextSnapshotEvidenceCollector(logger, sp.GetRequiredService<PolicyEngine>()));
         AddHosted(services, sp => new BehaviorStateMachineHostedService(
             sp.GetRequiredService<ISensorBus>(),
             sp.GetRequiredService<IEventBus>(),
@@ -369,7 +369,8 @@ internal static class Program
             sp.GetRequiredService<CheckinConsentState>(),
             sp.GetRequiredService<CheckinSubmissionService>(),
             (sessionId, ct) => sp.GetRequiredService<ScreenShareCoordinator>().StartCheckinShareAsync(sessionId, ct),
-            sessionId => sp.GetRequiredService<ScreenShareCoordinator>().GetCheckinShareStatus(sessionId)));
+            sessionId => sp.GetRequiredService<ScreenShareCoordinator>().GetCheckinShareStatus(sessionId),
+            sp.GetRequiredService<MutableConsentProvider>()));
         AddHosted(services, sp => new DesktopGuardIpcHandlers(
             sp.GetRequiredService<ILocalIpcServer>(),
             sp.GetRequiredService<ProctoringSessionContext>(),
@@ -430,12 +431,21 @@ internal static class Program
 
     /// <summary>
     /// Registers the singleton and the hosted service as one instance; passing the factory to
-    /// AddHostedService would create a second instance with its own subscriptions.
+    /// AddHostedService would create a second instance with its own subscriptions. The hosted
+    /// registration hands out a forwarder, so the container disposes the instance only once.
     /// </summary>
     private static void AddHosted<T>(IServiceCollection services, Func<IServiceProvider, T> factory)
         where T : class, IHostedService
     {
         services.AddSingleton(factory);
-        services.AddHostedService(sp => sp.GetRequiredService<T>());
+        services.AddSingleton<IHostedService>(sp => new HostedInstance(sp.GetRequiredService<T>()));
+    }
+
+    /// <summary>Starts and stops a singleton that the container owns and disposes.</summary>
+    private sealed class HostedInstance(IHostedService inner) : IHostedService
+    {
+        public Task StartAsync(CancellationToken cancellationToken) => inner.StartAsync(cancellationToken);
+
+        public Task StopAsync(CancellationToken cancellationToken) => inner.StopAsync(cancellationToken);
     }
 }

@@ -194,6 +194,7 @@ public sealed class WatchdogLoop : IAsyncDisposable
             // One successful ping clears the failure clock, so the grace period starts again at
             // the next failure.
             this._disconnectedSince = null;
+            this._logger.Debug("Watchdog: health.ping ok");
             return WatchdogAction.HealthOk;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
