@@ -1,0 +1,57 @@
+using AlvaTo.Service.Backend;
+using AlvaTo.Service.Policy;
+
+namespace AlvaTo.Service.Tests.Backend;
+
+public sealed class MediaServerInboundRouterTests
+{
+    private static async Task<(FakeMediaSocket Socket, MediaServerChannel Channel, PolicyEngine Policy, ProctoringSessionContext Sessions, RecordingIpcServer Ipc)> RouterAsync()
+    {
+        var socket = new FakeMediaSocket();
+        var channel = await BackendTestData.ConnectedChannelAsync(await BackendTestData.TokensAsync(), socket);
+        var policy = new PolicyEngine([], Serilog.Core.Logger.None);
+        var sessions = new ProctoringSessionContext();
+        var ipc = new RecordingIpcServer();
+        _ = new MediaServerInboundRouter(channel, ipc, policy, sessions, Serilog.Core.Logger.None);
+        return (socket, channel, policy, sessions, ipc);
+    }
+
+    [Fact]
+    public async Task ClassroomFocusStarted_FromSocket_SetsFocusTimeMode()
+    {
+        var (socket, channel, policy, _, _) = await RouterAsync();
+        await using var _c = channel;
+
+        await socket.RaiseAsync("classroom:focus-started", """{"teacherId":"t1"}""");
+
+        Assert.Equal(PolicyMode.FocusTime, policy.Mode);
+    }
+
+    [Fact]
+    public async Task ProctoringStart_FromSocket_RecordsSessionAndEntersProctoring()
+    {
+        var (socket, channel, policy, sessions, ipc) = await RouterAsync();
+        await using var _c = channel;
+
+        await socket.RaiseAsync("proctoring:start", """{"sessionId":"S1","clientId":"c1","groupId":"g1"}""");
+
+        Assert.Equal(("S1", "c1", "active"), (sessions.Current?.SessionId, sessions.Current?.ClientId, sessions.Current?.State));
+        Assert.Equal(PolicyMode.Proctoring, policy.Mode);
+        Assert.Contains(ipc.Broadcasts, e => e.Method == "proctoring.session-state.changed");
+    }
+
+    [Fact]
+    public async Task ProctoringEnd_ForAnotherSession_IsIgnoredAsStale()
+    {
+        var (socket, channel, policy, sessions, _) = await RouterAsync();
+        await using var _c = channel;
+        await socket.RaiseAsync("proctoring:start", """{"sessionId":"S1","clientId":"c1"}""");
+
+        await socket.RaiseAsync("proctoring:end", """{"sessionId":"S2"}""");
+        Assert.Equal(PolicyMode.Proctoring, policy.Mode);
+
+        await socket.RaiseAsync("proctoring:end", """{"sessionId":"S1"}""");
+        Assert.Equal(PolicyMode.Idle, policy.Mode);
+        Assert.Equal("ended", sessions.Current?.State);
+    }
+}
