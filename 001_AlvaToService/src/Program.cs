@@ -284,6 +284,7 @@ internal static class Program
             sp.GetRequiredService<IProctoringEventChannel>(),
             sp.GetRequiredService<ProctoringSessionContext>(),
             logger,
+            completionValidator: CheckinCompletionValidator(sp),
             consentProvider: sp.GetRequiredService<MutableConsentProvider>()));
         AddHosted(services, sp => new NativeProctoringViolationReporter(
             sp.GetRequiredService<IEventBus>(),
@@ -401,7 +402,8 @@ internal static class Program
             sp.GetRequiredService<StreamQualityController>()));
         AddHosted(services, sp => new ScreenLockIpcHandlers(sp.GetRequiredService<ILocalIpcServer>(), logger));
         AddHosted(services, sp => new ProctoringClientEventIpcHandlers(
-            sp.GetRequiredService<ILocalIpcServer>(), sp.GetRequiredService<IEventBus>(), logger));
+            sp.GetRequiredService<ILocalIpcServer>(), sp.GetRequiredService<IEventBus>(), logger,
+            CheckinCompletionValidator(sp)));
         AddHosted(services, sp => new QaEmergencyExitHandler(
             sp.GetRequiredService<ILocalIpcServer>(),
             ct => sp.GetRequiredService<GuardOrchestrator>().ApplyAsync(false, ct),
@@ -413,6 +415,18 @@ internal static class Program
             new PasscodeValidator(NativeClientIdentity.FromAssembly(typeof(Program).Assembly).BuildChannel, null),
             sp.GetRequiredService<LockdownOrchestrator>(),
             logger));
+    }
+
+    /// <summary>
+    /// A check-in completion counts only for the session and client whose photo the check-in
+    /// submission accepted.
+    /// </summary>
+    private static Func<System.Text.Json.JsonElement, bool> CheckinCompletionValidator(IServiceProvider sp)
+    {
+        var submissions = sp.GetRequiredService<CheckinSubmissionService>();
+        return payload => payload.GetProperty("sessionId").GetString() is { } sessionId
+            && payload.GetProperty("clientId").GetString() is { } clientId
+            && submissions.HasAcceptedPhoto(sessionId, clientId);
     }
 
     private static void AddUpdate(IServiceCollection services, Logger logger)
