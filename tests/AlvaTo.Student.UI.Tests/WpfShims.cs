@@ -1,5 +1,6 @@
 // Test-side stand-ins for the two WPF classes the linked logic names: the real ones need the
-// WindowsDesktop runtime, which cannot load here.
+// WindowsDesktop runtime, which cannot load here. Also the System.ServiceProcess namespace, which the
+// WindowsDesktop framework provides and MachineInstallCoordinator imports without using a type of it.
 namespace AlvaTo.Student.UI.Tray
 {
     /// <summary>Records the mode line UiModeController writes to the tray.</summary>
@@ -19,5 +20,13 @@ namespace AlvaTo.Student.UI.Checkin
         public static void ClearSavedProgress()
         {
         }
+    }
+}
+
+namespace System.ServiceProcess
+{
+    /// <summary>Only makes the namespace exist for the linked install files.</summary>
+    internal static class NamespacePlaceholder
+    {
     }
 }

@@ -43,7 +43,7 @@ internal sealed class WpfLegacyMachineMigrationInteraction(Action existingUserIn
 
         // If no machine legacy install is present (Idle), a failed metadata cleanup is only logged
         // and deferred. In any other state the same failure throws.
-        if (_lastProbe.State == LegacyMachineMigrationState.Idle)
+        if (_lastProbe.State == LegacyMachineProbeState.Absent)
         {
             _existingUserInstallCleanup();
             if (!_nsisUserMetadataCleanup())
