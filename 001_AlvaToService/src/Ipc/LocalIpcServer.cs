@@ -577,7 +577,8 @@ public sealed class LocalIpcServer : ILocalIpcServer, IAsyncDisposable
                 }
                 break;
             }
-            catch (IOException) when (stopToken.IsCancellationRequested)
+            // Off Windows the disposed listener fails WaitForConnection with a SocketException (operation canceled).
+            catch (Exception ex) when ((ex is IOException || ex is System.Net.Sockets.SocketException) && stopToken.IsCancellationRequested)
             {
                 _firstListenerReady.TrySetCanceled(stopToken);
                 if (connectionSlotHeld)
