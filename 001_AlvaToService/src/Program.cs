@@ -66,16 +66,17 @@ internal static class Program
 
     /// <summary>
     /// Builds the service host with every hosted service and IPC handler of the service.
+    /// <paramref name="workerPipeName"/> is the pipe the screen-share worker connects back to.
     /// </summary>
-    internal static IHost CreateHost(string[] args, Logger logger, string pipeName = "alvato.v1")
+    internal static IHost CreateHost(string[] args, Logger logger, string pipeName = "alvato.v1", string workerPipeName = WorkerPipeServer.DefaultPipeName)
     {
         HostApplicationBuilder builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(options => options.ServiceName = ServiceName);
-        AddServiceComponents(builder.Services, logger, pipeName);
+        AddServiceComponents(builder.Services, logger, pipeName, workerPipeName);
         return builder.Build();
     }
 
-    private static void AddServiceComponents(IServiceCollection services, Logger logger, string pipeName)
+    private static void AddServiceComponents(IServiceCollection services, Logger logger, string pipeName, string workerPipeName)
     {
         // One Serilog pipeline for the whole process; ProcessWatchdogSupervisor takes the concrete Logger.
         services.AddSingleton(logger);
@@ -131,7 +132,7 @@ internal static class Program
         AddCheckin(services, logger);
         AddBackend(services, logger);
         AddBehavior(services, logger);
-        AddScreenShare(services, logger);
+        AddScreenShare(services, logger, workerPipeName);
         AddIpcHandlers(services, logger);
         AddUpdate(services, logger);
     }
@@ -323,9 +324,9 @@ internal static class Program
             logger));
     }
 
-    private static void AddScreenShare(IServiceCollection services, Logger logger)
+    private static void AddScreenShare(IServiceCollection services, Logger logger, string workerPipeName)
     {
-        AddHosted(services, sp => new WorkerPipeServer(logger));
+        AddHosted(services, sp => new WorkerPipeServer(logger, workerPipeName));
         AddHosted(services, sp => new WorkerSignalingProxyHost(new WorkerSignalingProxy(
             sp.GetRequiredService<WorkerPipeServer>(),
             sp.GetRequiredService<IEmitAckChannel>(),
@@ -351,6 +352,7 @@ internal static class Program
             sp.GetRequiredService<MutableConsentProvider>(),
             () => sp.GetRequiredService<ClassroomJoinCoordinator>().JoinedSession,
             logger,
+            pipeName: workerPipeName,
             sessionNotifier: OperatingSystem.IsWindows() ? new SystemEventsSessionChangeNotifier(logger) : null));
     }
 
