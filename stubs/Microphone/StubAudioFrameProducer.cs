@@ -9,7 +9,7 @@ namespace AlvaTo.Stubs.Microphone;
 public sealed class StubAudioFrameProducer : IAudioFrameProducer
 {
     /// <summary>Environment variable naming the WAV file to play.</summary>
-    public const string WavFileVariable = "ALVATO_MIC_STUB_WAV";
+    private const string WavFileVariable = "ALVATO_MIC_STUB_WAV";
 
     private const int SampleRate = 16_000;
     private const int ChunkSamples = 320;

@@ -8,8 +8,6 @@ public enum EnumFlag
 {
     /// <summary>Synchronous transforms.</summary>
     SyncMft = 0x1,
-    /// <summary>Asynchronous transforms.</summary>
-    AsyncMft = 0x2,
     /// <summary>Hardware transforms.</summary>
     HardwareMft = 0x4,
     /// <summary>Sorted by merit, blocked ones filtered out.</summary>

@@ -9,6 +9,4 @@ public struct OutputStreamInfo
     public int Flags;
     /// <summary>Minimum output buffer size.</summary>
     public int Size;
-    /// <summary>Buffer alignment.</summary>
-    public int Alignment;
 }

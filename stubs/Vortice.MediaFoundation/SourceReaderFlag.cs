@@ -6,8 +6,6 @@ namespace Vortice.MediaFoundation;
 [Flags]
 public enum SourceReaderFlag
 {
-    /// <summary>No flags.</summary>
-    None = 0,
     /// <summary>An error occurred.</summary>
     Error = 0x1,
     /// <summary>End of stream.</summary>

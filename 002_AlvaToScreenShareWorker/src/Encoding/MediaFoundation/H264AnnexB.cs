@@ -14,18 +14,15 @@ public static class H264AnnexB
     /// <summary>
     /// Returns Annex B data unchanged. Data that parses whole as 4-byte length-prefixed NAL units is
     /// rewritten with a 00 00 00 01 start code before each unit; anything else is returned as is.
+    /// The length parse comes first: a first length of 1 or 256..511 begins like a start code.
     /// </summary>
     public static byte[] NormalizeToAnnexB(byte[] data)
     {
         ArgumentNullException.ThrowIfNull(data);
-        if (StartCodeLength(data, 0) > 0)
-        {
-            return data;
-        }
 
         // The length-prefixed layout has the same size as the Annex B one: each 4-byte length
         // becomes a 4-byte start code. A length that runs past the end means it was not AVCC.
-        var output = new byte[data.Length];
+        // The lengths are checked before anything is copied, so Annex B input costs no copy.
         var pos = 0;
         while (pos + 4 <= data.Length)
         {
@@ -34,12 +31,24 @@ public static class H264AnnexB
             {
                 return data;
             }
-            output[pos + 3] = 1;
-            Buffer.BlockCopy(data, pos + 4, output, pos + 4, length);
             pos += 4 + length;
         }
 
-        return pos == data.Length && pos > 0 ? output : data;
+        if (pos != data.Length || pos == 0)
+        {
+            return data;
+        }
+
+        var output = (byte[])data.Clone();
+        for (pos = 0; pos < output.Length; pos += 4 + BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(pos, 4)))
+        {
+            output[pos] = 0;
+            output[pos + 1] = 0;
+            output[pos + 2] = 0;
+            output[pos + 3] = 1;
+        }
+
+        return output;
     }
 
     /// <summary>True when an Annex B stream holds a NAL unit of type 5 (IDR slice).</summary>
