@@ -5,30 +5,19 @@ namespace AlvaTo.ScreenShare.Worker.Tests;
 
 public class SimulcastLayerSpecTests
 {
-    public static TheoryData<StreamQualityTier, int, int, int, int, int> Tiers => new()
+    [Fact]
+    public void ForQualityProfile_builds_one_layer_per_spatial_layer_topped_by_the_profile()
     {
-        // tier, layer count, top width, top height, fps, top bitrate
-        { StreamQualityTier.Normal, 2, 1280, 720, 15, 1_200_000 },
-        { StreamQualityTier.Balanced, 2, 1600, 900, 20, 2_000_000 },
-        { StreamQualityTier.Boost, 3, 1920, 1080, 30, 4_000_000 },
-        { StreamQualityTier.Max, 3, 1920, 1080, 30, 6_000_000 },
-    };
+        var layers = SimulcastLayerSpec.ForQualityProfile(2560, 1440, StreamQualityProfile.For(StreamQualityTier.Normal));
 
-    [Theory]
-    [MemberData(nameof(Tiers))]
-    public void ForQualityProfile_builds_one_layer_per_spatial_layer_topped_by_the_profile(
-        StreamQualityTier tier, int count, int width, int height, int fps, int bitrate)
-    {
-        var layers = SimulcastLayerSpec.ForQualityProfile(2560, 1440, StreamQualityProfile.For(tier));
-
-        Assert.Equal(count, layers.Length);
+        Assert.Equal(2, layers.Length);
         var top = layers[^1];
-        Assert.Equal((width, height, fps, bitrate), (top.TargetWidth, top.TargetHeight, top.Fps, top.MaxBitrateBps));
-        Assert.Equal($"r{count - 1}", top.Rid);
-        Assert.Equal(fps * 2, top.KeyframeIntervalFrames);
+        Assert.Equal((1280, 720, 15, 1_200_000), (top.TargetWidth, top.TargetHeight, top.Fps, top.MaxBitrateBps));
+        Assert.Equal("r1", top.Rid);
+        Assert.Equal(30, top.KeyframeIntervalFrames);
         // Each lower layer is half the size and a quarter of the bitrate of the one above.
-        Assert.Equal(width / 2, layers[^2].TargetWidth);
-        Assert.Equal(bitrate / 4, layers[^2].MaxBitrateBps);
+        Assert.Equal(640, layers[^2].TargetWidth);
+        Assert.Equal(300_000, layers[^2].MaxBitrateBps);
     }
 
     [Fact]

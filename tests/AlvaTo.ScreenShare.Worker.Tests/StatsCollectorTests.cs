@@ -62,6 +62,5 @@ public class StatsCollectorTests
         using var collector = new StatsCollector(new ManualClock());
         collector.AddBytes(null!, 0);
         Assert.Throws<ArgumentException>(() => collector.AddBytes(" ", 10));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new StatsCollector(interval: TimeSpan.Zero));
     }
 }

@@ -119,11 +119,12 @@ public sealed class WorkerCommandDispatcherTests : IAsyncLifetime
     [Fact]
     public async Task The_pipe_client_returns_the_service_reply_to_a_signaling_request()
     {
-        var request = _client.SendAsync("get-rtp-capabilities", new { roomId = "room-1" }, CancellationToken.None);
-        var sent = ((ReadOnlySpan<byte>)(await PipeFrame.ReadAsync(_service, CancellationToken.None))!).FromUtf8Bytes();
-        await PipeFrame.WriteAsync(_service, sent.Id.WithParams(RpcKind.Response, sent.Method, new { rtpCapabilities = new { codecs = 1 } }).ToUtf8Bytes(), CancellationToken.None);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var request = _client.SendAsync("get-rtp-capabilities", new { roomId = "room-1" }, timeout.Token);
+        var sent = ((ReadOnlySpan<byte>)(await PipeFrame.ReadAsync(_service, timeout.Token))!).FromUtf8Bytes();
+        await PipeFrame.WriteAsync(_service, sent.Id.WithParams(RpcKind.Response, sent.Method, new { rtpCapabilities = new { codecs = 1 } }).ToUtf8Bytes(), timeout.Token);
 
-        var reply = (JsonElement)(await request)!;
+        var reply = (JsonElement)(await request.WaitAsync(timeout.Token))!;
 
         Assert.Equal((RpcKind.Command, "room-1"), (sent.Kind, sent.Params.GetProperty("roomId").GetString()));
         Assert.Equal(1, reply.GetProperty("rtpCapabilities").GetProperty("codecs").GetInt32());

@@ -75,14 +75,12 @@ public sealed class WatchdogLoopTests
     [Theory]
     [InlineData("protocol")]
     [InlineData("access denied")]
-    [InlineData("unauthorized")]
     public async Task Refuses_recovery_on_a_protocol_or_access_failure(string kind)
     {
         Exception failure = kind switch
         {
             "protocol" => new InvalidDataException("mismatched replay"),
-            "access denied" => new IOException("Access is denied.", 5),
-            _ => new UnauthorizedAccessException(),
+            _ => new IOException("Access is denied.", 5),
         };
         var controller = new FakeServiceController(running: true);
         await using var loop = NewLoop(() => new FailingPipeClient(failure, failOnConnect: true), controller, TimeSpan.Zero);

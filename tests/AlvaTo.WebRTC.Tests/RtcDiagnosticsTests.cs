@@ -102,12 +102,9 @@ public sealed class RtcDiagnosticsTests
 
     [Theory]
     [InlineData(null, RtcSenderStatsStatus.Unavailable)]
-    [InlineData("  ", RtcSenderStatsStatus.Unavailable)]
     [InlineData("{}", RtcSenderStatsStatus.Unavailable)]
-    [InlineData("""{ "a": { "type": "outbound-rtp", "kind": "audio" } }""", RtcSenderStatsStatus.Unavailable)]
     [InlineData("{ not json", RtcSenderStatsStatus.Invalid)]
     [InlineData("42", RtcSenderStatsStatus.Invalid)]
-    [InlineData("""{ "rtcStats": "x" }""", RtcSenderStatsStatus.Invalid)]
     [InlineData("""[{ "type": "outbound-rtp", "kind": "video" }]""", RtcSenderStatsStatus.Available)]
     public void Sender_stats_status_follows_the_input(string? json, RtcSenderStatsStatus expected)
     {

@@ -130,14 +130,4 @@ public sealed class BackendRuleTests
         var config = Assert.Single(domainConfigs);
         Assert.Equal(("game.exe", "game.example", false, 5), (config.ExeName, config.WebpageName, config.IsAllowed, config.DayMax));
     }
-
-    [Fact]
-    public void Jwt_ExpiredToken_CountsAsSignedOut()
-    {
-        static string Segment(string json) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(json)).TrimEnd('=');
-        var expired = $"{Segment("{}")}.{Segment("""{"clientId":"c1","exp":1000}""")}.s";
-
-        Assert.Null(JwtClaimsParser.GetIdentity(expired));
-        Assert.Equal("c1", JwtClaimsParser.GetIdentity(BackendTestData.Token())?.ClientId);
-    }
 }

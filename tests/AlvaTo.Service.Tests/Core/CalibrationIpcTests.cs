@@ -10,29 +10,15 @@ namespace AlvaTo.Service.Tests.Core;
 public sealed class CalibrationIpcTests
 {
     [Fact]
-    public async Task GazeCalibration_StartAndStatus_ShowTheFirstOfNineTargets()
-    {
-        var ipc = new RecordingIpcServer();
-        using var bus = new InProcessSensorBus();
-        await new GazeCalibrationIpcHandlers(ipc, new PupilGazeCalibrationCoordinator(bus), Logger.None).StartAsync(default);
-
-        var started = await ipc.CallAsync(GazeCalibrationIpcHandlers.StartMethod);
-        Assert.Equal("awaitingtarget", started.Str("state"));
-        Assert.Equal(0, started.Get("targetIndex").GetInt32());
-        Assert.Equal(9, started.Get("targetCount").GetInt32());
-
-        var status = await ipc.CallAsync(GazeCalibrationIpcHandlers.StatusMethod);
-        Assert.Equal("awaitingtarget", status.Str("state"));
-        Assert.Equal(started.Get("targetX").GetDouble(), status.Get("targetX").GetDouble());
-    }
-
-    [Fact]
-    public async Task GazeCalibration_SamplesTrackingEveryTarget_CompleteTheAffineFit()
+    public async Task GazeCalibration_StartShowsTheFirstOfNineTargets_SamplesTrackingEveryTarget_CompleteTheAffineFit()
     {
         var ipc = new RecordingIpcServer();
         using var bus = new InProcessSensorBus();
         await new GazeCalibrationIpcHandlers(ipc, new PupilGazeCalibrationCoordinator(bus), Logger.None).StartAsync(default);
         var status = await ipc.CallAsync(GazeCalibrationIpcHandlers.StartMethod);
+        Assert.Equal("awaitingtarget", status.Str("state"));
+        Assert.Equal(0, status.Get("targetIndex").GetInt32());
+        Assert.Equal(9, status.Get("targetCount").GetInt32());
 
         Assert.Equal("error", (await ipc.CallAsync(GazeCalibrationIpcHandlers.TargetShownMethod, new { targetIndex = 3 })).Kind);
         for (var target = 0; target < 9; target++)

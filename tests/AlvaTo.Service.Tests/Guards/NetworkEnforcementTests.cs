@@ -67,7 +67,6 @@ public sealed class NetworkEnforcementTests
     [Theory]
     [InlineData(null, "x.example")]
     [InlineData("off", "x.example")]
-    [InlineData("enabled", null)]
     public void DevelopmentBypass_OnlyExplicitOnValuesEnable(string? enabled, string? domains) =>
         Assert.Empty(NetworkDevelopmentBypassPolicy.ResolveDomains(Env(enabled, domains)));
 

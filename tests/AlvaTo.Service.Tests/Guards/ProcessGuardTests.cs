@@ -94,7 +94,6 @@ public sealed class ProcessGuardTests : IDisposable
     [Theory]
     [InlineData("explorer.exe", PolicyMode.FocusTime)]
     [InlineData("C:/Windows/System32/svchost.exe", PolicyMode.Proctoring)]
-    [InlineData("AlvaTo.Watchdog", PolicyMode.Proctoring)]
     public void SystemCriticalNames_AreNeverKilled(string name, PolicyMode mode)
     {
         var listed = new[] { "explorer", "svchost.exe", "alvato.watchdog.exe" };

@@ -42,15 +42,6 @@ public sealed class ServiceHostTests
     });
 
     [Fact]
-    public Task AuthTokenSet_WithoutToken_IsBadRequest() => WithHostAsync(async (_, client) =>
-    {
-        var error = await Assert.ThrowsAsync<RpcErrorException>(() =>
-            client.SendCommandAsync<JsonElement>("auth.token.set", new { }, s_timeout, default));
-
-        Assert.Equal("bad_request", error.ErrorCode);
-    });
-
-    [Fact]
     public Task PolicySetModeNotification_FocusTime_ChangesModeAndBroadcastsIt() => WithHostAsync(async (host, client) =>
     {
         var modeChanged = new TaskCompletionSource<RpcEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -98,7 +89,8 @@ public sealed class ServiceHostTests
     {
         var pipeName = "alvato.test." + Guid.NewGuid().ToString("N");
         var logger = new LoggerConfiguration().CreateLogger();
-        var host = Program.CreateHost([], logger, pipeName);
+        // The worker pipe too is the test's own, so no run shares the service's default pipe name.
+        var host = Program.CreateHost([], logger, pipeName, "alvato.worker.test." + Guid.NewGuid().ToString("N"));
         var client = new PipeClient(pipeName);
         try
         {

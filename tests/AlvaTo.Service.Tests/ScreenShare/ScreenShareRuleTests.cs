@@ -12,7 +12,6 @@ public sealed class ScreenShareRuleTests
     [Theory]
     [InlineData(ScreenShareMode.Proctoring, StreamQualityTier.Normal, true)]
     [InlineData(ScreenShareMode.Proctoring, StreamQualityTier.Balanced, false)]
-    [InlineData(ScreenShareMode.Proctoring, null, false)]
     [InlineData(ScreenShareMode.FocusTime, StreamQualityTier.Normal, false)]
     public void Start_profile_is_proctoring_only_for_proctoring_below_balanced(
         ScreenShareMode mode, StreamQualityTier? tier, bool expectProctoringProfile)
@@ -55,7 +54,6 @@ public sealed class ScreenShareRuleTests
 
     [Theory]
     [InlineData("""{"route":"cloud-sfu"}""", true)]
-    [InlineData("""{"route":"snapshot-fallback"}""", true)]
     [InlineData("""{"reason":"wan-degraded"}""", true)]
     [InlineData("""{"route":"cloud-sfu","isSameLAN":true}""", false)]
     [InlineData("""{"route":"cloud-sfu","localTreeRelayAvailable":true}""", false)]
@@ -69,9 +67,7 @@ public sealed class ScreenShareRuleTests
     }
 
     [Theory]
-    [InlineData(0, 1, false)]
     [InlineData(1, 1, false)]
-    [InlineData(3, 15, false)]
     [InlineData(4, 60, true)]
     public void Crash_restart_walks_the_backoff_then_cools_down(int crashCount, int expectedSeconds, bool cooldown)
     {

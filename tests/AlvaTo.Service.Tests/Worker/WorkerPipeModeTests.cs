@@ -107,12 +107,19 @@ public sealed class WorkerPipeModeTests
         startInfo.ArgumentList.Add(Path.Combine(s_serviceOutput, WorkerProcessLauncher.WorkerDirectoryName, WorkerProcessLauncher.WorkerAssemblyName + ".dll"));
         startInfo.ArgumentList.Add("dump");
         using var worker = Process.Start(startInfo)!;
-        var output = worker.StandardOutput.ReadToEndAsync();
-        using var exit = new CancellationTokenSource(s_timeout);
-        await worker.WaitForExitAsync(exit.Token);
+        try
+        {
+            var output = worker.StandardOutput.ReadToEndAsync();
+            using var exit = new CancellationTokenSource(s_timeout);
+            await worker.WaitForExitAsync(exit.Token);
 
-        Assert.Equal(1, worker.ExitCode);
-        Assert.Contains("d3d11", await output);
+            Assert.Equal(1, worker.ExitCode);
+            Assert.Contains("d3d11", await output);
+        }
+        finally
+        {
+            if (!worker.HasExited) worker.Kill(entireProcessTree: true);
+        }
     }
 
     private static RpcEnvelope Command(string method, object payload) =>
