@@ -21,6 +21,12 @@ public class H264AnnexBTests
 
         Assert.Equal(AnnexB(Sps, Idr), normalized);
         Assert.True(H264AnnexB.ContainsIdrNalUnit(normalized));
+
+        // A first unit of 256-511 bytes gives a prefix 00 00 01 xx that looks like a start code.
+        var large = new byte[300];
+        large[0] = 0x65;
+        byte[] prefixed = [0, 0, 1, 44, .. large];
+        Assert.Equal([0, 0, 0, 1, .. large], H264AnnexB.NormalizeToAnnexB(prefixed));
     }
 
     [Fact]
