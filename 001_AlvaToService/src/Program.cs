@@ -78,10 +78,8 @@ internal static class Program
 
     private static void AddServiceComponents(IServiceCollection services, Logger logger, string pipeName, string workerPipeName)
     {
-        // One Serilog pipeline for the whole process; ProcessWatchdogSupervisor takes the concrete Logger.
-        services.AddSingleton(logger);
+        // One Serilog pipeline for the whole process.
         services.AddSingleton<ILogger>(logger);
-        services.AddSingleton(TimeProvider.System);
         services.AddSingleton(new HttpClient());
 
         // Shared state.

@@ -24,14 +24,10 @@ public sealed class DisplayGuard : IHostedService, IAsyncDisposable, IStrictMode
     private bool _strictMode;
 
     private IDisposable? _subscription;
-    private int _blockCount;
     private bool _started;
     private bool _disposed;
     public string GuardId => "DisplayGuard";
     public void ApplyStrictMode(bool strict) => UpdatePolicy(strict);
-
-    /// <summary>정책 판정으로 차단한 누적 건수 (strict 모드에서만 증가). 테스트·상태 진단용.</summary>
-    public int BlockCount => Volatile.Read(ref _blockCount);
 
     /// <summary>현재 응답 정책. <c>UpdatePolicy</c>로 런타임 전환 시 다음 감지부터 적용됩니다.</summary>
     public bool StrictMode
@@ -120,7 +116,6 @@ public sealed class DisplayGuard : IHostedService, IAsyncDisposable, IStrictMode
             if (!strict || evt.MonitorCount <= 1)
                 return;
 
-            Interlocked.Increment(ref _blockCount);
             var payload = new DisplayBlockedPayload(evt.MonitorCount, evt.Timestamp);
             var rpc = RpcEnvelopeExtensions.WithParams(Guid.NewGuid().ToString("N"), "event", EventMethod, payload, RpcEnvelopeExtensions.CamelCaseOptions);
             await _eventBus.PublishAsync(rpc, CancellationToken.None).ConfigureAwait(false);

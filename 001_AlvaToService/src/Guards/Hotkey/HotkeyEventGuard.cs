@@ -27,9 +27,6 @@ public sealed class HotkeyEventGuard : IHostedService, IAsyncDisposable
     private bool _started;
     private bool _disposed;
 
-    /// <summary>관측한 단축키 누적 건수. 테스트·상태 진단용.</summary>
-    public int TotalCount => Volatile.Read(ref _totalCount);
-
     public HotkeyEventGuard(
         ISensorBus sensorBus,
         IEventBus eventBus,
