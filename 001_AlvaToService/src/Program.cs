@@ -340,19 +340,30 @@ internal static class Program
             sp.GetRequiredService<StreamQualityController>(), sp.GetRequiredService<ILocalIpcServer>(), logger)));
         AddHosted(services, sp => new PolicyStreamQualityBridgeHostedService(new PolicyStreamQualityBridge(
             sp.GetRequiredService<PolicyEngine>(), sp.GetRequiredService<StreamQualityController>(), logger)));
-        AddHosted(services, sp => new ScreenShareCoordinator(
-            ScreenShareConfig.FromEnvironment(),
-            new WorkerProcessLauncher(logger),
-            sp.GetRequiredService<WorkerPipeServer>(),
-            sp.GetRequiredService<StreamQualityController>(),
-            sp.GetRequiredService<PolicyEngine>(),
-            sp.GetRequiredService<ProctoringSessionContext>(),
-            sp.GetRequiredService<CheckinConsentState>(),
-            sp.GetRequiredService<MutableConsentProvider>(),
-            () => sp.GetRequiredService<ClassroomJoinCoordinator>().JoinedSession,
-            logger,
-            pipeName: workerPipeName,
-            sessionNotifier: OperatingSystem.IsWindows() ? new SystemEventsSessionChangeNotifier(logger) : null));
+        AddHosted(services, sp =>
+        {
+            // The teacher's media policy and monitor events arrive through the inbound router.
+            var router = sp.GetRequiredService<MediaServerInboundRouter>();
+            var mediaPolicy = ProctoringMediaControlPolicy.Default;
+            router.MediaPolicyChanged += (_, e) => mediaPolicy = e.Current;
+            var coordinator = new ScreenShareCoordinator(
+                ScreenShareConfig.FromEnvironment(),
+                new WorkerProcessLauncher(logger),
+                sp.GetRequiredService<WorkerPipeServer>(),
+                sp.GetRequiredService<StreamQualityController>(),
+                sp.GetRequiredService<PolicyEngine>(),
+                sp.GetRequiredService<ProctoringSessionContext>(),
+                sp.GetRequiredService<CheckinConsentState>(),
+                sp.GetRequiredService<MutableConsentProvider>(),
+                () => sp.GetRequiredService<ClassroomJoinCoordinator>().JoinedSession,
+                logger,
+                pipeName: workerPipeName,
+                sessionNotifier: OperatingSystem.IsWindows() ? new SystemEventsSessionChangeNotifier(logger) : null,
+                mediaPolicy: () => mediaPolicy);
+            router.MonitorStarted += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds);
+            router.MonitorStopped += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds);
+            return coordinator;
+        });
     }
 
     private static void AddIpcHandlers(IServiceCollection services, Logger logger)

@@ -21,6 +21,7 @@ public sealed class ScreenShareCoordinatorTests : IAsyncLifetime
     private readonly string _pipeName = "alvato-ss-" + Guid.NewGuid().ToString("N")[..12];
     private readonly FakeWorkerLauncher _launcher = new();
     private readonly PolicyEngine _policy = new([], Logger.None);
+    private readonly StreamQualityController _quality = new(Logger.None);
     private WorkerPipeServer _server = null!;
     private ScreenShareCoordinator _coordinator = null!;
 
@@ -35,7 +36,7 @@ public sealed class ScreenShareCoordinatorTests : IAsyncLifetime
             new ScreenShareConfig(Enabled: true, MaxHeight: 720, ForceSoftwareEncoder: false),
             _launcher,
             _server,
-            new StreamQualityController(Logger.None),
+            _quality,
             _policy,
             sessions,
             new CheckinConsentState(sessions, consent),
@@ -54,6 +55,19 @@ public sealed class ScreenShareCoordinatorTests : IAsyncLifetime
         await _coordinator.StopAsync(CancellationToken.None);
         await _server.DisposeAsync();
         _policy.Dispose();
+    }
+
+    [Fact]
+    public void Teacher_view_request_boosts_quality_only_when_it_targets_this_student()
+    {
+        Assert.False(_coordinator.ApplyMonitorEvent("proctoring:view-request", "peer-2", ["peer-2"]));
+        Assert.Equal(AlvaTo.Common.Media.StreamQualityTier.Normal, _quality.CurrentTier);
+
+        Assert.True(_coordinator.ApplyMonitorEvent("proctoring:view-request", "peer-1", ["peer-1"]));
+        Assert.Equal(AlvaTo.Common.Media.StreamQualityTier.Boost, _quality.CurrentTier);
+
+        Assert.True(_coordinator.ApplyMonitorEvent("proctoring:view-end", "peer-1", ["peer-1"]));
+        Assert.Equal(AlvaTo.Common.Media.StreamQualityTier.Normal, _quality.CurrentTier);
     }
 
     [Fact]
