@@ -1078,7 +1078,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
         // 사진을 찍었거나 단계를 벗어나면 타이머를 멈춘다.
         if (_step != CheckinStep.Greeting || _greetingShot is not null) { StopStepTimer(); return; }
         // The policy decides from run state, step time and frame age when the preview counts as
-        // stalled. A camera reporting Available without frames is shown as Unknown.
+        // stalled. A camera reporting Ready without frames is shown as Unknown.
         if (!PhotoPreviewPolicy.NeedsRetry(_preview.IsRunning, _preview.Availability, _stepClock.Elapsed, PreviewFrameAge))
             return;
         ShowCameraFailure(_preview.Availability == DeviceAvailability.Ready

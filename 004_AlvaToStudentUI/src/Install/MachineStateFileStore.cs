@@ -6,7 +6,7 @@ namespace AlvaTo.Student.UI.Install;
 /// is moved over the old one, so a crash leaves either the old or the new contents.
 /// </summary>
 internal sealed class MachineStateFileStore(string path)
-    : IMachineServiceRollbackFileStore, IMachineUninstallRollbackFileStore, ILegacyMachineReceiptFileStore
+    : IMachineServiceRollbackFileStore, IMachineUninstallRollbackFileStore
 {
     private readonly string _path = Path.GetFullPath(path);
 
@@ -31,9 +31,6 @@ internal sealed class MachineStateFileStore(string path)
         }
     }
 
-    /// <summary>A missing file throws FileNotFoundException.</summary>
-    public byte[] Read() => File.ReadAllBytes(_path);
-
     /// <summary>Fails when the file already exists, so an earlier state is never overwritten by accident.</summary>
     public void WriteNew(ReadOnlySpan<byte> contents)
     {
@@ -42,8 +39,6 @@ internal sealed class MachineStateFileStore(string path)
         stream.Write(contents);
         stream.Flush(flushToDisk: true);
     }
-
-    public void WriteNew(byte[] contents) => WriteNew(contents.AsSpan());
 
     /// <summary>Fails when there is no file to replace.</summary>
     public void ReplaceExisting(ReadOnlySpan<byte> contents)
@@ -64,6 +59,4 @@ internal sealed class MachineStateFileStore(string path)
     }
 
     public void DeleteIfPresent() => File.Delete(_path);
-
-    public void Delete() => File.Delete(_path);
 }

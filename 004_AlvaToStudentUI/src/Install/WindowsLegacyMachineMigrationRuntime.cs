@@ -166,7 +166,7 @@ internal sealed class WindowsLegacyMachineMigrationRuntime : ILegacyMachineMigra
             && _registrations.IsAbsent()
             && !LegacyPendingFileOperations.HasPending(LegacyPendingFileOperations.CaptureRootAliases(install.InstallDirectory));
 
-    public void Complete(LegacyMachineInstall install) => _receipt.Delete();
+    public void Complete(LegacyMachineInstall install) => _receipt.DeleteIfPresent();
 
     /// <summary>A receipt must name exactly the fixed layout; anything else is refused as tampered.</summary>
     private LegacyMachineInstall? ReadReceipt()

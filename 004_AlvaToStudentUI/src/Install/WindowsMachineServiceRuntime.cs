@@ -9,7 +9,7 @@ namespace AlvaTo.Student.UI.Install;
 /// The service control manager as the installer sees it: lifecycle state and registration of a
 /// service, and the stop, kill, create, configure and start steps the reconciler drives.
 /// </summary>
-internal sealed class WindowsMachineServiceRuntime : IMachineServiceRuntime, IServiceStateProbe
+internal sealed class WindowsMachineServiceRuntime : IMachineServiceRuntime
 {
     private const string ServicesPath = @"SYSTEM\CurrentControlSet\Services\";
     private const uint ServiceStart = 0x0010;
@@ -56,8 +56,6 @@ internal sealed class WindowsMachineServiceRuntime : IMachineServiceRuntime, ISe
             key?.GetValue("DeleteFlag") is int deleteFlag && deleteFlag != 0,
             status.CurrentState == StateRunning);
     }
-
-    ServiceLifecycleState IServiceStateProbe.Query(string serviceName) => Query(serviceName).State;
 
     public bool HasSafeSecurityBoundary(string serviceName)
         => MachineServiceSecurityPolicy.IsSafeServiceDescriptor(WindowsServiceSecurityDescriptorRuntime.Query(serviceName));

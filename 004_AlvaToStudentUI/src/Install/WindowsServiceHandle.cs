@@ -19,7 +19,6 @@ internal sealed class WindowsServiceHandle : SafeHandleZeroOrMinusOneIsInvalid
     public const uint WriteOwner = 0x00080000;
     public const uint ManagerConnect = 0x0001;
     public const uint ManagerCreateService = 0x0002;
-    public const uint ServiceNoChange = 0xFFFFFFFF;
     private const int ErrorInsufficientBuffer = 122;
 
     public WindowsServiceHandle()

@@ -41,7 +41,7 @@ internal sealed class WpfLegacyMachineMigrationInteraction(Action existingUserIn
             throw new InvalidOperationException("Legacy detection is required before user cleanup.");
         }
 
-        // If no machine legacy install is present (Idle), a failed metadata cleanup is only logged
+        // If no machine legacy install is present (Absent), a failed metadata cleanup is only logged
         // and deferred. In any other state the same failure throws.
         if (_lastProbe.State == LegacyMachineProbeState.Absent)
         {
