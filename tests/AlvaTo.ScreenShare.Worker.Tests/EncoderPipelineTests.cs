@@ -11,6 +11,7 @@ public class EncoderPipelineTests
     private sealed class FakeEncoder(SimulcastLayerSpec layer) : IVideoEncoder
     {
         public int KeyframeRequests;
+        public Action? RatesSet;
         public List<(int Bitrate, int Framerate)> Rates { get; } = [];
 
         public SimulcastLayerSpec Layer => layer;
@@ -22,26 +23,45 @@ public class EncoderPipelineTests
         public bool TrySetRates(int bitrateBps, int framerate)
         {
             Rates.Add((bitrateBps, framerate));
+            RatesSet?.Invoke();
             return true;
         }
         public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    /// <summary>A texture on no native object whose release is counted instead of reaching COM.</summary>
+    private sealed class ReleaseCountingTexture() : ID3D11Texture2D(1)
+    {
+        public int Releases;
+        protected override void DisposeCore(IntPtr nativePointer, bool disposing) => Releases++;
     }
 
     private static readonly SimulcastLayerSpec Layer = new("r0", 640, 360, 30, 800_000, 60);
 
     private static async Task<(EncoderPipeline Pipeline, FakeEncoder Encoder)> StartAsync(bool allowDynamic = true)
     {
-        var encoder = new FakeEncoder(Layer);
+        var (pipeline, encoders) = await StartLayersAsync([Layer], allowDynamic);
+        return (pipeline, encoders[0]);
+    }
+
+    private static async Task<(EncoderPipeline Pipeline, List<FakeEncoder> Encoders)> StartLayersAsync(
+        SimulcastLayerSpec[] layers, bool allowDynamic = true)
+    {
+        var encoders = new List<FakeEncoder>();
         // No native device exists here: the wrapper is never called into, because the pipeline is
         // not configured and its downscaler therefore hands back no frame to encode.
         var pipeline = new EncoderPipeline(
             new ID3D11Device(IntPtr.Zero),
-            [Layer],
+            layers,
             new LoggerConfiguration().CreateLogger(),
-            (_, _) => Task.FromResult<IVideoEncoder>(encoder),
+            (layer, _) =>
+            {
+                encoders.Add(new FakeEncoder(layer));
+                return Task.FromResult<IVideoEncoder>(encoders[^1]);
+            },
             allowDynamicLayerConfiguration: allowDynamic);
         await pipeline.StartAsync(CancellationToken.None);
-        return (pipeline, encoder);
+        return (pipeline, encoders);
     }
 
     private static Task FrameAt(EncoderPipeline pipeline, double ms) =>
@@ -101,5 +121,28 @@ public class EncoderPipelineTests
 
         Assert.Empty(encoder.Rates);
         Assert.Equal(1, encoder.KeyframeRequests);
+    }
+
+    [Fact]
+    public async Task Every_layer_works_on_a_live_frame_that_is_released_once_after_all_layers()
+    {
+        var (pipeline, encoders) = await StartLayersAsync([Layer, Layer with { Rid = "r1" }, Layer with { Rid = "r2" }]);
+        await using var _ = pipeline;
+        var texture = new ReleaseCountingTexture();
+        var releasesSeen = new List<int>();
+        foreach (var encoder in encoders)
+        {
+            // Each layer sets its new rates on the frame's path, just before it scales the texture.
+            encoder.RatesSet = () => releasesSeen.Add(texture.Releases);
+            pipeline.HandleEncoderControl(new WebRtcFactory.EncoderControlRequest(encoder.Layer.Rid, false, 100_000, 30));
+        }
+
+        await pipeline.OnCapturedFrameAsync(new(texture, 1280, 720, TimeSpan.Zero), CancellationToken.None);
+        Assert.Equal([0, 0, 0], releasesSeen);
+        Assert.Equal(1, texture.Releases);
+
+        var dropped = new ReleaseCountingTexture();  // inside every layer's interval
+        await pipeline.OnCapturedFrameAsync(new(dropped, 1280, 720, TimeSpan.FromMilliseconds(10)), CancellationToken.None);
+        Assert.Equal(1, dropped.Releases);
     }
 }

@@ -272,21 +272,26 @@ public sealed class EncoderPipeline : IAsyncDisposable
         var tasks = new Task[_encoders.Length];
         for (var i = 0; i < _encoders.Length; i++)
         {
-            // All layers share one frame and run in parallel; each layer disposes frame.Texture in
-            // its finally block whenever it reaches line 261.
+            // All layers share one frame and run in parallel; frame.Texture is released once below,
+            // after every layer has finished with it, encoded or dropped.
             tasks[i] = ProcessLayerAsync(i, frame, ct);
         }
 
-        await Task.WhenAll(tasks).ConfigureAwait(false);
+        try
+        {
+            await Task.WhenAll(tasks).ConfigureAwait(false);
+        }
+        finally
+        {
+            frame.Texture.Dispose();
+        }
     }
 
     private async Task ProcessLayerAsync(int layerIndex, CapturedFrame frame, CancellationToken ct)
     {
         var gate = _locks[layerIndex];
-        // Cancellation while waiting throws before try, so the gate is not released and the
-        // texture is not disposed.
+        // Cancellation while waiting throws before try, so the gate is not released.
         await gate.WaitAsync(ct).ConfigureAwait(false);
-        ID3D11Texture2D? source = null;
         try
         {
             if (_disposed)
@@ -296,8 +301,6 @@ public sealed class EncoderPipeline : IAsyncDisposable
 
             if (!_started)
             {
-                // Assigned only so the finally block releases the texture.
-                source = frame.Texture;
                 return;
             }
 
@@ -333,11 +336,9 @@ public sealed class EncoderPipeline : IAsyncDisposable
             // The next frame is accepted one interval after this frame's timestamp.
             _nextTimestamps[layerIndex] = frame.Timestamp + minimumFrameInterval;
 
-            source = frame.Texture;
-
             var downscaler = _downscalers[layerIndex];
             // A null result means nothing is encoded this time; the previous snapshot is kept.
-            var scaled = downscaler.Downscale(source);
+            var scaled = downscaler.Downscale(frame.Texture);
             if (scaled is null)
             {
                 return;
@@ -357,12 +358,7 @@ public sealed class EncoderPipeline : IAsyncDisposable
         }
         finally
         {
-            // The gate is released before the source texture is disposed.
             gate.Release();
-            if (source is not null)
-            {
-                source.Dispose();
-            }
         }
     }
 
