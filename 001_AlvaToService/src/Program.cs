@@ -66,13 +66,16 @@ internal static class Program
 
     /// <summary>
     /// Builds the service host with every hosted service and IPC handler of the service.
-    /// <paramref name="workerPipeName"/> is the pipe the screen-share worker connects back to.
+    /// <paramref name="workerPipeName"/> is the pipe the screen-share worker connects back to,
+    /// <paramref name="analysisPipeName"/> the one the student app pulls camera frames from.
     /// </summary>
-    internal static IHost CreateHost(string[] args, Logger logger, string pipeName = "alvato.v1", string workerPipeName = WorkerPipeServer.DefaultPipeName)
+    internal static IHost CreateHost(string[] args, Logger logger, string pipeName = "alvato.v1", string workerPipeName = WorkerPipeServer.DefaultPipeName,
+        string analysisPipeName = AlvaTo.Common.Ipc.ProctoringAnalysisProtocol.PipeName)
     {
         HostApplicationBuilder builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddWindowsService(options => options.ServiceName = ServiceName);
         AddServiceComponents(builder.Services, logger, pipeName, workerPipeName);
+        AddVisionAnalysis(builder.Services, logger, analysisPipeName);
         return builder.Build();
     }
 
@@ -269,6 +272,7 @@ internal static class Program
             sp.GetRequiredService<MutableConsentProvider>(),
             logger,
             sp.GetRequiredService<CheckinCalibratedThresholdProvider>(),
+            vision: sp.GetRequiredService<ProctoringVisionExchange>(),
             metrics: sp.GetRequiredService<NativeObservationMetrics>()));
         AddHosted(services, sp => new NativeProctoringHeartbeat(
             sp.GetRequiredService<NativeObservationMetrics>(),
@@ -364,6 +368,27 @@ internal static class Program
             router.MonitorStopped += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds);
             return coordinator;
         });
+    }
+
+    /// <summary>
+    /// Camera analysis: the camera's frames go to the vision exchange, the student app pulls them
+    /// over the analysis pipe and completes them with metrics, which reach the sensor reporter.
+    /// </summary>
+    private static void AddVisionAnalysis(IServiceCollection services, Logger logger, string analysisPipeName)
+    {
+        services.AddSingleton(sp => new ProctoringVisionExchange(
+            sp.GetRequiredService<NativeObservationScopes>(),
+            sp.GetRequiredService<MutableConsentProvider>(),
+            sp.GetRequiredService<ISensorBus>()));
+        AddHosted(services, sp => new ProctoringAnalysisIpcHandlers(
+            new LocalIpcServer(new WindowsLogonSidSecurityPolicy(), logger, analysisPipeName, 16, reauthorizeCommands: false),
+            sp.GetRequiredService<ProctoringVisionExchange>(),
+            logger));
+        AddHosted(services, sp => new ProctoringVisionCamera(
+            new MediaFoundationFrameProducer(logger),
+            sp.GetRequiredService<ProctoringVisionExchange>(),
+            sp.GetRequiredService<NativeObservationScopes>(),
+            logger));
     }
 
     private static void AddIpcHandlers(IServiceCollection services, Logger logger)

@@ -57,13 +57,11 @@ public sealed class ChromeVisionObservationPolicy
         if (metrics.FaceCount == 0) _noFace++; else _face++;
 
         var output = new List<NativeProctoringSensorObservation>();
-        var presence = new PresenceCheckEvent(timestamp, metrics.FaceCount);
+        var (presence, pose) = Samples(metrics, timestamp);
         Collect(_camera.Observe(presence, now), output);
         output.AddRange(_episodes.Observe(presence, now));
-        // Valid metrics with faces always carry yaw and pitch, in radians.
-        if (metrics.FaceCount == 1 && metrics.HeadYaw is { } yaw && metrics.HeadPitch is { } pitch)
+        if (pose is not null)
         {
-            var pose = new HeadPoseRawEvent(timestamp, yaw * 180 / Math.PI, pitch * 180 / Math.PI);
             if (Math.Abs(pose.YawDeg) >= QualifiedDegrees) _yawQualified++;
             if (Math.Abs(pose.PitchDeg) >= QualifiedDegrees) _pitchQualified++;
             Collect(_camera.Observe(pose, now), output);
@@ -72,6 +70,19 @@ public sealed class ChromeVisionObservationPolicy
 
         foreach (var observation in output) Count(observation.Type);
         return output;
+    }
+
+    /// <summary>
+    /// The presence sample of a valid frame taken at <paramref name="timestamp"/> and, with exactly
+    /// one face, its head pose in degrees.
+    /// </summary>
+    public static (PresenceCheckEvent Presence, HeadPoseRawEvent? Pose) Samples(ProctoringVisionMetrics metrics, DateTimeOffset timestamp)
+    {
+        // Valid metrics with faces always carry yaw and pitch, in radians.
+        var pose = metrics.FaceCount == 1 && metrics.HeadYaw is { } yaw && metrics.HeadPitch is { } pitch
+            ? new HeadPoseRawEvent(timestamp, yaw * 180 / Math.PI, pitch * 180 / Math.PI)
+            : null;
+        return (new PresenceCheckEvent(timestamp, metrics.FaceCount), pose);
     }
 
     /// <summary>Clears all evidence and episode state; the counters are kept.</summary>

@@ -1,7 +1,12 @@
 using System.Text.Json;
+using AlvaTo.Common.Bridge;
 using AlvaTo.Common.Events;
 using AlvaTo.Common.Ipc;
+using AlvaTo.Service.Backend;
+using AlvaTo.Service.Ipc;
 using AlvaTo.Service.Policy;
+using AlvaTo.SignalRuntime.Core;
+using AlvaTo.SignalRuntime.Sensors.Tier2;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
@@ -84,13 +89,35 @@ public sealed class ServiceHostTests
         Assert.Equal("taskmgr.exe", envelope.Params.GetProperty("processName").GetString());
     });
 
+    [Fact]
+    public Task AnalysisPipe_FrameOfferedToTheExchange_IsPulledCompletedAndReachesReporterAndSensorBus() => WithHostAsync(async (host, _) =>
+    {
+        host.Services.GetRequiredService<ProctoringSessionContext>().Update("S1", "c1", null, null, null, "active", "test", DateTimeOffset.UtcNow);
+        host.Services.GetRequiredService<MutableConsentProvider>().Update(new Consent(true, false, false, false));
+        var samples = new List<RawEvent>();
+        using var subscription = host.Services.GetRequiredService<ISensorBus>().Events.Subscribe(samples.Add);
+        await using var analysis = new PipeClient(host.Services.GetRequiredService<ILocalIpcServer>().PipeName + ".analysis");
+        await analysis.ConnectAsync(s_timeout, default);
+        var exchange = host.Services.GetRequiredService<ProctoringVisionExchange>();
+        exchange.Offer(new CameraFrame(2, 1, new byte[6], TimeSpan.Zero), exchange.CaptureScope()!);
+
+        var pulled = await analysis.SendCommandAsync<ProctoringAnalysisReply>(ProctoringAnalysisProtocol.Pull, new { }, s_timeout, default);
+        var completion = new ProctoringAnalysisCompletion(pulled!.Frame!.Ticket, new ProctoringVisionMetrics(1, 0.1, 0.2, 0, 0.2, 0.1, 12));
+        var completed = await analysis.SendCommandAsync<JsonElement>(ProctoringAnalysisProtocol.Complete, completion, s_timeout, default);
+
+        Assert.Equal(new byte[6], pulled.Frame.Rgb);
+        Assert.True(completed.GetProperty("applied").GetBoolean());
+        Assert.Equal(1, host.Services.GetRequiredService<NativeProctoringSensorReporter>().GetDiagnostics().Camera.Valid);
+        Assert.Contains(samples, sample => sample is HeadPoseRawEvent);
+    });
+
     /// <summary>Starts the real host on a fresh pipe, connects one client, and always stops both.</summary>
     private static async Task WithHostAsync(Func<IHost, PipeClient, Task> body)
     {
         var pipeName = "alvato.test." + Guid.NewGuid().ToString("N");
         var logger = new LoggerConfiguration().CreateLogger();
-        // The worker pipe too is the test's own, so no run shares the service's default pipe name.
-        var host = Program.CreateHost([], logger, pipeName, "alvato.worker.test." + Guid.NewGuid().ToString("N"));
+        // The worker and analysis pipes too are the test's own, so no run shares the service's default pipe names.
+        var host = Program.CreateHost([], logger, pipeName, "alvato.worker.test." + Guid.NewGuid().ToString("N"), pipeName + ".analysis");
         var client = new PipeClient(pipeName);
         try
         {
