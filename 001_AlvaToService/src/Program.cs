@@ -89,7 +89,13 @@ internal static class Program
             new NativeProctoringControlEventScopes(sp.GetRequiredService<ProctoringSessionContext>()));
         services.AddSingleton<IEventBus>(sp => new NativeProctoringControlEventBus(
             new InProcessEventBus(logger), sp.GetRequiredService<NativeProctoringControlEventScopes>()));
-        services.AddSingleton<ISensorBus, InProcessSensorBus>();
+        // Off Windows the device sensors' stand-in (stubs/DeviceSensors) feeds the bus, as the microphone's does.
+        services.AddSingleton<ISensorBus>(_ =>
+        {
+            var bus = new InProcessSensorBus();
+            if (!OperatingSystem.IsWindows()) bus.Add(new AlvaTo.Stubs.DeviceSensors.StubDeviceSensor(logger));
+            return bus;
+        });
         services.AddSingleton<ClassroomSessionState>();
         services.AddSingleton(sp => new PolicyEngine(BehaviorRuleFileCatalog.LoadBundled(logger), logger));
         services.AddSingleton(sp => new StreamQualityController(logger));

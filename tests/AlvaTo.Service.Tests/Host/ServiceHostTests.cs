@@ -1,7 +1,12 @@
+using System.Reactive.Subjects;
 using System.Text.Json;
 using AlvaTo.Common.Events;
 using AlvaTo.Common.Ipc;
+using AlvaTo.Service.Guards;
+using AlvaTo.Service.Guards.Usb;
 using AlvaTo.Service.Policy;
+using AlvaTo.SignalRuntime.Core;
+using AlvaTo.SignalRuntime.Sensors.Tier1;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
@@ -84,6 +89,25 @@ public sealed class ServiceHostTests
         Assert.Equal("taskmgr.exe", envelope.Params.GetProperty("processName").GetString());
     });
 
+    [Fact]
+    public Task UsbInsertionFromAnAttachedSensor_InStrictMode_PublishesTheGuardsBlockEvent() => WithHostAsync(async (host, _) =>
+    {
+        var blocked = new TaskCompletionSource<RpcEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var subscription = host.Services.GetRequiredService<IEventBus>().Subscribe((e, _) =>
+        {
+            if (e.Method == UsbGuard.EventMethod) blocked.TrySetResult(e);
+            return Task.CompletedTask;
+        });
+        var sensor = new Subject<RawEvent>();
+        host.Services.GetRequiredService<ISensorBus>().Add(new Sensor(sensor));
+        await host.Services.GetRequiredService<GuardOrchestrator>().ApplyAsync(true, default);
+
+        sensor.OnNext(new UsbDeviceRawEvent(DateTimeOffset.UtcNow, @"USB\VID_0781&PID_5567\1", "USB stick", "0781", "5567", Inserted: true));
+
+        var envelope = await blocked.Task.WaitAsync(s_timeout);
+        Assert.Equal("USB stick", envelope.Params.GetProperty("friendlyName").GetString());
+    });
+
     /// <summary>Starts the real host on a fresh pipe, connects one client, and always stops both.</summary>
     private static async Task WithHostAsync(Func<IHost, PipeClient, Task> body)
     {
@@ -105,6 +129,11 @@ public sealed class ServiceHostTests
             host.Dispose();
             await logger.DisposeAsync();
         }
+    }
+
+    private sealed class Sensor(IObservable<RawEvent> events) : ISensor
+    {
+        public IObservable<RawEvent> Events => events;
     }
 
     private sealed class Observer(Action<RpcEnvelope> onNext) : IObserver<RpcEnvelope>
