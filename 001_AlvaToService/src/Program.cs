@@ -454,6 +454,7 @@ internal static class Program
             ((IInterruptedUpdateRecovery)manager).RecoverInterruptedApply();
             return manager;
         });
+        AddHosted(services, sp => new UpdateCheckService(sp.GetRequiredService<IUpdateManager>(), logger));
     }
 
     /// <summary>Release feed of the build channel, beside the API host.</summary>

@@ -10,6 +10,7 @@ using AlvaTo.SignalRuntime.Sensors.Tier1;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
+using Velopack;
 
 namespace AlvaTo.Service.Tests.Host;
 
@@ -25,6 +26,8 @@ public sealed class ServiceHostTests
     {
         // The Windows logon-SID client check cannot run here; the policy's own dev bypass skips it.
         Environment.SetEnvironmentVariable("ALVATO_IPC_DEV_BYPASS", "1");
+        // As in Main: Velopack starts first and sets the locator that the host's update manager reads.
+        VelopackApp.Build().Run();
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using AlvaTo.Service.ScreenShare;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
+using Velopack;
 
 namespace AlvaTo.Service.Tests.Worker;
 
@@ -29,6 +30,8 @@ public sealed class WorkerPipeModeTests
     {
         // The Windows logon-SID client check cannot run here; the policy's own dev bypass skips it.
         Environment.SetEnvironmentVariable("ALVATO_IPC_DEV_BYPASS", "1");
+        // As in Main: Velopack starts first and sets the locator that the host's update manager reads.
+        VelopackApp.Build().Run();
     }
 
     [Fact]
