@@ -89,7 +89,7 @@ internal static class Program
             new NativeProctoringControlEventScopes(sp.GetRequiredService<ProctoringSessionContext>()));
         services.AddSingleton<IEventBus>(sp => new NativeProctoringControlEventBus(
             new InProcessEventBus(logger), sp.GetRequiredService<NativeProctoringControlEventScopes>()));
-        // Off Windows the device sensors' stand-in (stubs/DeviceSensors) feeds the bus, as the microphone's does.
+        // Off Windows, as with the microphone, the device sensors' stand-in (stubs/DeviceSensors) is attached.
         services.AddSingleton<ISensorBus>(_ =>
         {
             var bus = new InProcessSensorBus();
