@@ -92,7 +92,13 @@ internal static class Program
             new NativeProctoringControlEventScopes(sp.GetRequiredService<ProctoringSessionContext>()));
         services.AddSingleton<IEventBus>(sp => new NativeProctoringControlEventBus(
             new InProcessEventBus(logger), sp.GetRequiredService<NativeProctoringControlEventScopes>()));
-        services.AddSingleton<ISensorBus, InProcessSensorBus>();
+        // Off Windows, as with the microphone, the device sensors' stand-in (stubs/DeviceSensors) is attached.
+        services.AddSingleton<ISensorBus>(_ =>
+        {
+            var bus = new InProcessSensorBus();
+            if (!OperatingSystem.IsWindows()) bus.Add(new AlvaTo.Stubs.DeviceSensors.StubDeviceSensor(logger));
+            return bus;
+        });
         services.AddSingleton<ClassroomSessionState>();
         services.AddSingleton(sp => new PolicyEngine(BehaviorRuleFileCatalog.LoadBundled(logger), logger));
         services.AddSingleton(sp => new StreamQualityController(logger));
@@ -473,6 +479,7 @@ internal static class Program
             ((IInterruptedUpdateRecovery)manager).RecoverInterruptedApply();
             return manager;
         });
+        AddHosted(services, sp => new UpdateCheckService(sp.GetRequiredService<IUpdateManager>(), logger));
     }
 
     /// <summary>Release feed of the build channel, beside the API host.</summary>

@@ -1,15 +1,20 @@
+using System.Reactive.Subjects;
 using System.Text.Json;
 using AlvaTo.Common.Bridge;
 using AlvaTo.Common.Events;
 using AlvaTo.Common.Ipc;
 using AlvaTo.Service.Backend;
+using AlvaTo.Service.Guards;
+using AlvaTo.Service.Guards.Usb;
 using AlvaTo.Service.Ipc;
 using AlvaTo.Service.Policy;
 using AlvaTo.SignalRuntime.Core;
+using AlvaTo.SignalRuntime.Sensors.Tier1;
 using AlvaTo.SignalRuntime.Sensors.Tier2;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
+using Velopack;
 
 namespace AlvaTo.Service.Tests.Host;
 
@@ -25,6 +30,8 @@ public sealed class ServiceHostTests
     {
         // The Windows logon-SID client check cannot run here; the policy's own dev bypass skips it.
         Environment.SetEnvironmentVariable("ALVATO_IPC_DEV_BYPASS", "1");
+        // As in Main: Velopack starts first and sets the locator that the host's update manager reads.
+        VelopackApp.Build().Run();
     }
 
     [Fact]
@@ -111,6 +118,25 @@ public sealed class ServiceHostTests
         Assert.Contains(samples, sample => sample is HeadPoseRawEvent);
     });
 
+    [Fact]
+    public Task UsbInsertionFromAnAttachedSensor_InStrictMode_PublishesTheGuardsBlockEvent() => WithHostAsync(async (host, _) =>
+    {
+        var blocked = new TaskCompletionSource<RpcEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var subscription = host.Services.GetRequiredService<IEventBus>().Subscribe((e, _) =>
+        {
+            if (e.Method == UsbGuard.EventMethod) blocked.TrySetResult(e);
+            return Task.CompletedTask;
+        });
+        var sensor = new Subject<RawEvent>();
+        host.Services.GetRequiredService<ISensorBus>().Add(new Sensor(sensor));
+        await host.Services.GetRequiredService<GuardOrchestrator>().ApplyAsync(true, default);
+
+        sensor.OnNext(new UsbDeviceRawEvent(DateTimeOffset.UtcNow, @"USB\VID_0781&PID_5567\1", "USB stick", "0781", "5567", Inserted: true));
+
+        var envelope = await blocked.Task.WaitAsync(s_timeout);
+        Assert.Equal("USB stick", envelope.Params.GetProperty("friendlyName").GetString());
+    });
+
     /// <summary>Starts the real host on a fresh pipe, connects one client, and always stops both.</summary>
     private static async Task WithHostAsync(Func<IHost, PipeClient, Task> body)
     {
@@ -132,6 +158,11 @@ public sealed class ServiceHostTests
             host.Dispose();
             await logger.DisposeAsync();
         }
+    }
+
+    private sealed class Sensor(IObservable<RawEvent> events) : ISensor
+    {
+        public IObservable<RawEvent> Events => events;
     }
 
     private sealed class Observer(Action<RpcEnvelope> onNext) : IObserver<RpcEnvelope>
