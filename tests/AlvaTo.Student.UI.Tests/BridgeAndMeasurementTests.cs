@@ -1,3 +1,6 @@
+using AlvaTo.Common.Bridge;
+using AlvaTo.Service.Auth;
+using AlvaTo.Service.Tests.Core;
 using AlvaTo.Student.UI.Bridge;
 using AlvaTo.Student.UI.Checkin.Gaze;
 using AlvaTo.Student.UI.Checkin.Typing;
@@ -18,6 +21,21 @@ public class BridgeAndMeasurementTests
 
         var broken = FpHostRequestEnvelopePolicy.Resolve("{not json");
         Assert.Equal(("?", "bad_json"), (broken.Error!.Id, broken.Error.Code));
+    }
+
+    [Fact]
+    public async Task CApi_auth_token_reaches_the_service_token_store()
+    {
+        var ipc = new RecordingIpcServer();
+        var store = new InMemoryTokenStore();
+        await new AuthIpcHandlers(ipc, store, Serilog.Core.Logger.None).StartAsync(default);
+        var pipe = new FakePipe();
+
+        new CApi(pipe, FpHostInfo.CreateDefault, Serilog.Core.Logger.None).setAuthToken("abc.def.ghi");
+        var (method, parameters) = Assert.Single(pipe.Sent);
+        await ipc.CallAsync(method, parameters);
+
+        Assert.Equal("abc.def.ghi", await store.GetAsync(default));
     }
 
     [Theory]

@@ -1,4 +1,9 @@
 using System.Text.Json;
+using AlvaTo.Common.Checkin;
+using AlvaTo.Common.Events;
+using AlvaTo.Common.Ipc;
+using AlvaTo.Service.Ipc;
+using AlvaTo.Service.Tests.Core;
 using AlvaTo.Student.UI.Checkin;
 using Serilog;
 
@@ -29,6 +34,30 @@ public class CheckinTests
         pipe.Emit(CheckinController.EventMethod, new { sessionId = "s1", state = "ended" });
         Assert.True(window.ClosedByController);
         Assert.Equal(1, cleared);
+    }
+
+    [Fact]
+    public void Completion_the_controller_reports_is_accepted_by_the_service_check()
+    {
+        var log = new LoggerConfiguration().CreateLogger();
+        var ipc = new RecordingIpcServer();
+        new ProctoringClientEventIpcHandlers(ipc, new InProcessEventBus(log), log, _ => true).StartAsync(default).GetAwaiter().GetResult();
+        var pipe = new FakePipe
+        {
+            Reply = (method, parameters) => method == ProctoringIpcMethods.CheckinCompleted
+                ? ipc.CallAsync(method, parameters).GetAwaiter().GetResult().Params
+                : Status(consent: true),
+        };
+        var window = new FakeCheckinWindow { SubmissionResult = new CheckinSubmissionResult(true, "accepted", true, "accepted", []) };
+        var readiness = new List<bool>();
+        using var controller = new CheckinController(pipe, () => window, new InlineDispatcher(), log,
+            onReadinessChanged: (_, ready) => readiness.Add(ready));
+        controller.Start();
+        pipe.Emit(CheckinController.EventMethod, new { sessionId = "s1", state = "waiting" });
+
+        window.Complete();
+
+        Assert.True(readiness[^1]);
     }
 
     [Fact]

@@ -87,7 +87,7 @@ internal sealed class FakeCheckinWindow : ICheckinWindow
     public string CameraPermissionState => "granted";
     public string MicrophonePermissionState => "granted";
     public bool ScreenShareSenderStarted => true;
-    public CheckinSubmissionResult SubmissionResult => null!;
+    public CheckinSubmissionResult SubmissionResult { get; set; } = null!;
     public bool Shown;
     public bool ClosedByController;
     public void BindCheckin(IPipeClient pipe, string sessionId, string clientId) { SessionId = sessionId; ClientId = clientId; }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using AlvaTo.Common.Bridge;
 using AlvaTo.Common.Ipc;
 using AlvaTo.Service.Ipc;
 using AlvaTo.Service.Media;
@@ -158,8 +159,7 @@ public sealed class MediaServerInboundRouter
                     .ConfigureAwait(false);
                 break;
             case MediaServerMediaInboundEventKind.ConsentUpdated:
-                await BroadcastAsync("consent.updated", new { sessionId = _sessions.Current?.SessionId, reason = eventName }, ct)
-                    .ConfigureAwait(false);
+                await BroadcastConsentAsync(_sessions.Current?.SessionId, eventName, payload, ct).ConfigureAwait(false);
                 break;
             case MediaServerMediaInboundEventKind.RequestStreamQuality:
             case MediaServerMediaInboundEventKind.StudentPinned:
@@ -260,8 +260,7 @@ public sealed class MediaServerInboundRouter
                 break;
             case MediaServerProctoringInboundEventKind.ConsentUpdated:
                 if (!MediaServerTargetingPolicy.ShouldApplyTargetedProctoringEvent(payload, known)) return;
-                await BroadcastAsync("consent.updated", new { sessionId = eventSessionId ?? current?.SessionId, reason = eventName }, ct)
-                    .ConfigureAwait(false);
+                await BroadcastConsentAsync(eventSessionId ?? current?.SessionId, eventName, payload, ct).ConfigureAwait(false);
                 break;
             case MediaServerProctoringInboundEventKind.UrlPolicy:
                 if (!MediaServerTargetingPolicy.ShouldApplyExplicitlyTargetedEnvelope(payload, known)) return;
@@ -466,6 +465,20 @@ public sealed class MediaServerInboundRouter
             state = session.State,
             reason = session.Reason,
             unlockTeacherId,
+        }, ct);
+    }
+
+    /// <summary>
+    /// Tells the local clients the consent flags the backend event set, flat as the
+    /// <see cref="Consent"/> they read, beside the session and the event name.
+    /// </summary>
+    private Task BroadcastConsentAsync(string? sessionId, string eventName, JsonElement payload, CancellationToken ct)
+    {
+        var consent = payload.Deserialize<Consent>(RpcEnvelopeExtensions.CamelCaseOptions)!;
+        return BroadcastAsync("consent.updated", new
+        {
+            sessionId, reason = eventName, consent.CameraAnalysis, consent.MicAnalysis, consent.SensorRawUpload,
+            consent.BehaviorReporting, consent.CameraStream, consent.MicStream,
         }, ct);
     }
 

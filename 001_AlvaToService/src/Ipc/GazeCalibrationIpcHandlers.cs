@@ -114,7 +114,8 @@ public sealed class GazeCalibrationIpcHandlers : IHostedService
     }
 
     /// <summary>
-    /// The state enum name is lowercased. rmseError and p95Error carry the validation errors.
+    /// The state enum name is lowercased. validationRootMeanSquareError and validationP95Error carry
+    /// the validation errors.
     /// </summary>
     private static RpcEnvelope Response(
         RpcEnvelope request,
@@ -133,9 +134,9 @@ public sealed class GazeCalibrationIpcHandlers : IHostedService
                 acceptedSamples = status.AcceptedSamples,
                 requiredSamples = status.RequiredSamples,
                 modelKind = status.ModelKind,
-                rmseError = status.ValidationRootMeanSquareError,
-                p95Error = status.ValidationP95Error,
-                rejectedSamples = status.RejectedSampleCount,
+                validationRootMeanSquareError = status.ValidationRootMeanSquareError,
+                validationP95Error = status.ValidationP95Error,
+                rejectedSampleCount = status.RejectedSampleCount,
                 failureCode = status.FailureCode,
             },
             RpcEnvelopeExtensions.CamelCaseOptions);

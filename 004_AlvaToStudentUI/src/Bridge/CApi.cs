@@ -122,7 +122,7 @@ public sealed class CApi {
         // Blank or null tokens are logged by length only and never forwarded; only the length is
         // logged, never the token.
         if (string.IsNullOrWhiteSpace(jwt)) return;
-        _ = SafeNotifyAsync("auth.token.set", new { jwt });
+        _ = SafeNotifyAsync("auth.token.set", new { token = jwt });
     }
 
     /// <summary>교사 JWT 토큰 삭제.</summary>

@@ -353,17 +353,17 @@ public sealed class CheckinController : IDisposable
                     clientId = window.ClientId,
                     cameraPermission,
                     microphonePermission,
-                    screenShareSenderStarted = window.ScreenShareSenderStarted,
-                    photoUploaded = window.SubmissionResult?.PhotoOk == true,
+                    screenShareSupported = window.ScreenShareSenderStarted,
+                    photoOk = window.SubmissionResult?.PhotoOk == true,
                 },
                 TimeSpan.FromSeconds(10),
                 CancellationToken.None).ConfigureAwait(false);
 
-            // Anything other than an object with "ok": true is treated as a failure and offers a
-            // retry.
+            // Anything other than an object with "accepted": true is treated as a failure and
+            // offers a retry.
             if (result.ValueKind != JsonValueKind.Object
-                || !result.TryGetProperty("ok", out var okValue)
-                || okValue.ValueKind != JsonValueKind.True)
+                || !result.TryGetProperty("accepted", out var acceptedValue)
+                || acceptedValue.ValueKind != JsonValueKind.True)
             {
                 OfferCompletionRetry(window, generation);
                 return;

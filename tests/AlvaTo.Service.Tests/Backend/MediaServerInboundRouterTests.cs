@@ -1,3 +1,5 @@
+using AlvaTo.Common.Bridge;
+using AlvaTo.Common.Ipc;
 using AlvaTo.Service.Backend;
 using AlvaTo.Service.Policy;
 
@@ -38,6 +40,19 @@ public sealed class MediaServerInboundRouterTests
         Assert.Equal(("S1", "c1", "active"), (sessions.Current?.SessionId, sessions.Current?.ClientId, sessions.Current?.State));
         Assert.Equal(PolicyMode.Proctoring, policy.Mode);
         Assert.Contains(ipc.Broadcasts, e => e.Method == "proctoring.session-state.changed");
+    }
+
+    [Fact]
+    public async Task ClassroomConsentUpdated_FromSocket_BroadcastsTheConsentFlagsItSet()
+    {
+        var (socket, channel, _, _, ipc) = await RouterAsync();
+        await using var _c = channel;
+
+        await socket.RaiseAsync("classroom:consent-updated", """{"cameraAnalysis":true,"behaviorReporting":true,"cameraStream":true}""");
+
+        // Read as the student app reads it.
+        var consent = Assert.Single(ipc.Broadcasts, e => e.Method == "consent.updated").UnpackParams<Consent>(RpcEnvelopeExtensions.CamelCaseOptions);
+        Assert.Equal(new Consent(CameraAnalysis: true, false, false, BehaviorReporting: true, CameraStream: true), consent);
     }
 
     [Fact]

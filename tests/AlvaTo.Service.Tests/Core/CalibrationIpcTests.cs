@@ -1,8 +1,11 @@
+using System.Text.Json;
 using AlvaTo.Common.Bridge;
+using AlvaTo.Common.Ipc;
 using AlvaTo.Service.Backend;
 using AlvaTo.Service.Ipc;
 using AlvaTo.SignalRuntime.Core;
 using AlvaTo.SignalRuntime.Sensors.Tier2;
+using AlvaTo.Student.UI.Checkin.Sensors;
 using Serilog.Core;
 
 namespace AlvaTo.Service.Tests.Core;
@@ -28,13 +31,17 @@ public sealed class CalibrationIpcTests
             // The pupil follows the target exactly: pupil = 0.5 + target / 2.
             var pupilX = 0.5 + status.Get("targetX").GetDouble() / 2;
             var pupilY = 0.5 + status.Get("targetY").GetDouble() / 2;
+            // A pupil outside the camera frame is rejected.
+            bus.Publish(new PupilGazeRawEvent(DateTimeOffset.UtcNow.AddMilliseconds(1), 2, pupilY));
             for (var i = 0; i < 10; i++)
                 bus.Publish(new PupilGazeRawEvent(DateTimeOffset.UtcNow.AddMilliseconds(1), pupilX, pupilY));
         }
 
         status = await ipc.CallAsync(GazeCalibrationIpcHandlers.StatusMethod);
         Assert.Equal("completed", status.Str("state"));
-        Assert.True(status.Get("rmseError").GetDouble() < 0.01);
+        // The reply reads back in the student app's record.
+        var progress = status.Params.Deserialize<GazeCalibrationProgress>(RpcEnvelopeExtensions.CamelCaseOptions)!;
+        Assert.Equal((true, true, 9), (progress.ValidationRootMeanSquareError < 0.01, progress.ValidationP95Error < 0.01, progress.RejectedSampleCount));
     }
 
     [Fact]
