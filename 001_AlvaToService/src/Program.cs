@@ -169,6 +169,8 @@ internal static class Program
             sp.GetRequiredService<IEventBus>(),
             logger,
             runningProcessSnapshotSource: new RunningProcessSnapshotSource()));
+        // The same instance follows every mode and blocklist change through the broadcaster.
+        services.AddSingleton<IModeAwareGuard>(sp => sp.GetRequiredService<ProcessGuard>());
         AddHosted(services, sp => new PolicyChangeBroadcaster(
             sp.GetRequiredService<ILocalIpcServer>(),
             sp.GetRequiredService<PolicyEngine>(),

@@ -196,12 +196,10 @@ public sealed class MediaServerInboundRouter
                     return;
                 }
                 if (ProctoringSessionEventPolicy.ShouldIgnoreRecentlyEndedSession(update.SessionId, _lastEndedSessionId)) return;
-                await ApplySessionAsync(update, ct).ConfigureAwait(false);
-                if (kind == MediaServerProctoringInboundEventKind.Start)
-                {
-                    if (_programs is not null) await _programs.RefreshAsync(ct: ct).ConfigureAwait(false);
-                    if (_webPolicy is not null) await _webPolicy.RefreshAsync(ct).ConfigureAwait(false);
-                }
+                await ApplySessionAsync(update, ct, refreshPrograms: kind == MediaServerProctoringInboundEventKind.Start)
+                    .ConfigureAwait(false);
+                if (kind == MediaServerProctoringInboundEventKind.Start && _webPolicy is not null)
+                    await _webPolicy.RefreshAsync(ct).ConfigureAwait(false);
                 return;
             case MediaServerProctoringInboundEventKind.TerminalEnd:
                 if (!MediaServerTargetingPolicy.ShouldApplyProctoringSessionEnvelope(payload, known)) return;
@@ -335,12 +333,15 @@ public sealed class MediaServerInboundRouter
 
     /// <summary>
     /// Records the session and enters Proctoring once it is active. Leaving Proctoring only
-    /// happens on a terminal end.
+    /// happens on a terminal end. With <paramref name="refreshPrograms"/> the session's program
+    /// list is fetched and applied before the mode changes, so the process guard never judges
+    /// Proctoring without it.
     /// </summary>
-    private async Task ApplySessionAsync(ProctoringSessionContextUpdate update, CancellationToken ct)
+    private async Task ApplySessionAsync(ProctoringSessionContextUpdate update, CancellationToken ct, bool refreshPrograms = false)
     {
         _sessions.Update(update.SessionId, update.ClientId, update.GroupId, update.StudentId, update.TeacherId,
             update.State, update.Reason, _time.GetUtcNow());
+        if (refreshPrograms && _programs is not null) await _programs.RefreshAsync(ct: ct).ConfigureAwait(false);
         var session = _sessions.Current;
         if (session is not null && string.Equals(session.State, "active", StringComparison.OrdinalIgnoreCase) &&
             _policy.Mode != PolicyMode.Proctoring)

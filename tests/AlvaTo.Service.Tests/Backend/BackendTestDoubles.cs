@@ -39,14 +39,15 @@ internal sealed class FakeMediaSocket : IMediaServerSocket
     public Task RaiseAsync(string eventName, string json) => _handlers[eventName](JsonDocument.Parse(json).RootElement.Clone());
 }
 
-/// <summary>REST stand-in whose active classroom the test sets.</summary>
+/// <summary>REST stand-in whose active classroom and session program list the test sets.</summary>
 internal sealed class FakeRestApiClient : IRestApiClient
 {
     public ActiveClassroomResponse? Active { get; set; }
+    public IReadOnlyList<ProctoringSessionProgram>? SessionPrograms { get; set; }
     public Task<ActiveClassroomResponse?> GetActiveClassroomAsync(string clientId, CancellationToken ct) => Task.FromResult(Active);
     public Task<IReadOnlyList<ProgramResponse>> GetProgramsAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<ProgramResponse>>([]);
     public Task<IReadOnlyList<ProgramconfigResponse>> GetProgramconfigsByGroupIdAsync(string groupId, CancellationToken ct) => Task.FromResult<IReadOnlyList<ProgramconfigResponse>>([]);
-    public Task<IReadOnlyList<ProctoringSessionProgram>?> GetProctoringProgramsAsync(string sessionId, CancellationToken ct) => Task.FromResult<IReadOnlyList<ProctoringSessionProgram>?>(null);
+    public Task<IReadOnlyList<ProctoringSessionProgram>?> GetProctoringProgramsAsync(string sessionId, CancellationToken ct) => Task.FromResult(SessionPrograms);
 }
 
 /// <summary>Transport under the native proctoring channel: records every admitted event.</summary>

@@ -41,6 +41,25 @@ public sealed class MediaServerInboundRouterTests
     }
 
     [Fact]
+    public async Task ProctoringStart_AppliesTheSessionProgramListBeforeEnteringProctoring()
+    {
+        var socket = new FakeMediaSocket();
+        var tokens = await BackendTestData.TokensAsync();
+        await using var channel = await BackendTestData.ConnectedChannelAsync(tokens, socket);
+        using var policy = new PolicyEngine([], Serilog.Core.Logger.None);
+        var sessions = new ProctoringSessionContext();
+        var rest = new FakeRestApiClient { SessionPrograms = [new() { ProgramId = "p1", IsBlocked = true, Windows = "notepad.exe" }] };
+        using var programs = new ProctoringProgramPolicySynchronizer(rest, tokens, sessions, policy, Serilog.Core.Logger.None);
+        _ = new MediaServerInboundRouter(channel, new RecordingIpcServer(), policy, sessions, Serilog.Core.Logger.None, programs: programs);
+        ProctoringProcessPolicy? atEntry = null;
+        policy.Changed += (_, e) => { if (e.NewMode == PolicyMode.Proctoring && e.RuleId == "mode") atEntry = policy.ProctoringProcessPolicy; };
+
+        await socket.RaiseAsync("proctoring:start", """{"sessionId":"S1","clientId":"c1"}""");
+
+        Assert.Equal(AlvaTo.Service.Guards.KillOutcome.Terminate, atEntry?.Decide("notepad.exe"));
+    }
+
+    [Fact]
     public async Task ProctoringEnd_ForAnotherSession_IsIgnoredAsStale()
     {
         var (socket, channel, policy, sessions, _) = await RouterAsync();

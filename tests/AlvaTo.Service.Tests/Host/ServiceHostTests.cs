@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using System.Text.Json;
 using AlvaTo.Common.Events;
 using AlvaTo.Common.Ipc;
 using AlvaTo.Service.Policy;
+using AlvaTo.Service.Tests.Guards;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
@@ -82,6 +84,33 @@ public sealed class ServiceHostTests
 
         var envelope = await received.Task.WaitAsync(s_timeout);
         Assert.Equal("taskmgr.exe", envelope.Params.GetProperty("processName").GetString());
+    });
+
+    [ChildProcessFact]
+    public Task FocusTimeThroughPolicyEngine_ProcessGuardKillsTheBlockedChildAndSparesAnother() => WithHostAsync(async (host, _) =>
+    {
+        // Copies of /bin/sleep under names unique to this run, so the guard never touches anyone else's process.
+        var dir = Directory.CreateTempSubdirectory("alvato-host-").FullName;
+        string tag = Guid.NewGuid().ToString("N")[..8], blocked = "hb" + tag, other = "ho" + tag;
+        File.Copy("/bin/sleep", Path.Combine(dir, blocked));
+        File.Copy("/bin/sleep", Path.Combine(dir, other));
+        using var blockedChild = Process.Start(Path.Combine(dir, blocked), "30");
+        using var otherChild = Process.Start(Path.Combine(dir, other), "30");
+        try
+        {
+            var policy = host.Services.GetRequiredService<PolicyEngine>();
+            policy.ReplaceBlockedProcesses([blocked + ".exe"]);
+            Assert.True(policy.SetMode(PolicyMode.FocusTime, "test"));
+
+            Assert.True(blockedChild.WaitForExit(10_000), "blocked child was not killed");
+            Assert.False(otherChild.HasExited);
+        }
+        finally
+        {
+            blockedChild.Kill();
+            otherChild.Kill();
+            Directory.Delete(dir, recursive: true);
+        }
     });
 
     /// <summary>Starts the real host on a fresh pipe, connects one client, and always stops both.</summary>
