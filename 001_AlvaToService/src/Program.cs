@@ -176,10 +176,12 @@ internal static class Program
             sp.GetRequiredService<PolicyEngine>(),
             sp.GetServices<IModeAwareGuard>(),
             logger));
-        services.AddSingleton(sp => new LockdownOrchestrator(
+        // Enters and leaves the lockdown on every mode change into or out of Proctoring.
+        AddHosted(services, sp => new LockdownOrchestrator(
             sp.GetRequiredService<PolicyEngine>(),
             sp.GetRequiredService<ClassroomSessionState>(),
             sp.GetRequiredService<GuardOrchestrator>(),
+            sp.GetRequiredService<ILocalIpcServer>(),
             logger));
     }
 

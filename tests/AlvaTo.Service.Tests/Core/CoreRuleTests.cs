@@ -84,7 +84,7 @@ public sealed class CoreRuleTests
         using var policy = new PolicyEngine([], Logger.None);
         policy.SetMode(PolicyMode.Proctoring, "exam");
         var orchestrator = new LockdownOrchestrator(policy, new ClassroomSessionState(),
-            new GuardOrchestrator([], new InProcessEventBus(Logger.None), Logger.None), Logger.None);
+            new GuardOrchestrator([], new InProcessEventBus(Logger.None), Logger.None), ipc, Logger.None);
         var handler = new LockdownEscapeHandler(ipc, new PasscodeValidator(BuildChannelId.Debug, UnknownDigest), orchestrator, Logger.None);
         await handler.StartAsync(default);
 
@@ -133,7 +133,7 @@ public sealed class CoreRuleTests
         classroom.SetClassActive(true);
         policy.SetMode(PolicyMode.Proctoring, "exam");
         var orchestrator = new LockdownOrchestrator(policy, classroom,
-            new GuardOrchestrator([], new InProcessEventBus(Logger.None), Logger.None), Logger.None);
+            new GuardOrchestrator([], new InProcessEventBus(Logger.None), Logger.None), new RecordingIpcServer(), Logger.None);
 
         await orchestrator.ExitAsync(default);
 

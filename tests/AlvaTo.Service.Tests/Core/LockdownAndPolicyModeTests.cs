@@ -18,7 +18,7 @@ public sealed class LockdownAndPolicyModeTests
         using var policy = new PolicyEngine([], Logger.None);
         Assert.True(policy.SetMode(PolicyMode.Proctoring, "exam"));
         var orchestrator = new LockdownOrchestrator(policy, new ClassroomSessionState(),
-            new GuardOrchestrator([], new InProcessEventBus(Logger.None), Logger.None), Logger.None);
+            new GuardOrchestrator([], new InProcessEventBus(Logger.None), Logger.None), ipc, Logger.None);
         // Built as Program builds it: the build's channel and no provisioned digest.
         var validator = new PasscodeValidator(NativeClientIdentity.FromAssembly(typeof(AlvaTo.Service.Program).Assembly).BuildChannel, null);
         var handler = new LockdownEscapeHandler(ipc, validator, orchestrator, Logger.None);

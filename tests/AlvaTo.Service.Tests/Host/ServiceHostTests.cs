@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.Json;
 using AlvaTo.Common.Events;
 using AlvaTo.Common.Ipc;
+using AlvaTo.Service.Guards;
 using AlvaTo.Service.Policy;
 using AlvaTo.Service.Tests.Guards;
 using Microsoft.Extensions.DependencyInjection;
@@ -111,6 +112,33 @@ public sealed class ServiceHostTests
             otherChild.Kill();
             Directory.Delete(dir, recursive: true);
         }
+    });
+
+    [Fact]
+    public Task ProctoringMode_EntersTheLockdownAndLeavingItReleases() => WithHostAsync(async (host, client) =>
+    {
+        var entered = new TaskCompletionSource<RpcEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var left = new TaskCompletionSource<RpcEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var subscription = client.SubscribeEvents(new Observer(e =>
+        {
+            if (e.Method == "policy.changed")
+                (e.Params.GetProperty("strict").GetBoolean() ? entered : left).TrySetResult(e);
+        }));
+        var policy = host.Services.GetRequiredService<PolicyEngine>();
+        var guards = host.Services.GetRequiredService<GuardOrchestrator>();
+        // The process guard follows Proctoring too: with no session program list it kills only
+        // what is not allowed, and an empty allowed list lets everything live.
+        Assert.Empty(policy.AllowedProcesses);
+
+        Assert.True(policy.SetMode(PolicyMode.Proctoring, "test"));
+        var on = await entered.Task.WaitAsync(s_timeout);
+        Assert.Equal("Proctoring", on.Params.GetProperty("mode").GetString());
+        Assert.True(guards.IsStrict);
+
+        using (await policy.AcquireModeTransitionAsync(default))
+            Assert.True(policy.SetModeWithinTransition(PolicyMode.Idle, "test", allowProctoringExit: true));
+        await left.Task.WaitAsync(s_timeout);
+        Assert.False(guards.IsStrict);
     });
 
     /// <summary>Starts the real host on a fresh pipe, connects one client, and always stops both.</summary>
