@@ -178,15 +178,19 @@ internal static class Program
             sp.GetRequiredService<IEventBus>(),
             logger,
             runningProcessSnapshotSource: new RunningProcessSnapshotSource()));
+        // The same instance follows every mode and blocklist change through the broadcaster.
+        services.AddSingleton<IModeAwareGuard>(sp => sp.GetRequiredService<ProcessGuard>());
         AddHosted(services, sp => new PolicyChangeBroadcaster(
             sp.GetRequiredService<ILocalIpcServer>(),
             sp.GetRequiredService<PolicyEngine>(),
             sp.GetServices<IModeAwareGuard>(),
             logger));
-        services.AddSingleton(sp => new LockdownOrchestrator(
+        // Enters and leaves the lockdown on every mode change into or out of Proctoring.
+        AddHosted(services, sp => new LockdownOrchestrator(
             sp.GetRequiredService<PolicyEngine>(),
             sp.GetRequiredService<ClassroomSessionState>(),
             sp.GetRequiredService<GuardOrchestrator>(),
+            sp.GetRequiredService<ILocalIpcServer>(),
             logger));
     }
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reactive.Subjects;
 using System.Text.Json;
 using AlvaTo.Common.Bridge;
@@ -8,6 +9,7 @@ using AlvaTo.Service.Guards;
 using AlvaTo.Service.Guards.Usb;
 using AlvaTo.Service.Ipc;
 using AlvaTo.Service.Policy;
+using AlvaTo.Service.Tests.Guards;
 using AlvaTo.SignalRuntime.Core;
 using AlvaTo.SignalRuntime.Sensors.Tier1;
 using AlvaTo.SignalRuntime.Sensors.Tier2;
@@ -135,6 +137,60 @@ public sealed class ServiceHostTests
 
         var envelope = await blocked.Task.WaitAsync(s_timeout);
         Assert.Equal("USB stick", envelope.Params.GetProperty("friendlyName").GetString());
+    });
+
+    [ChildProcessFact]
+    public Task FocusTimeThroughPolicyEngine_ProcessGuardKillsTheBlockedChildAndSparesAnother() => WithHostAsync(async (host, _) =>
+    {
+        // Copies of /bin/sleep under names unique to this run, so the guard never touches anyone else's process.
+        var dir = Directory.CreateTempSubdirectory("alvato-host-").FullName;
+        string tag = Guid.NewGuid().ToString("N")[..8], blocked = "hb" + tag, other = "ho" + tag;
+        File.Copy("/bin/sleep", Path.Combine(dir, blocked));
+        File.Copy("/bin/sleep", Path.Combine(dir, other));
+        using var blockedChild = Process.Start(Path.Combine(dir, blocked), "30");
+        using var otherChild = Process.Start(Path.Combine(dir, other), "30");
+        try
+        {
+            var policy = host.Services.GetRequiredService<PolicyEngine>();
+            policy.ReplaceBlockedProcesses([blocked + ".exe"]);
+            Assert.True(policy.SetMode(PolicyMode.FocusTime, "test"));
+
+            Assert.True(blockedChild.WaitForExit(10_000), "blocked child was not killed");
+            Assert.False(otherChild.HasExited);
+        }
+        finally
+        {
+            blockedChild.Kill();
+            otherChild.Kill();
+            Directory.Delete(dir, recursive: true);
+        }
+    });
+
+    [Fact]
+    public Task ProctoringMode_EntersTheLockdownAndLeavingItReleases() => WithHostAsync(async (host, client) =>
+    {
+        var entered = new TaskCompletionSource<RpcEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var left = new TaskCompletionSource<RpcEnvelope>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var subscription = client.SubscribeEvents(new Observer(e =>
+        {
+            if (e.Method == "policy.changed")
+                (e.Params.GetProperty("strict").GetBoolean() ? entered : left).TrySetResult(e);
+        }));
+        var policy = host.Services.GetRequiredService<PolicyEngine>();
+        var guards = host.Services.GetRequiredService<GuardOrchestrator>();
+        // The process guard follows Proctoring too: with no session program list it kills only
+        // what is not allowed, and an empty allowed list lets everything live.
+        Assert.Empty(policy.AllowedProcesses);
+
+        Assert.True(policy.SetMode(PolicyMode.Proctoring, "test"));
+        var on = await entered.Task.WaitAsync(s_timeout);
+        Assert.Equal("Proctoring", on.Params.GetProperty("mode").GetString());
+        Assert.True(guards.IsStrict);
+
+        using (await policy.AcquireModeTransitionAsync(default))
+            Assert.True(policy.SetModeWithinTransition(PolicyMode.Idle, "test", allowProctoringExit: true));
+        await left.Task.WaitAsync(s_timeout);
+        Assert.False(guards.IsStrict);
     });
 
     /// <summary>Starts the real host on a fresh pipe, connects one client, and always stops both.</summary>
