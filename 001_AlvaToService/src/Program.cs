@@ -312,15 +312,24 @@ internal static class Program
             sp.GetRequiredService<NativeObservationScopes>()));
 
         // Microphone analysis: WASAPI on Windows; elsewhere the microphone stand-in (stubs/Microphone).
-        AddHosted(services, sp => new AudioPipelineHostedService(
-            sp.GetRequiredService<ISensorBus>(),
-            new ConsentGate(sp.GetRequiredService<MutableConsentProvider>().AsProvider()),
-            new AudioAnalyzerSensor(
-                OperatingSystem.IsWindows()
-                    ? () => new WasapiAudioFrameProducer(logger)
-                    : () => new AlvaTo.Stubs.Microphone.StubAudioFrameProducer(),
-                logger),
-            logger));
+        // A consent change starts or stops it; its StartAsync checks the microphone consent itself.
+        AddHosted(services, sp =>
+        {
+            var consent = sp.GetRequiredService<MutableConsentProvider>();
+            var pipeline = new AudioPipelineHostedService(
+                sp.GetRequiredService<ISensorBus>(),
+                new ConsentGate(consent.AsProvider()),
+                new AudioAnalyzerSensor(
+                    OperatingSystem.IsWindows()
+                        ? () => new WasapiAudioFrameProducer(logger)
+                        : () => new AlvaTo.Stubs.Microphone.StubAudioFrameProducer(),
+                    logger),
+                logger);
+            consent.Changed += (_, e) => _ = e.Current.MicAnalysis
+                ? pipeline.StartAsync(CancellationToken.None)
+                : pipeline.StopAsync(CancellationToken.None);
+            return pipeline;
+        });
     }
 
     private static void AddScreenShare(IServiceCollection services, Logger logger, string workerPipeName)

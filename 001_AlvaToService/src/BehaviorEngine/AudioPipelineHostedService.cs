@@ -28,6 +28,7 @@ public sealed class AudioPipelineHostedService : IHostedService, IAsyncDisposabl
     private readonly AudioAnalyzerSensor _audioAnalyzer;
     private readonly ILogger _logger;
     private bool _started;
+    private bool _onBus;
     private bool _disposed;
 
     public AudioPipelineHostedService(
@@ -63,8 +64,10 @@ public sealed class AudioPipelineHostedService : IHostedService, IAsyncDisposabl
             return;
         }
 
-        // The sensor is added to the bus before starting and stays there even if its start fails.
-        _sensorBus.Add(_audioAnalyzer);
+        // The sensor is added to the bus before its first start and stays there even if its start
+        // fails or the pipeline stops, so a start after a stop does not add it twice.
+        if (!_onBus) _sensorBus.Add(_audioAnalyzer);
+        _onBus = true;
 
         try
         {

@@ -12,7 +12,7 @@ namespace AlvaTo.Service.Tests.Behavior;
 
 public sealed class AudioPipelineHostedServiceTests
 {
-    private static async Task<(FakeAudioFrameProducer Producer, List<RawEvent> Events)> StartWith(bool micAnalysis)
+    private static async Task<(FakeAudioFrameProducer Producer, List<RawEvent> Events)> StartWith(bool micAnalysis, bool restart = false)
     {
         var producer = new FakeAudioFrameProducer();
         var events = new List<RawEvent>();
@@ -23,6 +23,12 @@ public sealed class AudioPipelineHostedServiceTests
             bus, new ConsentGate(consent.AsProvider()), new AudioAnalyzerSensor(() => producer, Logger.None), Logger.None);
 
         await pipeline.StartAsync(CancellationToken.None);
+        if (restart)
+        {
+            await pipeline.StopAsync(CancellationToken.None);
+            await pipeline.StartAsync(CancellationToken.None);
+        }
+
         producer.Raise(new AudioChunk([16384, -16384], 16000));
         await pipeline.StopAsync(CancellationToken.None);
         return (producer, events);
@@ -45,5 +51,14 @@ public sealed class AudioPipelineHostedServiceTests
         Assert.Equal(1, producer.StartCount);
         Assert.False(producer.IsStarted);
         Assert.Equal(0.5, Assert.IsType<VoiceActivityRawEvent>(Assert.Single(events)).Rms, 3);
+    }
+
+    [Fact]
+    public async Task A_start_after_a_stop_puts_each_chunk_on_the_sensor_bus_once()
+    {
+        var (producer, events) = await StartWith(micAnalysis: true, restart: true);
+
+        Assert.Equal(2, producer.StartCount);
+        Assert.Single(events);
     }
 }

@@ -1,7 +1,11 @@
 using System.Text.Json;
+using AlvaTo.Common.Bridge;
 using AlvaTo.Common.Events;
 using AlvaTo.Common.Ipc;
+using AlvaTo.Service.Backend;
 using AlvaTo.Service.Policy;
+using AlvaTo.SignalRuntime.Core;
+using AlvaTo.SignalRuntime.Sensors.Tier2;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
@@ -82,6 +86,25 @@ public sealed class ServiceHostTests
 
         var envelope = await received.Task.WaitAsync(s_timeout);
         Assert.Equal("taskmgr.exe", envelope.Params.GetProperty("processName").GetString());
+    });
+
+    [Fact]
+    public Task MicAnalysisConsent_OnStartsAndOffStopsTheMicrophoneAnalysis() => WithHostAsync(async (host, _) =>
+    {
+        var voice = 0;
+        var consent = host.Services.GetRequiredService<MutableConsentProvider>();
+        using var subscription = host.Services.GetRequiredService<ISensorBus>().Events
+            .Subscribe(e => { if (e is VoiceActivityRawEvent) Interlocked.Increment(ref voice); });
+
+        consent.Update(new Consent(false, MicAnalysis: true, false, false));
+        var deadline = DateTime.UtcNow + s_timeout;
+        while (Volatile.Read(ref voice) == 0 && DateTime.UtcNow < deadline) await Task.Delay(20);
+        consent.Update(new Consent(false, MicAnalysis: false, false, false));
+        var atStop = Volatile.Read(ref voice);
+        await Task.Delay(200);
+
+        Assert.True(atStop > 0);
+        Assert.Equal(atStop, Volatile.Read(ref voice));
     });
 
     /// <summary>Starts the real host on a fresh pipe, connects one client, and always stops both.</summary>
