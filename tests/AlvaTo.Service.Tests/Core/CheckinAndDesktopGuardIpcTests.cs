@@ -107,6 +107,32 @@ public sealed class CheckinAndDesktopGuardIpcTests
         await handlers.StopAsync(default);
     }
 
+    [Fact]
+    public async Task DesktopGuardSync_BlockedAltTab_ReachesTheEventBusWithItsSessionScope()
+    {
+        var ipc = new RecordingIpcServer();
+        var bus = new InProcessEventBus(Logger.None);
+        var scopes = new NativeProctoringControlEventScopes(_sessions);
+        NativeProctoringControlEventScope? scope = null;
+        using var subscription = bus.Subscribe((e, _) =>
+        {
+            if (e.Method == "input.keyBlocked") scope = scopes.Read(e);
+            return Task.CompletedTask;
+        });
+        using var policy = new PolicyEngine([], Logger.None);
+        using var handlers = new DesktopGuardIpcHandlers(ipc, _sessions, policy, _consentState, bus, scopes, Logger.None);
+        await handlers.StartAsync(default);
+        OpenConfirmedSession("active");
+        Assert.True(policy.SetMode(PolicyMode.Proctoring, "exam"));
+
+        var altTab = new { virtualKey = 0x09, shiftDown = false, ctrlDown = false, altDown = true, winDown = false, observedAt = DateTimeOffset.UtcNow };
+        await ipc.CallAsync("desktop.guard.sync",
+            new { sessionId = "s1", generation = _sessions.GetSnapshot().Generation, applied = true, blocked = new[] { altTab } });
+
+        Assert.Equal(("s1", _sessions.GetSnapshot().Generation), (scope?.Session.SessionId, scope?.SessionGeneration));
+        await handlers.StopAsync(default);
+    }
+
     /// <summary>Photo transport that accepts every upload.</summary>
     private sealed class AcceptingPhotoUploader : ICheckinPhotoUploader
     {
