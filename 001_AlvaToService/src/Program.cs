@@ -339,6 +339,7 @@ internal static class Program
             sp.GetRequiredService<WorkerPipeServer>(),
             sp.GetRequiredService<IEmitAckChannel>(),
             logger,
+            forceRejoinForRoom: (roomId, ct) => sp.GetRequiredService<ClassroomJoinCoordinator>().ForceRejoinAsync(roomId, ct),
             joinedSessionProvider: () => sp.GetRequiredService<ClassroomJoinCoordinator>().JoinedSession!)));
         AddHosted(services, sp => new WorkerStatsRelayHost(new WorkerStatsRelay(
             sp.GetRequiredService<WorkerPipeServer>(),
