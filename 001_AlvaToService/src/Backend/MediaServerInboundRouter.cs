@@ -211,10 +211,12 @@ public sealed class MediaServerInboundRouter
         }
 
         // Every other event belongs to the current session; one naming another session is stale.
+        // An ended session is no longer current, so one naming it is stale as the last ended.
         var eventSessionId = MediaServerPayloadSourcePolicy.TryGetString(payload, "sessionId");
         var current = _sessions.Current;
-        if (ProctoringSessionEventPolicy.IsStaleSessionId(eventSessionId, current?.SessionId, _lastEndedSessionId) ||
-            ProctoringSessionEventPolicy.ShouldIgnoreMissingCurrentSession(eventSessionId, current is not null))
+        var currentSessionId = string.Equals(current?.State, "ended", StringComparison.OrdinalIgnoreCase) ? null : current?.SessionId;
+        if (ProctoringSessionEventPolicy.IsStaleSessionId(eventSessionId, currentSessionId, _lastEndedSessionId) ||
+            ProctoringSessionEventPolicy.ShouldIgnoreMissingCurrentSession(eventSessionId, currentSessionId is not null))
         {
             _logger.Debug("Inbound {Event} ignored for a stale session", eventName);
             return;

@@ -54,4 +54,19 @@ public sealed class MediaServerInboundRouterTests
         Assert.Equal(PolicyMode.Idle, policy.Mode);
         Assert.Equal("ended", sessions.Current?.State);
     }
+
+    [Fact]
+    public async Task ProctoringWarning_AfterItsSessionEnded_IsDroppedAsStale()
+    {
+        var (socket, channel, _, _, ipc) = await RouterAsync();
+        await using var _c = channel;
+        const string warning = """{"sessionId":"S1","clientId":"c1","message":"Eyes on your own screen"}""";
+        await socket.RaiseAsync("proctoring:start", """{"sessionId":"S1","clientId":"c1"}""");
+        await socket.RaiseAsync("proctoring:warning", warning);
+
+        await socket.RaiseAsync("proctoring:force-end", """{"sessionId":"S1"}""");
+        await socket.RaiseAsync("proctoring:warning", warning);
+
+        Assert.Single(ipc.Broadcasts, e => e.Method == "proctoring.warning.received");
+    }
 }
