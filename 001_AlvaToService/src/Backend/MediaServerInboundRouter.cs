@@ -169,13 +169,32 @@ public sealed class MediaServerInboundRouter
                 if (kind == MediaServerMediaInboundEventKind.StudentUnpinned) _streamQuality.ReleasePriorityBoost(eventName);
                 else _streamQuality.RequestPriorityBoost(eventName);
                 break;
+            case MediaServerMediaInboundEventKind.FocusTimeQualityChanged:
+                if (_streamQuality is null || !MediaServerTargetingPolicy.ShouldApplyTargetedStreamQualityRequest(payload, KnownLocalTargets()))
+                    break;
+                var command = FocusTimeQuality(payload);
+                if (command == FocusTimeQualityCommand.RequestPriorityBoost) _streamQuality.RequestPriorityBoost(eventName);
+                else if (command == FocusTimeQualityCommand.ReleasePriorityBoost) _streamQuality.ReleasePriorityBoost(eventName);
+                break;
             default:
-                // Proctoring views and settings resolve as proctoring events first; file links and
-                // quality notices need no local action.
+                // Proctoring views and settings resolve as proctoring events first; file links
+                // need no local action.
                 _logger.Debug("Inbound {Event} needs no local action", eventName);
                 break;
         }
     }
+
+    /// <summary>
+    /// The teacher's focus-time quality: "high" asks for the priority boost, any other quality
+    /// releases it, and a payload without one changes nothing.
+    /// </summary>
+    private static FocusTimeQualityCommand FocusTimeQuality(JsonElement payload) =>
+        MediaServerPayloadSourcePolicy.TryGetString(payload, "quality", true) switch
+        {
+            null => FocusTimeQualityCommand.None,
+            var quality when quality.Equals("high", StringComparison.OrdinalIgnoreCase) => FocusTimeQualityCommand.RequestPriorityBoost,
+            _ => FocusTimeQualityCommand.ReleasePriorityBoost,
+        };
 
     private async Task RouteProctoringAsync(
         MediaServerProctoringInboundEventKind kind, string eventName, JsonElement payload, CancellationToken ct)

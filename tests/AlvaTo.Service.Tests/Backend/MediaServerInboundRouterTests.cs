@@ -1,18 +1,20 @@
+using AlvaTo.Common.Media;
 using AlvaTo.Service.Backend;
+using AlvaTo.Service.Media;
 using AlvaTo.Service.Policy;
 
 namespace AlvaTo.Service.Tests.Backend;
 
 public sealed class MediaServerInboundRouterTests
 {
-    private static async Task<(FakeMediaSocket Socket, MediaServerChannel Channel, PolicyEngine Policy, ProctoringSessionContext Sessions, RecordingIpcServer Ipc)> RouterAsync()
+    private static async Task<(FakeMediaSocket Socket, MediaServerChannel Channel, PolicyEngine Policy, ProctoringSessionContext Sessions, RecordingIpcServer Ipc)> RouterAsync(StreamQualityController? streamQuality = null)
     {
         var socket = new FakeMediaSocket();
         var channel = await BackendTestData.ConnectedChannelAsync(await BackendTestData.TokensAsync(), socket);
         var policy = new PolicyEngine([], Serilog.Core.Logger.None);
         var sessions = new ProctoringSessionContext();
         var ipc = new RecordingIpcServer();
-        _ = new MediaServerInboundRouter(channel, ipc, policy, sessions, Serilog.Core.Logger.None);
+        _ = new MediaServerInboundRouter(channel, ipc, policy, sessions, Serilog.Core.Logger.None, streamQuality: streamQuality);
         return (socket, channel, policy, sessions, ipc);
     }
 
@@ -68,5 +70,19 @@ public sealed class MediaServerInboundRouterTests
         await socket.RaiseAsync("proctoring:warning", warning);
 
         Assert.Single(ipc.Broadcasts, e => e.Method == "proctoring.warning.received");
+    }
+
+    [Fact]
+    public async Task FocusTimeQualityChanged_HighBoostsTheStreamAndAnotherQualityReleasesIt()
+    {
+        var quality = new StreamQualityController(Serilog.Core.Logger.None);
+        var (socket, channel, _, _, _) = await RouterAsync(quality);
+        await using var _c = channel;
+
+        await socket.RaiseAsync("focustime:quality-changed", """{"quality":"high"}""");
+        Assert.Equal(StreamQualityTier.Boost, quality.CurrentTier);
+
+        await socket.RaiseAsync("focustime:quality-changed", """{"quality":"normal"}""");
+        Assert.Equal(StreamQualityTier.Normal, quality.CurrentTier);
     }
 }
