@@ -370,7 +370,7 @@ internal static class Program
                 pipeName: workerPipeName,
                 sessionNotifier: OperatingSystem.IsWindows() ? new SystemEventsSessionChangeNotifier(logger) : null,
                 mediaPolicy: () => mediaPolicy);
-            router.MonitorStarted += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds);
+            router.MonitorStarted += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds, e.RequestsCamera);
             router.MonitorStopped += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds);
             return coordinator;
         });

@@ -22,6 +22,7 @@ public sealed class ScreenShareCoordinatorTests : IAsyncLifetime
     private readonly FakeWorkerLauncher _launcher = new();
     private readonly PolicyEngine _policy = new([], Logger.None);
     private readonly StreamQualityController _quality = new(Logger.None);
+    private readonly MutableConsentProvider _consent = new(new Consent(false, false, false, false));
     private WorkerPipeServer _server = null!;
     private ScreenShareCoordinator _coordinator = null!;
 
@@ -30,7 +31,6 @@ public sealed class ScreenShareCoordinatorTests : IAsyncLifetime
         _server = new WorkerPipeServer(Logger.None, _pipeName);
         await ((IHostedService)_server).StartAsync(CancellationToken.None);
         var sessions = new ProctoringSessionContext();
-        var consent = new MutableConsentProvider(new Consent(false, false, false, false));
         var joined = new JoinedMediaSession(1, null!, "room-1", "peer-1", null);
         _coordinator = new ScreenShareCoordinator(
             new ScreenShareConfig(Enabled: true, MaxHeight: 720, ForceSoftwareEncoder: false),
@@ -39,8 +39,8 @@ public sealed class ScreenShareCoordinatorTests : IAsyncLifetime
             _quality,
             _policy,
             sessions,
-            new CheckinConsentState(sessions, consent),
-            consent,
+            new CheckinConsentState(sessions, _consent),
+            _consent,
             () => joined,
             Logger.None,
             workerPath: "/fake/Worker/AlvaTo.ScreenShare.Worker",
@@ -68,6 +68,19 @@ public sealed class ScreenShareCoordinatorTests : IAsyncLifetime
 
         Assert.True(_coordinator.ApplyMonitorEvent("proctoring:view-end", "peer-1", ["peer-1"]));
         Assert.Equal(AlvaTo.Common.Media.StreamQualityTier.Normal, _quality.CurrentTier);
+    }
+
+    [Fact]
+    public async Task Monitor_start_asking_for_the_camera_restarts_the_proctoring_worker_with_the_camera()
+    {
+        _consent.Update(new Consent(false, false, false, false, CameraStream: true));
+        _policy.SetMode(PolicyMode.Proctoring, "test");
+        await WaitUntil(() => _coordinator.IsSharing);
+
+        Assert.True(_coordinator.ApplyMonitorEvent("proctoring:monitor-started", "peer-1", ["peer-1"], requestsCamera: true));
+        await WaitUntil(() => _launcher.Workers.Count == 2 && _coordinator.IsSharing);
+
+        Assert.Equal([false, true], _launcher.Workers.Select(w => w.Commands.First().Params.GetProperty("enableCamera").GetBoolean()));
     }
 
     [Fact]
