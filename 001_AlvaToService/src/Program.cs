@@ -326,15 +326,24 @@ internal static class Program
             sp.GetRequiredService<NativeObservationScopes>()));
 
         // Microphone analysis: WASAPI on Windows; elsewhere the microphone stand-in (stubs/Microphone).
-        AddHosted(services, sp => new AudioPipelineHostedService(
-            sp.GetRequiredService<ISensorBus>(),
-            new ConsentGate(sp.GetRequiredService<MutableConsentProvider>().AsProvider()),
-            new AudioAnalyzerSensor(
-                OperatingSystem.IsWindows()
-                    ? () => new WasapiAudioFrameProducer(logger)
-                    : () => new AlvaTo.Stubs.Microphone.StubAudioFrameProducer(),
-                logger),
-            logger));
+        // A consent change starts or stops it; its StartAsync checks the microphone consent itself.
+        AddHosted(services, sp =>
+        {
+            var consent = sp.GetRequiredService<MutableConsentProvider>();
+            var pipeline = new AudioPipelineHostedService(
+                sp.GetRequiredService<ISensorBus>(),
+                new ConsentGate(consent.AsProvider()),
+                new AudioAnalyzerSensor(
+                    OperatingSystem.IsWindows()
+                        ? () => new WasapiAudioFrameProducer(logger)
+                        : () => new AlvaTo.Stubs.Microphone.StubAudioFrameProducer(),
+                    logger),
+                logger);
+            consent.Changed += (_, e) => _ = e.Current.MicAnalysis
+                ? pipeline.StartAsync(CancellationToken.None)
+                : pipeline.StopAsync(CancellationToken.None);
+            return pipeline;
+        });
     }
 
     private static void AddScreenShare(IServiceCollection services, Logger logger, string workerPipeName)
@@ -344,6 +353,7 @@ internal static class Program
             sp.GetRequiredService<WorkerPipeServer>(),
             sp.GetRequiredService<IEmitAckChannel>(),
             logger,
+            forceRejoinForRoom: (roomId, ct) => sp.GetRequiredService<ClassroomJoinCoordinator>().ForceRejoinAsync(roomId, ct),
             joinedSessionProvider: () => sp.GetRequiredService<ClassroomJoinCoordinator>().JoinedSession!)));
         AddHosted(services, sp => new WorkerStatsRelayHost(new WorkerStatsRelay(
             sp.GetRequiredService<WorkerPipeServer>(),
@@ -374,7 +384,7 @@ internal static class Program
                 pipeName: workerPipeName,
                 sessionNotifier: OperatingSystem.IsWindows() ? new SystemEventsSessionChangeNotifier(logger) : null,
                 mediaPolicy: () => mediaPolicy);
-            router.MonitorStarted += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds);
+            router.MonitorStarted += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds, e.RequestsCamera);
             router.MonitorStopped += (_, e) => coordinator.ApplyMonitorEvent(e.EventName, e.ClientId, e.TargetClientIds);
             return coordinator;
         });

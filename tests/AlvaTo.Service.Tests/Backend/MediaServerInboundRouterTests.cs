@@ -1,20 +1,22 @@
 using AlvaTo.Common.Bridge;
 using AlvaTo.Common.Ipc;
+using AlvaTo.Common.Media;
 using AlvaTo.Service.Backend;
+using AlvaTo.Service.Media;
 using AlvaTo.Service.Policy;
 
 namespace AlvaTo.Service.Tests.Backend;
 
 public sealed class MediaServerInboundRouterTests
 {
-    private static async Task<(FakeMediaSocket Socket, MediaServerChannel Channel, PolicyEngine Policy, ProctoringSessionContext Sessions, RecordingIpcServer Ipc)> RouterAsync()
+    private static async Task<(FakeMediaSocket Socket, MediaServerChannel Channel, PolicyEngine Policy, ProctoringSessionContext Sessions, RecordingIpcServer Ipc)> RouterAsync(StreamQualityController? streamQuality = null)
     {
         var socket = new FakeMediaSocket();
         var channel = await BackendTestData.ConnectedChannelAsync(await BackendTestData.TokensAsync(), socket);
         var policy = new PolicyEngine([], Serilog.Core.Logger.None);
         var sessions = new ProctoringSessionContext();
         var ipc = new RecordingIpcServer();
-        _ = new MediaServerInboundRouter(channel, ipc, policy, sessions, Serilog.Core.Logger.None);
+        _ = new MediaServerInboundRouter(channel, ipc, policy, sessions, Serilog.Core.Logger.None, streamQuality: streamQuality);
         return (socket, channel, policy, sessions, ipc);
     }
 
@@ -87,5 +89,34 @@ public sealed class MediaServerInboundRouterTests
         await socket.RaiseAsync("proctoring:end", """{"sessionId":"S1"}""");
         Assert.Equal(PolicyMode.Idle, policy.Mode);
         Assert.Equal("ended", sessions.Current?.State);
+    }
+
+    [Fact]
+    public async Task ProctoringWarning_AfterItsSessionEnded_IsDroppedAsStale()
+    {
+        var (socket, channel, _, _, ipc) = await RouterAsync();
+        await using var _c = channel;
+        const string warning = """{"sessionId":"S1","clientId":"c1","message":"Eyes on your own screen"}""";
+        await socket.RaiseAsync("proctoring:start", """{"sessionId":"S1","clientId":"c1"}""");
+        await socket.RaiseAsync("proctoring:warning", warning);
+
+        await socket.RaiseAsync("proctoring:force-end", """{"sessionId":"S1"}""");
+        await socket.RaiseAsync("proctoring:warning", warning);
+
+        Assert.Single(ipc.Broadcasts, e => e.Method == "proctoring.warning.received");
+    }
+
+    [Fact]
+    public async Task FocusTimeQualityChanged_HighBoostsTheStreamAndAnotherQualityReleasesIt()
+    {
+        var quality = new StreamQualityController(Serilog.Core.Logger.None);
+        var (socket, channel, _, _, _) = await RouterAsync(quality);
+        await using var _c = channel;
+
+        await socket.RaiseAsync("focustime:quality-changed", """{"quality":"high"}""");
+        Assert.Equal(StreamQualityTier.Boost, quality.CurrentTier);
+
+        await socket.RaiseAsync("focustime:quality-changed", """{"quality":"normal"}""");
+        Assert.Equal(StreamQualityTier.Normal, quality.CurrentTier);
     }
 }
