@@ -404,8 +404,9 @@ internal static class Program
             new LocalIpcServer(new WindowsLogonSidSecurityPolicy(), logger, analysisPipeName, 16, reauthorizeCommands: false),
             sp.GetRequiredService<ProctoringVisionExchange>(),
             logger));
+        // Camera analysis: Media Foundation on Windows; elsewhere the camera stand-in (stubs/Camera).
         AddHosted(services, sp => new ProctoringVisionCamera(
-            new MediaFoundationFrameProducer(logger),
+            OperatingSystem.IsWindows() ? new MediaFoundationFrameProducer(logger) : new AlvaTo.Stubs.Camera.StubFrameProducer(),
             sp.GetRequiredService<ProctoringVisionExchange>(),
             sp.GetRequiredService<NativeObservationScopes>(),
             logger));

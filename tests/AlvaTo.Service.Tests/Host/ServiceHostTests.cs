@@ -99,7 +99,7 @@ public sealed class ServiceHostTests
     });
 
     [Fact]
-    public Task AnalysisPipe_FrameOfferedToTheExchange_IsPulledCompletedAndReachesReporterAndSensorBus() => WithHostAsync(async (host, _) =>
+    public Task AnalysisPipe_CameraFrame_IsPulledCompletedAndReachesReporterAndSensorBus() => WithHostAsync(async (host, _) =>
     {
         host.Services.GetRequiredService<ProctoringSessionContext>().Update("S1", "c1", null, null, null, "active", "test", DateTimeOffset.UtcNow);
         host.Services.GetRequiredService<MutableConsentProvider>().Update(new Consent(true, false, false, false));
@@ -107,14 +107,17 @@ public sealed class ServiceHostTests
         using var subscription = host.Services.GetRequiredService<ISensorBus>().Events.Subscribe(samples.Add);
         await using var analysis = new PipeClient(host.Services.GetRequiredService<ILocalIpcServer>().PipeName + ".analysis");
         await analysis.ConnectAsync(s_timeout, default);
-        var exchange = host.Services.GetRequiredService<ProctoringVisionExchange>();
-        exchange.Offer(new CameraFrame(2, 1, new byte[6], TimeSpan.Zero), exchange.CaptureScope()!);
 
-        var pulled = await analysis.SendCommandAsync<ProctoringAnalysisReply>(ProctoringAnalysisProtocol.Pull, new { }, s_timeout, default);
+        // The camera (off Windows the stand-in) starts once the exchange is active and offers its frames.
+        var deadline = DateTime.UtcNow + s_timeout;
+        ProctoringAnalysisReply? pulled;
+        while ((pulled = await analysis.SendCommandAsync<ProctoringAnalysisReply>(ProctoringAnalysisProtocol.Pull, new { }, s_timeout, default))?.Frame is null
+            && DateTime.UtcNow < deadline)
+            await Task.Delay(20);
         var completion = new ProctoringAnalysisCompletion(pulled!.Frame!.Ticket, new ProctoringVisionMetrics(1, 0.1, 0.2, 0, 0.2, 0.1, 12));
         var completed = await analysis.SendCommandAsync<JsonElement>(ProctoringAnalysisProtocol.Complete, completion, s_timeout, default);
 
-        Assert.Equal(new byte[6], pulled.Frame.Rgb);
+        Assert.Equal(pulled.Frame.Width * pulled.Frame.Height * 3, pulled.Frame.Rgb.Length);
         Assert.True(completed.GetProperty("applied").GetBoolean());
         Assert.Equal(1, host.Services.GetRequiredService<NativeProctoringSensorReporter>().GetDiagnostics().Camera.Valid);
         Assert.Contains(samples, sample => sample is HeadPoseRawEvent);
