@@ -1,5 +1,7 @@
 using Serilog;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 
@@ -55,8 +57,44 @@ public sealed class DpapiValvaNorAuthContextStore : IValvaNorAuthContextStore, I
         // CurrentUser-bound, so ProgramData is safe.
         var baseDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         var dir = Path.Combine(baseDir, "AlvaTo");
-        Directory.CreateDirectory(dir);
+        EnsureSecureDirectory(dir);
         return Path.Combine(dir, "valvanor-auth.bin");
+    }
+
+    internal static void EnsureSecureDirectory(string dir)
+    {
+        // Windows ACLs exist only on Windows; elsewhere the folder is created as it is.
+        if (!OperatingSystem.IsWindows())
+        {
+            Directory.CreateDirectory(dir);
+            return;
+        }
+        var system = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+        var admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+        var users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+        const InheritanceFlags inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
+        var security = new DirectorySecurity();
+        security.SetAccessRuleProtection(true, false);
+        security.AddAccessRule(new FileSystemAccessRule(
+            system, FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
+        security.AddAccessRule(new FileSystemAccessRule(
+            admins, FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
+        security.AddAccessRule(new FileSystemAccessRule(
+            users, FileSystemRights.ReadAndExecute, inherit, PropagationFlags.None, AccessControlType.Allow));
+        var info = new DirectoryInfo(dir);
+        if (!info.Exists)
+        {
+            info.Create(security);
+        }
+        info.Refresh();
+        if (info.Attributes.HasFlag(FileAttributes.ReparsePoint))
+        {
+            throw new UnauthorizedAccessException("The ValvaNor auth directory is a reparse point.");
+        }
+        // A folder that another account created first is taken over, so from here on only SYSTEM
+        // and administrators can write in it.
+        security.SetOwner(admins);
+        info.SetAccessControl(security);
     }
 
     public Task SetAsync(ValvaNorAuthContext context, CancellationToken cancellationToken)
