@@ -18,6 +18,7 @@ namespace AlvaTo.Service.Guards;
 public sealed class GuardOrchestrator
 {
     private readonly object _lock = new();
+    private readonly object _applyLock = new();
     private readonly List<IStrictModeGuard> _guards;
     private readonly IEventBus _eventBus;
     private readonly ILogger _logger;
@@ -80,25 +81,28 @@ public sealed class GuardOrchestrator
     {
         // The flag is set before any guard runs, so IsStrict reports the requested mode even when
         // some guards fail.
-        lock (_lock) _strict = strict;
-
         var results = new List<(string Guard, bool Ok, string? Error)>(_guards.Count);
-        // Enumerable.Reverse yields a reversed sequence without touching _guards; List.Reverse
-        // would reorder the stored list in place.
-        IEnumerable<IStrictModeGuard> sequence = strict ? _guards : Enumerable.Reverse(_guards);
-        foreach (var g in sequence)
+        lock (_applyLock)
         {
-            try
+            lock (_lock) _strict = strict;
+
+            // Enumerable.Reverse yields a reversed sequence without touching _guards; List.Reverse
+            // would reorder the stored list in place.
+            IEnumerable<IStrictModeGuard> sequence = strict ? _guards : Enumerable.Reverse(_guards);
+            foreach (var g in sequence)
             {
-                g.ApplyStrictMode(strict);
-                results.Add((g.GuardId, true, null));
-            }
-            catch (Exception ex)
-            {
-                _logger.Warning(ex, "GuardOrchestrator {Guard} ApplyStrictMode 실패", g.GuardId);
-                // Only the exception type name is reported to clients; the full exception goes to
-                // the log above.
-                results.Add((g.GuardId, false, ex.GetType().Name));
+                try
+                {
+                    g.ApplyStrictMode(strict);
+                    results.Add((g.GuardId, true, null));
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warning(ex, "GuardOrchestrator {Guard} ApplyStrictMode 실패", g.GuardId);
+                    // Only the exception type name is reported to clients; the full exception goes to
+                    // the log above.
+                    results.Add((g.GuardId, false, ex.GetType().Name));
+                }
             }
         }
 

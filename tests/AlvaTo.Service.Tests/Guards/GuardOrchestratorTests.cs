@@ -44,4 +44,39 @@ public sealed class GuardOrchestratorTests
         Assert.False(b.GetProperty("ok").GetBoolean());
         Assert.Equal(nameof(InvalidOperationException), b.GetProperty("error").GetString());
     }
+
+    [Fact]
+    public async Task OverlappingSwitches_RunOneAfterTheOther_AndLeaveEveryGuardInTheLastMode()
+    {
+        var log = new List<string>();
+        var gated = new GatedGuard("A", log);
+        var orchestrator = new GuardOrchestrator(
+            [gated, new RecordingStrictModeGuard("B", log)], new InProcessEventBus(Logger.None), Logger.None);
+
+        var on = Task.Run(() => orchestrator.ApplyAsync(true, CancellationToken.None));
+        Assert.True(gated.Entered.Wait(TimeSpan.FromSeconds(5)));
+        var off = Task.Run(() => orchestrator.ApplyAsync(false, CancellationToken.None));
+        await Task.WhenAny(off, Task.Delay(200));
+        gated.Release.Set();
+        await Task.WhenAll(on, off);
+
+        Assert.Equal(["A:on", "B:on", "B:off", "A:off"], log);
+        Assert.False(orchestrator.IsStrict);
+    }
+
+    /// <summary>Guard that holds its strict-on call until released.</summary>
+    private sealed class GatedGuard(string guardId, List<string> log) : IStrictModeGuard
+    {
+        public ManualResetEventSlim Entered { get; } = new();
+        public ManualResetEventSlim Release { get; } = new();
+        public string GuardId => guardId;
+
+        public void ApplyStrictMode(bool strictOn)
+        {
+            lock (log) log.Add(guardId + (strictOn ? ":on" : ":off"));
+            if (!strictOn) return;
+            Entered.Set();
+            Release.Wait();
+        }
+    }
 }
