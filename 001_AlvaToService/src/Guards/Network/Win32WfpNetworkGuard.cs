@@ -72,6 +72,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
     /// </summary>
     private readonly object _modeLock = new();
     private int _applyCoreCount;
+    private bool _installTxFailed;
     private CancellationTokenSource? _debounceCts;
     private bool _stopping;
     private DnsHostCache? _dnsCache;
@@ -269,7 +270,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
             // The cancellation check and the install both sit under _modeLock because QueueApply
             // cancels under the same lock. A newer request either cancels before this point or
             // waits until these filters are in, and its own apply then tears them down first.
-            lock (_modeLock) { ct.ThrowIfCancellationRequested(); installed = InstallFromBuilderCore(specs); }
+            lock (_modeLock) { ct.ThrowIfCancellationRequested(); installed = InstallFromBuilderCore(specs); if (_installTxFailed) throw new InvalidOperationException("WFP filter transaction failed."); }
             _logger.Information(
                 "Win32WfpNetworkGuard {Mode} blocklist — {Installed} 필터 설치 (blocked domains={Dom} → ips={Ip}, dev-safe 제외={Excl})",
                 mode, installed, domains.Count, filteredIps.Count, excluded);
@@ -331,7 +332,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
 
             var specs = WfpFilterBuilder.Build(allowedIps, Array.Empty<IPAddress>());
             int installed;
-            lock (_modeLock) { ct.ThrowIfCancellationRequested(); installed = InstallFromBuilderCore(specs); }
+            lock (_modeLock) { ct.ThrowIfCancellationRequested(); installed = InstallFromBuilderCore(specs); if (_installTxFailed) throw new InvalidOperationException("WFP filter transaction failed."); }
             // The domain count adds both lists without removing overlap: 3 allowed domains plus
             // the 15 infrastructure domains log 18 even if some repeat.
             _logger.Information(
@@ -660,6 +661,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
     private int InstallFromBuilderCore(IEnumerable<WfpFilterSpec> specs)
     {
         ArgumentNullException.ThrowIfNull(specs);
+        _installTxFailed = false;
         // Needs the native handle. With only an injected session, nothing is installed and 0 is
         // returned.
         if (!EngineOpen) return 0;
@@ -675,6 +677,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
         if (hrTx != 0)
         {
             _logger.Warning("FwpmTransactionBegin0 failed 0x{Hr:X8}", hrTx);
+            _installTxFailed = true;
             return 0;
         }
         try
@@ -698,6 +701,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
             {
                 _logger.Warning("FwpmTransactionCommit0 failed 0x{Hr:X8}", hrTx);
                 FwpmTransactionAbort0(_engineHandle);
+                _installTxFailed = true;
                 return 0;
             }
         }
