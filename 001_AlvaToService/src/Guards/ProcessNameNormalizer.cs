@@ -52,7 +52,17 @@ public static class ProcessNameNormalizer
     {
         // Quotes are stripped before GetFileName, so "\"C:\x\a.exe\"" yields "a.exe" rather than a
         // name with a trailing quote.
-        var t = raw?.Trim().Trim('"', '\'');
+        var s = raw?.Trim();
+        if (!string.IsNullOrEmpty(s) && (s[0] == '"' || s[0] == '\''))
+        {
+            var end = s.IndexOf(s[0], 1);
+            if (end > 0)
+            {
+                s = s.Substring(1, end - 1);
+            }
+        }
+
+        var t = s?.Trim().Trim('"', '\'');
         if (string.IsNullOrWhiteSpace(t))
         {
             return string.Empty;

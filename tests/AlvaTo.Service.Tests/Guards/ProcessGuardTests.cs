@@ -103,6 +103,7 @@ public sealed class ProcessGuardTests : IDisposable
     [Theory]
     [InlineData(PolicyMode.FocusTime, "Notepad.EXE", KillOutcome.Terminate)]
     [InlineData(PolicyMode.FocusTime, "calc.exe", KillOutcome.Ignore)]
+    [InlineData(PolicyMode.FocusTime, "\"/opt/Notepad/notepad.exe\" /home/student/notes.txt", KillOutcome.Terminate)]
     [InlineData(PolicyMode.Proctoring, "calc.exe", KillOutcome.Terminate)]
     [InlineData(PolicyMode.Proctoring, "D:/Apps/exam.exe", KillOutcome.Ignore)]
     [InlineData(PolicyMode.Idle, "notepad", KillOutcome.Ignore)]
