@@ -10,4 +10,7 @@ public static class TransformAttributeKeys
 
     /// <summary>MF_TRANSFORM_ASYNC.</summary>
     public static readonly Guid TransformAsync = new("f81a699a-649a-497d-8c73-29f8fed6ad7a");
+
+    /// <summary>MF_TRANSFORM_ASYNC_UNLOCK.</summary>
+    public static readonly Guid TransformAsyncUnlock = new("e5666d6b-3422-4eb6-a421-da7db1f8e207");
 }

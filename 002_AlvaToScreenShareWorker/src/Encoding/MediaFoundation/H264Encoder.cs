@@ -50,10 +50,10 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
     private const int MftOutputStreamProvidesSamples = 0x100;
 
     /// <summary>METransformNeedInput event type.</summary>
-    private const uint MeTransformNeedInput = 115u;
+    private const uint MeTransformNeedInput = 601u;
 
     /// <summary>METransformHaveOutput event type.</summary>
-    private const uint MeTransformHaveOutput = 116u;
+    private const uint MeTransformHaveOutput = 602u;
 
     /// <summary>MF_MT_MAX_KEYFRAME_SPACING — keyframe 최대 간격.</summary>
     private static readonly Guid s_maxKeyFrameSpacing = new("C16EB52B-73A1-476F-8D62-839D6A020652");
@@ -61,7 +61,7 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
     /// <summary>
     /// MF_TRANSFORM_ASYNC_UNLOCK key — async HW MFT 사용 전 TRUE 로 설정해야 한다.
     /// </summary>
-    private static readonly Guid s_mfTransformAsyncUnlock = new("e3f2e203-d445-4b8c-9211-ae390d3ba017");
+    private static readonly Guid s_mfTransformAsyncUnlock = TransformAttributeKeys.TransformAsyncUnlock;
 
     private readonly ID3D11Device _device;
     private readonly SimulcastLayerSpec _layer;
@@ -85,6 +85,10 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
     private volatile bool _asyncShutdown;
     private bool _asyncProvidesSamples;
     private int _asyncOutBufSize;
+
+    /// <summary>transform 호출과 해제를 직렬화하는 lock, 및 아직 입력을 받지 못한 NeedInput 요청 수.</summary>
+    private readonly object _asyncTransformLock = new();
+    private int _pendingNeedInput;
 
     /// <summary>async event loop 으로 넘기는 input sample 과 그 buffer.</summary>
     private readonly record struct AsyncFrame(IMFSample Sample, IMFMediaBuffer Buffer, TimeSpan Timestamp);
@@ -358,6 +362,7 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
                     // nor disposed here.
                     _asyncInputQueue.TryAdd(new AsyncFrame(queuedSample, encoderInputBuffer, timestamp), 0, CancellationToken.None);
                 }
+                FeedPendingAsyncInput();
                 return Task.CompletedTask;
             }
             catch
@@ -471,8 +476,8 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
     /// <summary>
     /// async MFT event 처리 (백그라운드 MTA thread에서 호출).
     ///
-    /// IMFMediaEventGenerator.EndGetEvent로 IMFMediaEvent 획득 → GetType_ 으로 METransformNeedInput(115)/
-    /// METransformHaveOutput(116) 분기 → 각각 HandleNeedInput/HandleHaveOutput. event 처리 후
+    /// IMFMediaEventGenerator.EndGetEvent로 IMFMediaEvent 획득 → GetType_ 으로 METransformNeedInput(601)/
+    /// METransformHaveOutput(602) 분기 → 각각 HandleNeedInput/HandleHaveOutput. event 처리 후
     /// _eventGenerator.BeginGetEvent 로 재등록 (탈출 조건: _asyncShutdown).
     /// </summary>
     private void OnAsyncMftEvent(IntPtr pAsyncResult)
@@ -549,23 +554,49 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
     {
         if (_asyncInputQueue is null || _transform is null) return;
         // The 100 ms wait blocks the MF callback thread. If no frame arrives in time this
-        // NeedInput is dropped, and input resumes only when the MFT raises another NeedInput
-        // event.
-        if (!_asyncInputQueue.TryTake(out AsyncFrame frame, millisecondsTimeout: 100)) return; // timeout → 다음 event 루프 진행
-        try
+        // NeedInput is kept as pending, and the next queued frame is fed for it.
+        if (!_asyncInputQueue.TryTake(out AsyncFrame frame, millisecondsTimeout: 100))
         {
-            _transform.ProcessInput(0, frame.Sample, 0);
+            lock (_asyncTransformLock) { _pendingNeedInput++; }
+            FeedPendingAsyncInput();
+            return; // timeout → 다음 event 루프 진행
         }
-        catch (Exception ex)
+        lock (_asyncTransformLock)
         {
-            _logger.Warning(ex, "async path: ProcessInput 실패 layer={Rid}", _layer.Rid);
+            try
+            {
+                _transform?.ProcessInput(0, frame.Sample, 0);
+            }
+            catch (Exception ex)
+            {
+                _logger.Warning(ex, "async path: ProcessInput 실패 layer={Rid}", _layer.Rid);
+            }
+            finally
+            {
+                // The sample and buffer are disposed whether ProcessInput succeeded or failed, because
+                // the queue entry owns them once dequeued.
+                frame.Sample.Dispose();
+                frame.Buffer.Dispose();
+            }
         }
-        finally
+    }
+
+    private void FeedPendingAsyncInput()
+    {
+        lock (_asyncTransformLock)
         {
-            // The sample and buffer are disposed whether ProcessInput succeeded or failed, because
-            // the queue entry owns them once dequeued.
-            frame.Sample.Dispose();
-            frame.Buffer.Dispose();
+            while (_pendingNeedInput > 0 && _transform is not null && _asyncInputQueue is not null
+                   && _asyncInputQueue.TryTake(out AsyncFrame frame, 0))
+            {
+                _pendingNeedInput--;
+                try { _transform.ProcessInput(0, frame.Sample, 0); }
+                catch (Exception ex) { _logger.Warning(ex, "async path: ProcessInput 실패 layer={Rid}", _layer.Rid); }
+                finally
+                {
+                    frame.Sample.Dispose();
+                    frame.Buffer.Dispose();
+                }
+            }
         }
     }
 
@@ -590,7 +621,17 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
             Events = null,
         };
 
-        Result hr = _transform.ProcessOutput(ProcessOutputFlags.None, 1, ref outputDataBuffer, out _);
+        Result hr;
+        lock (_asyncTransformLock)
+        {
+            if (_transform is null)
+            {
+                outSample?.Dispose();
+                outBuffer?.Dispose();
+                return;
+            }
+            hr = _transform.ProcessOutput(ProcessOutputFlags.None, 1, ref outputDataBuffer, out _);
+        }
         // Treating StreamChange like NeedMoreInput means the output type is not renegotiated on
         // the async path either.
         if (hr == ResultCode.TransformNeedMoreInput || hr == ResultCode.TransformStreamChange)
@@ -1232,8 +1273,12 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
         _asyncCallback = null;
         // Disposing the queue while a callback may still be blocked in TryTake can throw in that
         // thread. The exception is caught by the handler in OnAsyncMftEvent.
-        _asyncInputQueue?.Dispose();
-        _asyncInputQueue = null;
+        lock (_asyncTransformLock)
+        {
+            _asyncInputQueue?.Dispose();
+            _asyncInputQueue = null;
+            _pendingNeedInput = 0;
+        }
         _isAsyncMft = false;
 
         if (_codecApi is not null)
@@ -1247,9 +1292,12 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
         // released after the transform, because the transform holds a pointer to it.
         if (_transform is not null)
         {
-            try { _transform.Dispose(); }
-            catch (Exception ex) { _logger.Warning(ex, "H.264 encoder dispose 중 예외 layer={Rid}", _layer.Rid); }
-            _transform = null;
+            lock (_asyncTransformLock)
+            {
+                try { _transform.Dispose(); }
+                catch (Exception ex) { _logger.Warning(ex, "H.264 encoder dispose 중 예외 layer={Rid}", _layer.Rid); }
+                _transform = null;
+            }
             _selectedEncoderName = null;
         }
 
