@@ -80,8 +80,8 @@ public sealed class FpHostChannel : IDisposable
         _dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
         // 번들을 문서 생성 시 자동 주입
-        string bundleSource = await LoadBundleAsync(ct).ConfigureAwait(false);
-        await _core.AddScriptToExecuteOnDocumentCreatedAsync(bundleSource).ConfigureAwait(false);
+        string bundleSource = await LoadBundleAsync(ct).ConfigureAwait(true);
+        await _core.AddScriptToExecuteOnDocumentCreatedAsync(bundleSource).ConfigureAwait(true);
 
         // WebView2 수신
         _core.WebMessageReceived += OnWebMessageReceived;
