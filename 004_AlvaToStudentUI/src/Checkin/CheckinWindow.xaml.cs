@@ -56,6 +56,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
     string _observedMicrophonePermission = "pending";
     AlvaTo.Common.Bridge.Consent _lastSensorConsent = new(false, false, false, false, false, false);
     bool _bindingReady;
+    bool _restoreFinished;
     bool _restoredCompleted;
     bool _photoAlreadyAccepted;
     bool _checkinOperation;
@@ -173,6 +174,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
         if (_checkinLifetime.IsCancellationRequested) return;
         // Until this is set, Next, photo capture, voice start and progress saving all do nothing.
         // That keeps the student from acting before consent and restore are known.
+        _restoreFinished = true;
         _bindingReady = true;
         Render();
     }
@@ -213,9 +215,9 @@ public partial class CheckinWindow : Window, ICheckinWindow
             StopPreview(); _voice.StopAsync(); NextButton.IsEnabled = false;
             ClearSavedProgress(); CloseByController(); return;
         }
-        // Readiness is raised only when the event explicitly confirms consent. It is never lowered
-        // here except by the revocation branch above.
-        if (status.TryGetProperty("consentConfirmed", out var confirmed) && confirmed.ValueKind == JsonValueKind.True)
+        // Readiness is raised only when the event explicitly confirms consent and restore has
+        // finished. It is never lowered here except by the revocation branch above.
+        if (_restoreFinished && status.TryGetProperty("consentConfirmed", out var confirmed) && confirmed.ValueKind == JsonValueKind.True)
             _bindingReady = true;
         // A re-render is skipped while a submit is running, so the screen-share step's text and
         // buttons are not reset mid-operation.
@@ -1139,8 +1141,12 @@ public partial class CheckinWindow : Window, ICheckinWindow
     {
         // Gaze calibration starts only with camera-analysis consent and an open, bound window.
         // _gazeStarted blocks a second start from a repeated render.
-        if (_gazeCalibration is null || _gazeStarted || _closed || !_bindingReady
-            || !_lastSensorConsent.CameraAnalysis) return;
+        if (_gazeCalibration is null || _gazeStarted || _closed || !_bindingReady) return;
+        if (!_lastSensorConsent.CameraAnalysis)
+        {
+            ShowGazeFailure(FailureMessage("camera_consent_required"));
+            return;
+        }
         _gazeStarted = true;
         _gazeCts?.Cancel();
         _gazeCts?.Dispose();
