@@ -656,7 +656,8 @@ internal static class MachineInstallCoordinator
         {
             try
             {
-                return ConfigureWithinBudget(ElevatedProcessTimeout);
+                return ConfigureWithinBudget(ElevatedProcessTimeout)
+                    && MachineInstallationState.IsConfigured(AppContext.BaseDirectory, requireServiceAcl: true);
             }
             catch (Exception error)
             {
