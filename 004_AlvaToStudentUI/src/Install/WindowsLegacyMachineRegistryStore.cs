@@ -93,8 +93,8 @@ internal sealed class WindowsLegacyMachineRegistryStore(RegistryKey registry32, 
     private (RegistryKey Root, string ParentPath, string Leaf) Locate(LegacyRegistryTarget target) => target switch
     {
         LegacyRegistryTarget.Uninstall32 => (this._Registry32, UninstallParent, "AlvatoStudent"),
-        LegacyRegistryTarget.AppPath32 or LegacyRegistryTarget.AppPath64 =>
-            (this._Registry64, AppPathsParent, "AlvaTo4Student_React.exe"),
+        LegacyRegistryTarget.AppPath32 => (this._Registry32, AppPathsParent, "AlvaTo4Student_React.exe"),
+        LegacyRegistryTarget.AppPath64 => (this._Registry64, AppPathsParent, "AlvaTo4Student_React.exe"),
         _ => throw new ArgumentOutOfRangeException(nameof(target))
     };
 
