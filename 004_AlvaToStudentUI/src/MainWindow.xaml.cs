@@ -344,6 +344,7 @@ public partial class MainWindow : Window, IMainWindow
             // The attachments are all or nothing: if one of them throws, the ones already attached
             // are disposed too.
             DisposeNativeWebViewSecurityAttachments();
+            throw;
         }
     }
 
