@@ -212,33 +212,36 @@ public sealed class WebRtcPeer : IDisposable
         // completes the task and does not stop native offer creation.
         ct.Register(() => tcs.TrySetCanceled(ct));
 
+        GCHandle cbHandle = default;
+
         // The callback may run after cancellation; TrySet* makes late or repeated completions
         // no-ops.
         FpSdpCreatedCb cb = (nint userData, int status, nint typePtr, nint sdpPtr) =>
         {
-            if (status != 0)
+            try
             {
-                tcs.TrySetException(new WebRtcNativeException(
-                    $"createOffer 실패 (status={status})", status));
-                return;
-            }
+                if (status != 0)
+                {
+                    tcs.TrySetException(new WebRtcNativeException(
+                        $"createOffer 실패 (status={status})", status));
+                    return;
+                }
 
-            // A null type falls back to "offer".
-            string type = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(typePtr) ?? "offer";
-            string sdp = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(sdpPtr) ?? string.Empty;
-            tcs.TrySetResult(new SessionDescription(type, sdp));
+                // A null type falls back to "offer".
+                string type = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(typePtr) ?? "offer";
+                string sdp = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(sdpPtr) ?? string.Empty;
+                tcs.TrySetResult(new SessionDescription(type, sdp));
+            }
+            finally
+            {
+                cbHandle.Free();
+            }
         };
 
-        // Keeps the delegate alive until the task completes in any way, since native may call it
-        // asynchronously after this method returns.
-        GCHandle cbHandle = GCHandle.Alloc(cb);
+        // Keeps the delegate alive until native invokes it, since native may call it
+        // asynchronously after this method returns, even after cancellation.
+        cbHandle = GCHandle.Alloc(cb);
         nint fnPtr = System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(cb);
-
-        // Frees the delegate handle once the task finishes, whether by result, exception or
-        // cancellation.
-        tcs.Task.ContinueWith(
-            _ => cbHandle.Free(),
-            TaskScheduler.Default);
 
         try
         {
@@ -247,13 +250,14 @@ public sealed class WebRtcPeer : IDisposable
             {
                 // A nonzero return faults the task instead of throwing, so callers see the error
                 // through the returned task.
+                cbHandle.Free();
                 tcs.TrySetException(new WebRtcNativeException($"fp_peer_create_offer 실패 (status={rc})", rc));
             }
         }
         catch
         {
             // Only reached if the native call itself throws; the IsAllocated check avoids freeing
-            // twice if the continuation already ran.
+            // twice if the callback already ran.
             if (cbHandle.IsAllocated)
             {
                 cbHandle.Free();
