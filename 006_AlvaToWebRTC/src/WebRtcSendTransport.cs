@@ -31,7 +31,7 @@ public sealed class WebRtcSendTransport : IDisposable
     /// Normal handle to this instance, but it is never handed to native code (userData is 0);
     /// callbacks find the instance through the captured self instead.
     /// </summary>
-    private readonly GCHandle _cbPin;
+    private GCHandle _cbPin;
 
     /// <summary>
     /// native 의 connect 콜백이 fire 될 때. token 을 ConnectComplete 시 그대로 echo 한다.
