@@ -31,7 +31,7 @@ public sealed class DpapiTokenStore : ITokenStore, IDisposable
         // CurrentUser-bound, so ProgramData is safe.
         var baseDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         var dir = Path.Combine(baseDir, "AlvaTo");
-        Directory.CreateDirectory(dir);
+        DpapiValvaNorAuthContextStore.EnsureSecureDirectory(dir);
         return Path.Combine(dir, "token.bin");
     }
 
