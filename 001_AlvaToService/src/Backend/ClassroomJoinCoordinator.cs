@@ -8,7 +8,7 @@ using AlvaTo.Service.Policy;
 namespace AlvaTo.Service.Backend;
 
 /// <summary>
-/// BE-6 C# 측 R7 wire-up — focusTime 활성화/비활성화에 따라 mediaServer 의 classroom room 에
+/// C# 측 wire-up — focusTime 활성화/비활성화에 따라 mediaServer 의 classroom room 에
 /// 자동 join/leave + Policy 자동 LOAD/UNLOAD.
 ///
 /// 동작:
@@ -252,7 +252,7 @@ public sealed class ClassroomJoinCoordinator : IHostedService, IAsyncDisposable
         _examMedia = examMedia;
         _socketAuthenticated = socketAuthenticated ?? channel.IsMediaSocketAuthenticatedWith;
 
-        // BE-6: mediaServer 의 `programconfig-refresh-requested` 를 LMS 명시 URL 로 GET 하는
+        // mediaServer 의 `programconfig-refresh-requested` 를 LMS 명시 URL 로 GET 하는
         // 편법 대신, focusTimeApplied 시점에 이미 가진 LMS REST 토큰/엔드포인트 경로로 재조회한다.
         // router 는 mediaServer payload 의 LMS URL/Bearer 를 peer IPC 로 전파하지 않는다.
         if (_inboundRouter is not null)
