@@ -19,7 +19,7 @@ public sealed class NativeObservationScopes : IDisposable
     /// Keyed by payload reference, so tags go away with their payloads.
     /// </summary>
     private readonly ConditionalWeakTable<object, NativeObservationScope> _tags = new();
-    private (long Ownership, long Lifecycle, long Observation) _generation;
+    private (long Session, long Consent, long Settings) _generation;
     private DateTimeOffset _since;
     private bool _disposed;
 
@@ -52,7 +52,7 @@ public sealed class NativeObservationScopes : IDisposable
     /// Session, consent and settings generations. Two reads are equal only if none of the three
     /// changed in between.
     /// </summary>
-    public (long Ownership, long Lifecycle, long Observation) GetGeneration()
+    public (long Session, long Consent, long Settings) GetGeneration()
     {
         lock (_gate) return Refresh();
     }
@@ -66,7 +66,7 @@ public sealed class NativeObservationScopes : IDisposable
             var session = _sessions.Current;
             if (_disposed || !IsActive(session)) return null;
             return new NativeObservationScope(
-                session!, generation.Ownership, generation.Lifecycle, generation.Observation, _since);
+                session!, generation.Session, generation.Consent, generation.Settings, _since);
         }
     }
 
@@ -91,9 +91,9 @@ public sealed class NativeObservationScopes : IDisposable
             var generation = Refresh();
             var session = _sessions.Current;
             return !_disposed && IsActive(session) &&
-                   scope.SessionGeneration == generation.Ownership &&
-                   scope.ConsentGeneration == generation.Lifecycle &&
-                   scope.SettingsGeneration == generation.Observation;
+                   scope.SessionGeneration == generation.Session &&
+                   scope.ConsentGeneration == generation.Consent &&
+                   scope.SettingsGeneration == generation.Settings;
         }
     }
 
@@ -137,7 +137,7 @@ public sealed class NativeObservationScopes : IDisposable
     /// <summary>
     /// Moves to the latest generations; the scope start moves with them. Callers hold the gate.
     /// </summary>
-    private (long Ownership, long Lifecycle, long Observation) Refresh()
+    private (long Session, long Consent, long Settings) Refresh()
     {
         var current = ReadGeneration();
         if (current != _generation)
@@ -148,7 +148,7 @@ public sealed class NativeObservationScopes : IDisposable
         return _generation;
     }
 
-    private (long Ownership, long Lifecycle, long Observation) ReadGeneration()
+    private (long Session, long Consent, long Settings) ReadGeneration()
         => (_sessions.GetSnapshot().Generation, _consent.GetSnapshot().Generation, _settings.Generation);
 
     private static bool IsActive(ProctoringSessionSnapshot? session) =>

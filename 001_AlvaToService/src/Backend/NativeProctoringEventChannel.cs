@@ -21,7 +21,7 @@ public sealed class NativeProctoringEventChannel : IProctoringEventChannel
 	private readonly NativeProctoringDeviceStatus? _deviceStatus;
 	private readonly object _deliveryGate = new();
 	private readonly Dictionary<string, DeliveryState> _deliveries = new(StringComparer.Ordinal);
-	private (long Ownership, long Lifecycle, long Observation) _deliveryGeneration;
+	private (long Session, long Consent, long Settings) _deliveryGeneration;
 	private long _attempt;
 
 	public NativeProctoringEventChannel(
@@ -165,7 +165,7 @@ public sealed class NativeProctoringEventChannel : IProctoringEventChannel
 		string eventName,
 		JsonElement message,
 		JsonElement data,
-		(long Ownership, long Lifecycle, long Observation) generation,
+		(long Session, long Consent, long Settings) generation,
 		CancellationToken ct)
 	{
 		// The cooldown key is looked up in a different order from AnyType. Events with none of the
