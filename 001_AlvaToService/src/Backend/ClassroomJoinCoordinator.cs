@@ -686,13 +686,13 @@ public sealed class ClassroomJoinCoordinator : IHostedService, IAsyncDisposable
             // to them.
             if (string.IsNullOrWhiteSpace(p.ProgramId) || !Guid.TryParse(p.ProgramId, out Guid pid)) continue;
             // The name falls back from alias to Korean name to English name, then to empty.
-            string nm = p.Alias ?? p.KorName ?? p.EngName ?? string.Empty;
-            string dom = p.Web ?? string.Empty;
-            string proc = p.Windows ?? string.Empty;
+            string name = p.Alias ?? p.KorName ?? p.EngName ?? string.Empty;
+            string domain = p.Web ?? string.Empty;
+            string process = p.Windows ?? string.Empty;
             // A duplicate ProgramId keeps the last row in the map, while both rows are still added
             // to the list.
-            programMap[pid] = (pid, nm, dom, proc);
-            domainPrograms.Add(new Policy.Program(pid, nm, dom, proc));
+            programMap[pid] = (pid, name, domain, process);
+            domainPrograms.Add(new Policy.Program(pid, name, domain, process));
         }
 
         // Programconfig → program ref 으로 join
