@@ -70,8 +70,7 @@ internal static class ProctoringWebControlPayloadSourcePolicy
     /// </summary>
     private static bool? TryGetBoolean(JsonElement payload, params string[] names)
     {
-        var source = TryGetParametersWithAnyProperty(payload, names);
-        return source is { } parameters
+        return TryGetParametersWithAnyProperty(payload, names) is { } parameters
             ? JsonPayloadFieldReader.TryGetBoolean(parameters, names)
             : JsonPayloadFieldReader.TryGetBoolean(payload, names);
     }
