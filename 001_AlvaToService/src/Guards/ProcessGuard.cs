@@ -36,7 +36,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
     private readonly object _policyLock = new();
     private ProcessGuardPolicy _policy;
 
-    // v4.0.42: 모드 인식 (FocusTime / Proctoring / None).
+    // 모드 인식 (FocusTime / Proctoring / None).
     private PolicyEngine? _policyEngine;
     private PolicyMode _mode = PolicyMode.Idle;
     private string? _lastCurrentProcessSweepSignature;
@@ -63,7 +63,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
         UpdatePolicy(next);
     }
 
-    /// <summary>v4.0.42: ModeManager 가 모드 전환 시 호출. FocusTime = 블랙리스트, Proctoring = 화이트리스트.</summary>
+    /// <summary>ModeManager 가 모드 전환 시 호출. FocusTime = 블랙리스트, Proctoring = 화이트리스트.</summary>
     public void ApplyMode(PolicyMode mode, PolicyEngine policy)
     {
         ArgumentNullException.ThrowIfNull(policy);
@@ -151,7 +151,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
     }
 
     /// <summary>
-    /// v4.1.11: server 의 <c>process.kill</c> 명령 → 지정 pid 강제 종료.
+    /// server 의 <c>process.kill</c> 명령 → 지정 pid 강제 종료.
     /// 정책과 무관하게 무조건 Kill.
     /// </summary>
     /// <returns>실제 종료 호출이 성공했는지 (false 면 권한/이미 종료 등)</returns>
@@ -413,7 +413,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
         bool Killed,
         DateTimeOffset Timestamp);
 
-    /// <summary>v4.1.11: server 명령으로 강제 종료된 페이로드.</summary>
+    /// <summary>server 명령으로 강제 종료된 페이로드.</summary>
     public sealed record ForceKillPayload(
         int Pid,
         bool Forced, // server 가 명시 요청한 케이스 (audit 플래그)

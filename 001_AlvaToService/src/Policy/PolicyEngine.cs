@@ -157,7 +157,7 @@ public sealed class PolicyEngine : IDisposable
         _logger.Information("PolicyEngine 초기 로드: {Count}개 rule", _rules.Count);
     }
 
-    // ----------------------------- v1.4 상태 -----------------------------
+    // ----------------------------- 상태 -----------------------------
 
     /// <summary>현재 유효한 blocked domain set. Proctoring 중 고정 도메인 set 이 있으면 그것을 내보낸다.</summary>
     public ImmutableHashSet<string> BlockedDomains
@@ -248,7 +248,7 @@ public sealed class PolicyEngine : IDisposable
         get { lock (_swapLock) return _programconfigs; }
     }
 
-    // ----------------------------- v1.4 mutator -----------------------------
+    // ----------------------------- mutator -----------------------------
 
     /// <summary>정책 모드 변경. mode transition semaphore 로 직렬화된다.</summary>
     public bool SetMode(PolicyMode mode, string reason)
