@@ -21,7 +21,7 @@ public sealed class ProcessGuard : IHostedService, IAsyncDisposable, IModeAwareG
     /// payload's Killed flag tells them apart.
     /// </summary>
     public const string EventMethod = "block.processKilled";
-    public const string TamperProcessBlockedMethod = "tamper.process.blocked";
+    public const string TamperProcessBlockedMethod = NativeGuardEventMethods.ProcessBlocked;
 
     private readonly IProcessEventSource _source;
     private readonly IProcessTerminator _terminator;

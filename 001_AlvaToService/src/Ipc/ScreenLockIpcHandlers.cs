@@ -144,7 +144,7 @@ internal static class ScreenLockReasonPolicy
     {
         var normalized = AlvaTo.Common.Text.CompactText.Normalize(rawReason, MaxReasonLength)
             ?? AlvaTo.Common.Text.CompactText.Normalize(fallbackReason, MaxReasonLength)
-            ?? "screen.lock.set";
+            ?? ScreenLockIpcHandlers.SetScreenLockMethod;
 
         return normalized;
     }

@@ -607,7 +607,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
                     PrefixLength: destination.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128,
                     RemotePort: destinationPort,
                     Protocol: WfpProtocol.Tcp,
-                    Weight: 10,
+                    Weight: WfpFilterBuilder.BlockWeight,
                     Description: $"alvato.drop.{destination}:{destinationPort}");
 
                 // The filter is added outside any transaction, into the shared sublayer. The next

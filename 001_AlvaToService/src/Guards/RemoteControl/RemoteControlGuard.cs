@@ -13,7 +13,7 @@ namespace AlvaTo.Service.Guards.RemoteControl;
 /// </summary>
 public sealed class RemoteControlGuard : IHostedService, IAsyncDisposable, IStrictModeGuard
 {
-    public const string EventMethod = "block.remoteControlDetected";
+    public const string EventMethod = NativeGuardEventMethods.RemoteControlDetected;
 
     private readonly ISensorBus _sensorBus;
     private readonly IEventBus _eventBus;

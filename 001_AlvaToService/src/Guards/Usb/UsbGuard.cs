@@ -16,7 +16,7 @@ namespace AlvaTo.Service.Guards.Usb;
 /// </summary>
 public sealed class UsbGuard : IHostedService, IAsyncDisposable, IStrictModeGuard
 {
-    public const string EventMethod = "usb.deviceInsertedBlocked";
+    public const string EventMethod = NativeGuardEventMethods.UsbBlocked;
 
     private readonly ISensorBus _sensorBus;
     private readonly IEventBus _eventBus;

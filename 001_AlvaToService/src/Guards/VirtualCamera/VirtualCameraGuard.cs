@@ -18,7 +18,7 @@ public sealed class VirtualCameraGuard : IHostedService, IAsyncDisposable, IStri
     /// Method name that clients receive in the event envelope, so renaming it changes the wire
     /// contract.
     /// </summary>
-    public const string EventMethod = "block.virtualCameraDetected";
+    public const string EventMethod = NativeGuardEventMethods.VirtualCameraDetected;
 
     private readonly ISensorBus _sensorBus;
     private readonly IEventBus _eventBus;
