@@ -24,9 +24,9 @@ internal sealed class ValvaNorAuthSnapshotLease : IDisposable
     /// </summary>
     internal ValvaNorAuthContext RequireCurrent()
     {
-        var snapshotLease = RequireLease();
-        snapshotLease.RequireCurrent();
-        return snapshotLease.Context;
+        var generation = RequireLease();
+        generation.RequireCurrent();
+        return generation.Context;
     }
 
     public void Dispose()

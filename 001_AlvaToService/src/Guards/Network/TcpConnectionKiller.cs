@@ -122,13 +122,13 @@ public static class TcpConnectionKiller
         }
 
         // dwRemotePort는 네트워크 바이트 순서로 저장되므로 443(0x01BB)은 하위 16비트에서 0xBB01로 읽힌다.
-        return KillConnections(row => (row.dwRemotePort & 0xFFFFu) == WebHttpsServerPortBytesProduct1001 && IsBrowserPid(row.dwOwningPid), logger, "browser-pid-port443");
+        return KillConnections(row => (row.dwRemotePort & 0xFFFFu) == HttpsPortNetworkOrder && IsBrowserPid(row.dwOwningPid), logger, "browser-pid-port443");
     }
 
     /// <summary>
     /// 원격 포트 443 = 0x01BB를 네트워크 바이트 순서로 저장한 값을 호스트 바이트 순서(x86)로 읽은 상수.
     /// </summary>
-    private const uint WebHttpsServerPortBytesProduct1001 = 0xBB01u;
+    private const uint HttpsPortNetworkOrder = 0xBB01u;
 
     private static int KillConnections(Func<MIB_TCPROW_OWNER_PID, bool> predicate, Serilog.ILogger logger, string label)
     {

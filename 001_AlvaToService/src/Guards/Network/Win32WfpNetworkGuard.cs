@@ -961,7 +961,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
 
     private void TryDiagOne(string label, System.Action<System.Collections.Generic.List<FWPM_FILTER_CONDITION0>> populate)
     {
-        IntPtr cPtr = IntPtr.Zero;
+        IntPtr conditionsPtr = IntPtr.Zero;
         try
         {
             var list = new System.Collections.Generic.List<FWPM_FILTER_CONDITION0>();
@@ -970,10 +970,10 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
             if (list.Count > 0)
             {
                 int sz = Marshal.SizeOf<FWPM_FILTER_CONDITION0>() * list.Count;
-                cPtr = Marshal.AllocHGlobal(sz);
+                conditionsPtr = Marshal.AllocHGlobal(sz);
                 for (int i = 0; i < list.Count; i++)
                 {
-                    var slot = IntPtr.Add(cPtr, i * Marshal.SizeOf<FWPM_FILTER_CONDITION0>());
+                    var slot = IntPtr.Add(conditionsPtr, i * Marshal.SizeOf<FWPM_FILTER_CONDITION0>());
                     Marshal.StructureToPtr(list[i], slot, false);
                 }
             }
@@ -988,7 +988,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
                 action = new FWPM_ACTION0 { type = FWP_ACTION_BLOCK },
                 weight = new FWP_VALUE0 { type = FWP_UINT8, value = new FWP_VALUE0_UNION { uint8 = 10 } },
                 numFilterConditions = (uint)list.Count,
-                filterCondition = cPtr,
+                filterCondition = conditionsPtr,
             };
 
             uint hr = FwpmFilterAdd0(_engineHandle, ref filter, IntPtr.Zero, out ulong id);
@@ -1002,7 +1002,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
         }
         finally
         {
-            if (cPtr != IntPtr.Zero) Marshal.FreeHGlobal(cPtr);
+            if (conditionsPtr != IntPtr.Zero) Marshal.FreeHGlobal(conditionsPtr);
         }
     }
 
@@ -1014,14 +1014,14 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
     {
         try
         {
-            var providerKey = new FWPM_PROVIDER0
+            var provider = new FWPM_PROVIDER0
             {
                 providerKey = ProviderKey,
                 displayData = new FWPM_DISPLAY_DATA0 { name = "AlvaTo", description = "AlvaTo lockdown filters" },
                 flags = 0,
             };
 
-            uint provHr = FwpmProviderAdd0(_engineHandle, ref providerKey, IntPtr.Zero);
+            uint provHr = FwpmProviderAdd0(_engineHandle, ref provider, IntPtr.Zero);
             // 0 = NO_ERROR, 0x80320009 = FWP_E_ALREADY_EXISTS — 정상.
             if (provHr == 0) _logger.Information("FwpmProviderAdd0 OK provider={Provider}", ProviderKey);
             else if (provHr == unchecked((uint)0x80320009)) _logger.Information("FwpmProviderAdd0 already exists (정상) provider={Provider}", ProviderKey);
