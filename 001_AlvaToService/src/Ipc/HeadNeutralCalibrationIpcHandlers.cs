@@ -230,14 +230,7 @@ public sealed class HeadNeutralCalibrationIpcHandlers : IHostedService
                 },
                 status.SampleCount,
                 status.TargetSampleCount,
-                status.Result is null ? null : new HeadNeutralCalibrationValues(
-                    status.Result.NeutralYawDegrees,
-                    status.Result.NeutralPitchDegrees,
-                    status.Result.MinYawDegrees,
-                    status.Result.MaxYawDegrees,
-                    status.Result.MinPitchDegrees,
-                    status.Result.MaxPitchDegrees,
-                    status.Result.SampleCount)),
+                status.Result),
             RpcEnvelopeExtensions.CamelCaseOptions);
 
     private static RpcEnvelope Error(RpcEnvelope request, string code)

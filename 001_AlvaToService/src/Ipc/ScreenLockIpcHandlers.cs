@@ -142,10 +142,8 @@ internal static class ScreenLockReasonPolicy
 
     public static string Normalize(string rawReason, string fallbackReason)
     {
-        var normalized = AlvaTo.Common.Text.CompactText.Normalize(rawReason, MaxReasonLength)
+        return AlvaTo.Common.Text.CompactText.Normalize(rawReason, MaxReasonLength)
             ?? AlvaTo.Common.Text.CompactText.Normalize(fallbackReason, MaxReasonLength)
             ?? ScreenLockIpcHandlers.SetScreenLockMethod;
-
-        return normalized;
     }
 }

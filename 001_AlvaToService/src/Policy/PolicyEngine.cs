@@ -949,8 +949,7 @@ public sealed class PolicyEngine : IDisposable
             // Exchange makes Dispose idempotent. A second Dispose finds null and releases nothing,
             // so the semaphore (max count 1) is never over-released, which would throw
             // SemaphoreFullException.
-            var semaphore = Interlocked.Exchange(ref _semaphore, null);
-            semaphore?.Release();
+            Interlocked.Exchange(ref _semaphore, null)?.Release();
         }
     }
 }

@@ -638,7 +638,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
             var id = unchecked((ulong)filterId);
             uint hr = FwpmFilterDeleteById0(_engineHandle, id);
             // FWP_E_FILTER_NOT_FOUND(0x80320003)은 id is already absent; any other code is verification failure.
-            if (hr != unchecked((uint)0x80320003))
+            if (hr != 0x80320003u)
                 WfpSublayerCleanup.Check(hr, "delete filter");
             // Reached only on success or not-found; the id leaves the tracking set in both cases.
             lock (_filterIds) { _filterIds.Remove(id); }
@@ -754,13 +754,13 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
             }
 
             // The port is cast to ushort, so 65536 becomes 0 and 70000 becomes 4464.
-            if (spec.RemotePort is { } rp)
+            if (spec.RemotePort is { } remotePort)
             {
                 condList.Add(new FWPM_FILTER_CONDITION0
                 {
                     fieldKey = FWPM_CONDITION_IP_REMOTE_PORT,
                     matchType = FWP_MATCH_EQUAL,
-                    conditionValue = new FWP_VALUE0 { type = FWP_UINT16, value = new FWP_VALUE0_UNION { uint16 = (ushort)spec.RemotePort.Value } },
+                    conditionValue = new FWP_VALUE0 { type = FWP_UINT16, value = new FWP_VALUE0_UNION { uint16 = (ushort)remotePort } },
                 });
             }
 
@@ -1024,7 +1024,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
             uint provHr = FwpmProviderAdd0(_engineHandle, ref provider, IntPtr.Zero);
             // 0 = NO_ERROR, 0x80320009 = FWP_E_ALREADY_EXISTS — 정상.
             if (provHr == 0) _logger.Information("FwpmProviderAdd0 OK provider={Provider}", ProviderKey);
-            else if (provHr == unchecked((uint)0x80320009)) _logger.Information("FwpmProviderAdd0 already exists (정상) provider={Provider}", ProviderKey);
+            else if (provHr == 0x80320009u) _logger.Information("FwpmProviderAdd0 already exists (정상) provider={Provider}", ProviderKey);
             else _logger.Warning("FwpmProviderAdd0 failed 0x{Hr:X8} provider={Provider}", provHr, ProviderKey);
 
             // sublayer weight 는 0x8000 으로 둔다.
@@ -1039,7 +1039,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
 
             uint subHr = FwpmSubLayerAdd0(_engineHandle, ref sublayer, IntPtr.Zero);
             if (subHr == 0) _logger.Information("FwpmSubLayerAdd0 OK sublayer={Sublayer}", SublayerKey);
-            else if (subHr == unchecked((uint)0x80320009)) _logger.Information("FwpmSubLayerAdd0 already exists (정상) sublayer={Sublayer}", SublayerKey);
+            else if (subHr == 0x80320009u) _logger.Information("FwpmSubLayerAdd0 already exists (정상) sublayer={Sublayer}", SublayerKey);
             else _logger.Warning("FwpmSubLayerAdd0 failed 0x{Hr:X8} sublayer={Sublayer}", subHr, SublayerKey);
         }
         catch (Exception ex)
