@@ -3,7 +3,7 @@ using AlvaTo.BehaviorAnalysis.Dsl;
 
 namespace AlvaTo.Service.BehaviorEngine;
 
-/// <summary>Windows 네이티브 관찰 결과를 BD-05 표준 DSL 신호표로 변환한다.</summary>
+/// <summary>Windows 네이티브 관찰 결과를 표준 DSL 신호표로 변환한다.</summary>
 internal static class BehaviorSignalSamplePolicy
 {
     /// <summary>

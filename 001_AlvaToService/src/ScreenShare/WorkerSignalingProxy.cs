@@ -7,9 +7,9 @@ using System.Text.Json;
 namespace AlvaTo.Service.ScreenShare;
 
 /// <summary>
-/// Worker(6단계): Worker 가 보낸 시그널링 RPC(get-rtp-capabilities / create-webrtc-transport /
+/// Worker 가 보낸 시그널링 RPC(get-rtp-capabilities / create-webrtc-transport /
 /// connect-transport / produce 등)를 ack 와 함께 릴레이하여 response 를 Worker 로 돌려주고,
-/// 그 결과(id/rtpParameters) 자체는 Service 가 파싱하지 않는다(Q4 원칙).
+/// 그 결과(id/rtpParameters) 자체는 Service 가 파싱하지 않는다.
 ///
 /// 와이어 흐름(응답 경로):
 ///   Worker → Service : RpcEnvelope(kind="command", method="create-webrtc-transport", id=X, params={...})
@@ -17,7 +17,7 @@ namespace AlvaTo.Service.ScreenShare;
 /// </summary>
 public sealed class WorkerSignalingProxy
 {
-    // SFU(MediaBroker.BrokerEventHandlers)가 지원하는 클라이언트 이벤트(설계서 7.5 중 Phase 1 한정).
+    // SFU(MediaBroker.BrokerEventHandlers)가 지원하는 클라이언트 이벤트.
     private static readonly HashSet<string> AllowedMethods = new(StringComparer.Ordinal)
     {
         "get-rtp-capabilities",
@@ -56,7 +56,7 @@ public sealed class WorkerSignalingProxy
 
     private readonly WorkerPipeServer _pipe;
     private readonly IEmitAckChannel _channel;
-    private readonly Func<CancellationToken, Task<bool>>? _forceRejoin; // 4단계 하드닝: create-webrtc-transport 직전 강제 rejoin hook
+    private readonly Func<CancellationToken, Task<bool>>? _forceRejoin; // create-webrtc-transport 직전 강제 rejoin hook
     private readonly Func<string, CancellationToken, Task<bool>>? _forceRejoinForRoom; // Sender/control room binding 전달
     private readonly Serilog.ILogger _logger;
     /// <summary>
@@ -78,13 +78,13 @@ public sealed class WorkerSignalingProxy
     /// Bounds both the gate wait and the emit or ack round trip.
     /// </summary>
     private static readonly TimeSpan RelayTimeout = TimeSpan.FromSeconds(4);
-    private const string SendBinaryFrameMethod = "send-binary-frame"; // 4단계: SFU frame relay(설계서 36.4 7.5 send-binary-frame)
+    private const string SendBinaryFrameMethod = "send-binary-frame"; // SFU frame relay
 
     public WorkerSignalingProxy(
         WorkerPipeServer pipe,
         IEmitAckChannel channel,
         Serilog.ILogger logger,
-        Func<CancellationToken, Task<bool>>? forceRejoin = null, // 4단계 하드닝: 데스크톱 Service 가 create-webrtc-transport 직전 강제 rejoin 을 주입(루프 없으면 null)
+        Func<CancellationToken, Task<bool>>? forceRejoin = null, // 데스크톱 Service 가 create-webrtc-transport 직전 강제 rejoin 을 주입(루프 없으면 null)
         Func<string, CancellationToken, Task<bool>>? forceRejoinForRoom = null, // broker room 없는 Sender 의 create transport 직전 입실
         Func<JoinedMediaSession>? joinedSessionProvider = null)
     {
@@ -282,7 +282,7 @@ public sealed class WorkerSignalingProxy
     private sealed record ErrorBody(string Code, string Message);
 
     /// <summary>
-    /// 4단계: Worker 가 보낸 send-binary-frame(frameBase64)을 디코드해 SFU 로 바이너리 emit 하고,
+    /// Worker 가 보낸 send-binary-frame(frameBase64)을 디코드해 SFU 로 바이너리 emit 하고,
     /// 성공 여부를 ack 로 Worker 에 돌려준다.
     /// </summary>
     private async Task HandleSendBinaryFrameAsync(RpcEnvelope env)

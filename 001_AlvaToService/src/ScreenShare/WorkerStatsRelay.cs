@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace AlvaTo.Service.ScreenShare;
 
 /// <summary>
-/// 4단계(설계서 36.5 #3): Worker → Service 진단 이벤트(worker.stats) 브리지.
+/// Worker → Service 진단 이벤트(worker.stats) 브리지.
 ///
 /// Worker 가 Named Pipe 로 보낸 품질 진단 이벤트(kind="event", method="worker.stats")를
 /// 로컬 IPC(ILocalIpcServer) 이벤트(method="screenshare.stats")로 재브로드캐스트한다.
