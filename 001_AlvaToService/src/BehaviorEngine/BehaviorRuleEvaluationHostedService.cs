@@ -208,7 +208,7 @@ public sealed class BehaviorRuleEvaluationHostedService : IHostedService, IAsync
                 foreach (RuleEvaluation evaluation in _evaluators)
                 {
                     // Evaluate runs only for evaluators that were fed something in this envelope.
-                    bool matched = false;
+                    bool observed = false;
                     // Only genuine state transitions feed state-sequence rules: snapshot
                     // envelopes, availability changes and same-state rows are not observed.
                     if (!envelope.Method.Equals("behavior.snapshot", StringComparison.Ordinal) &&
@@ -217,7 +217,7 @@ public sealed class BehaviorRuleEvaluationHostedService : IHostedService, IAsync
                         transition.To != BehaviorState.None && transition.From != transition.To)
                     {
                         evaluation.Evaluator.Observe(transition);
-                        matched = true;
+                        observed = true;
                     }
                     // Samples of a signal type that are not newer than the last one observed
                     // for that type are skipped, so replays and duplicate frames count once.
@@ -230,11 +230,11 @@ public sealed class BehaviorRuleEvaluationHostedService : IHostedService, IAsync
                             && sample.Timestamp <= previous) continue;
                         evaluation.LastSignalTimes[sample.Type] = sample.Timestamp;
                         evaluation.Evaluator.Observe(sample);
-                        matched = true;
+                        observed = true;
                     }
                     // Each match keeps its evaluation, so the post-enrichment check can tell
                     // whether that evaluator is still live.
-                    if (matched) matches.AddRange(evaluation.Evaluator.Evaluate().Select(match => (match, evaluation)));
+                    if (observed) matches.AddRange(evaluation.Evaluator.Evaluate().Select(match => (match, evaluation)));
                 }
             }
 

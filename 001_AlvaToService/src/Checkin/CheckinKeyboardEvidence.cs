@@ -24,12 +24,12 @@ public static class CheckinKeyboardEvidence
         // 0.4, 2.5, 2.9 and 3.2 s stop at index 2 because of the 2.1 s gap.
         int start = ordered.Length - 1;
         while (start > 0 && ordered[start] - ordered[start - 1] < TimeSpan.FromMilliseconds(1500)) start--;
-        int duration = ordered.Length - start - 1;
-        if (duration == 0) return null;
+        int intervalCount = ordered.Length - start - 1;
+        if (intervalCount == 0) return null;
 
         // Average gap in milliseconds per interval. With the example above, (3200 - 2500) / 2 =
         // 350.
-        double elapsedMinutes = (ordered[^1] - ordered[start]).TotalMilliseconds / duration;
-        return provider.CreateKeyboardEvidence(elapsedMinutes, duration, ordered[^1]);
+        double meanIntervalMs = (ordered[^1] - ordered[start]).TotalMilliseconds / intervalCount;
+        return provider.CreateKeyboardEvidence(meanIntervalMs, intervalCount, ordered[^1]);
     }
 }

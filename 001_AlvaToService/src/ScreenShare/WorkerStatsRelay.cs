@@ -89,9 +89,9 @@ public sealed class WorkerStatsRelay
             return;
         }
 
-        bool? hostGathered = StreamQualityIceRoutePolicy.ResolveUsesHostCandidate(payload);
+        bool? usesHostCandidate = StreamQualityIceRoutePolicy.ResolveUsesHostCandidate(payload);
         // Null means the payload gave no route verdict; the controller state is left as it was.
-        if (!hostGathered.HasValue)
+        if (!usesHostCandidate.HasValue)
         {
             return;
         }
@@ -99,8 +99,8 @@ public sealed class WorkerStatsRelay
         // The priority boost is suppressed unless a host candidate is used. The reason string
         // records which route decided it.
         _streamQualityController.SetPriorityBoostSuppressed(
-            !hostGathered.Value,
-            hostGathered.Value
+            !usesHostCandidate.Value,
+            usesHostCandidate.Value
                 ? "media.iceRoute:host"
                 : "media.iceRoute:constrained");
     }

@@ -40,7 +40,7 @@ internal sealed class VelopackInterruptedApplyRecovery(
         string lockPath = Path.Combine(_packages, LockName);
         // The lock file must already exist, because FileMode.Open never creates it.
         ValidateNode(new FileInfo(lockPath), directory: false);
-        using FileStream update = new(
+        using FileStream updateLock = new(
             lockPath,
             FileMode.Open,
             FileAccess.ReadWrite,
