@@ -73,7 +73,7 @@ public sealed class WorkerSignalingProxy
     /// <summary>
     /// One gate per media socket, created on first use. It serializes every relay on that socket.
     /// </summary>
-    private readonly ConditionalWeakTable<IMediaServerSocket, SemaphoreSlim> _socketRelays = new();
+    private readonly ConditionalWeakTable<IMediaServerSocket, SemaphoreSlim> _socketRelayGates = new();
     /// <summary>
     /// Bounds both the gate wait and the emit or ack round trip.
     /// </summary>
@@ -479,7 +479,7 @@ public sealed class WorkerSignalingProxy
     {
         // SFU expects ack order for one admitted connection. Multiple independent Worker commands
         // cannot share that socket concurrently; the publication round trip remains serialized.
-        SemaphoreSlim gate = _socketRelays.GetValue(publication.Session.Socket, static _ => new SemaphoreSlim(1, 1));
+        SemaphoreSlim gate = _socketRelayGates.GetValue(publication.Session.Socket, static _ => new SemaphoreSlim(1, 1));
         // The wait is bounded by the relay timeout. A queued request that times out never reaches
         // the socket.
         await gate.WaitAsync(ct).ConfigureAwait(false);
