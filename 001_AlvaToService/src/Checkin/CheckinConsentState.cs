@@ -64,7 +64,7 @@ public sealed class CheckinConsentState : IDisposable
                 // A close/create race can occur after validation but before
                 // the grant is recorded.  Revoke our own temporary grant so
                 // it cannot survive for a later Activate on a new session.
-                if (_sessions.GetSnapshot().Item2 != confirmation.SessionGeneration)
+                if (_sessions.GetSnapshot().Generation != confirmation.SessionGeneration)
                 {
                     Clear();
                     return false;
@@ -78,7 +78,7 @@ public sealed class CheckinConsentState : IDisposable
         }
         // Rechecked outside the lock, because the session may have moved on since it was
         // validated.
-        return _sessions.GetSnapshot().Item2 == confirmation.SessionGeneration &&
+        return _sessions.GetSnapshot().Generation == confirmation.SessionGeneration &&
             IsConfirmed(confirmation.SessionId);
     }
 
