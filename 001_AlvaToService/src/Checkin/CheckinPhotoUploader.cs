@@ -102,9 +102,8 @@ public sealed class CheckinPhotoUploader : ICheckinPhotoUploader
                 // for a photo attempt created under the earlier bearer generation.
                 if (!StillCurrent(owner.Generation, sessionId, clientId))
                     return new CheckinPhotoUploadResult(false, "session_changed");
-                string? completed = token;
                 string? current = await _tokens.GetAsync(ct).ConfigureAwait(false);
-                if (!string.Equals(completed, current, StringComparison.Ordinal))
+                if (!string.Equals(token, current, StringComparison.Ordinal))
                     return new CheckinPhotoUploadResult(false, "authentication_changed");
                 // A post-dispatch token refresh may have explicitly rejected/requested reacquisition of the prior
                 // identity. Only respond after the current session generation confirms that authority independently.
