@@ -109,7 +109,7 @@ public sealed class BehaviorRuleEvaluationHostedService : IHostedService, IAsync
         // Subscription happens only after the rebuild, so the first event already finds the
         // current evaluators.
         _policy.Changed += OnPolicyChanged;
-        RebuildEvaluator();
+        RebuildEvaluators();
         _subscription = _events.Subscribe(OnEventAsync);
         _logger.Information("BehaviorRuleEvaluationHostedService started");
         return Task.CompletedTask;
@@ -291,13 +291,13 @@ public sealed class BehaviorRuleEvaluationHostedService : IHostedService, IAsync
         }
     }
 
-    private void OnPolicyChanged(object? sender, PolicyChangedEventArgs args) => RebuildEvaluator();
+    private void OnPolicyChanged(object? sender, PolicyChangedEventArgs args) => RebuildEvaluators();
 
     /// <summary>
     /// Bumping the generation invalidates every match still awaiting enrichment from the old
     /// evaluators.
     /// </summary>
-    private void RebuildEvaluator()
+    private void RebuildEvaluators()
     {
         lock (_evaluatorLock)
         {
