@@ -27,7 +27,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
     private readonly Serilog.ILogger _log;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    private WorkerMediaSession? _resources;
+    private WorkerMediaSession? _session;
 
     private readonly Func<
         AlvaTo.ScreenShare.Worker.Commands.WorkerStartArgs,
@@ -41,7 +41,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
     public bool IsRunning => Volatile.Read(ref _running) == 1;
 
     /// <summary>마이크 Producer id (미시작 시 null).</summary>
-    public string? MicrophoneProducerId => _resources?.MicrophoneProducerId;
+    public string? MicrophoneProducerId => _session?.MicrophoneProducerId;
 
     public WorkerHost(
         AlvaTo.ScreenShare.Worker.Ipc.ISignalingTransport signaling,
@@ -248,9 +248,9 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
             // the silence timer and the audio producer.
             localAudioMixed = args.AudioMode is not Audio.AudioMode.None;
 
-            var localPublisher2 = new MediasoupPublisher(publishLayers, localAudioMixed);
-            localPublisher = localPublisher2;
-            localPublisher2.Factory.SetSimulcastLayers(new[]
+            var screenPublisher = new MediasoupPublisher(publishLayers, localAudioMixed);
+            localPublisher = screenPublisher;
+            screenPublisher.Factory.SetSimulcastLayers(new[]
             {
                 (publishLayer.Rid, publishLayer.TargetWidth, publishLayer.TargetHeight),
             });
@@ -258,10 +258,10 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
             // A pausable pipeline is built with a fixed layer set, so encoder-control requests
             // cannot reshape it while capture is paused.
             localPipeline = new EncoderPipeline(device.Device, publishLayers, _log, args.ForceSoftwareEncoder, allowDynamicLayerConfiguration: !pausable);
-            localPublisher2.Factory.EncoderControlRequested += localPipeline.HandleEncoderControl;
+            screenPublisher.Factory.EncoderControlRequested += localPipeline.HandleEncoderControl;
             // When the factory reports no encoder-control hook, this is only logged and startup
             // continues. The warning names periodic keyframes as the fallback.
-            if (!localPublisher2.Factory.IsEncoderControlRegistered)
+            if (!screenPublisher.Factory.IsEncoderControlRegistered)
             {
                 _log.Warning(
                     "sender.encoder-control source={Source} registered={Registered} fallback=periodic-keyframe",
@@ -320,8 +320,8 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
             }
 
             // 5) Stats collector + encoder event → Producer.
-            var localStats2 = new StatsCollector();
-            localStats = localStats2;
+            var stats = new StatsCollector();
+            localStats = stats;
             // Counts are kept per Rid. Since only publishLayer passes the filter, this normally
             // holds a single entry.
             var frameCounts = new ConcurrentDictionary<string, int>();
@@ -336,9 +336,9 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
 
                 // Encoded frames are pushed whether or not the transport has connected yet. Stats
                 // count frames and bytes at the point of push.
-                localPublisher2.PushVideoNalu(frame);
-                localStats2.AddFrame(frame.Rid);
-                localStats2.AddBytes(frame.Rid, frame.NalUnits.Length);
+                screenPublisher.PushVideoNalu(frame);
+                stats.AddFrame(frame.Rid);
+                stats.AddBytes(frame.Rid, frame.NalUnits.Length);
 
                 int publishedFrameCount = frameCounts.AddOrUpdate(
                     frame.Rid,
@@ -411,8 +411,8 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
                         catch (Exception ex) { _log.Debug(ex, "worker.stats publish 실패 — drop"); }
                     });
                 };
-                localStats2.SampleProduced += localStatsHandler;
-                localStats2.Start();
+                stats.SampleProduced += localStatsHandler;
+                stats.Start();
             }
 
             // 6.5) Base64 snapshot fallback.
@@ -530,7 +530,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
                             pcm.BitsPerSample,
                             pcm.Channels,
                             pcm.SampleRate);
-                        localPublisher2.PushAudioPcm(mono48k);
+                        screenPublisher.PushAudioPcm(mono48k);
                     }
                     catch (Exception ex)
                     {
@@ -558,7 +558,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
                         {
                             if (Volatile.Read(ref audioFramesSeen) == 0)
                             {
-                                localPublisher2.PushAudioPcm(audioFallbackFrame);
+                                screenPublisher.PushAudioPcm(audioFallbackFrame);
                                 int pushCount = Interlocked.Increment(ref audioFallbackFramesPushed);
                                 // This logs the first push and every 250th, which is one line per
                                 // 5 s of fallback at 50 frames per second.
@@ -592,7 +592,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
                 .ConfigureAwait(false);
             // Each publisher's device must be loaded with the router capabilities before a send
             // transport is created from it, and both publishers share one capabilities string.
-            localPublisher2.Device.Load(routerCapsJson);
+            screenPublisher.Device.Load(routerCapsJson);
             if (localCameraPublisher is not null)
             {
                 localCameraPublisher.Device.Load(routerCapsJson);
@@ -601,7 +601,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
 
             // Screen video and audio share this transport. The camera gets its own transport from
             // its own publisher's device.
-            var sendTransport = await CreateSendTransportAsync(localPublisher2, "screen+audio")
+            var sendTransport = await CreateSendTransportAsync(screenPublisher, "screen+audio")
                 .ConfigureAwait(false);
             localSendTransport = sendTransport;
 
@@ -610,7 +610,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
             // Produce triggers OnConnectRequested and OnProduceRequested above, and returns once
             // the server has assigned the id.
             var (videoProducer, videoProducerId) = sendTransport.Produce(
-                localPublisher2.VideoTrack!,
+                screenPublisher.VideoTrack!,
                 videoPayload.EncodingsJson,
                 videoPayload.CodecOptionsJson,
                 videoPayload.AppDataJson);
@@ -624,7 +624,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
                 var audioPayload = AlvaTo.ScreenShare.Worker.WebRtc.MediaProducerPayloadPolicy
                     .CreateAudio(args.AudioSource, args.PeerId);
                 var (audioProducer, audioProducerId) = sendTransport.Produce(
-                    localPublisher2.AudioTrack!,
+                    screenPublisher.AudioTrack!,
                     audioPayload.EncodingsJson,
                     audioPayload.CodecOptionsJson,
                     audioPayload.AppDataJson);
@@ -671,7 +671,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
                 device: device,
                 capture: localCapture,
                 pipeline: localPipeline,
-                publisher: localPublisher2,
+                publisher: screenPublisher,
                 sendTransport: localSendTransport,
                 cameraPublisher: localCameraPublisher,
                 cameraSendTransport: localCameraSendTransport,
@@ -682,7 +682,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
                 cameraPipeline: localCameraPipeline,
                 audioCapturer: localAudioCapturer,
                 audioSilenceTimer: localAudioSilenceTimer,
-                stats: localStats2,
+                stats: stats,
                 statsHandler: localStatsHandler,
                 screenStatsSampler: screenStatsSampler,
                 cameraStatsSampler: cameraStatsSampler,
@@ -828,15 +828,15 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
             // Only one pipeline per host: a second start must be preceded by StopAsync.
-            if (_resources is not null)
+            if (_session is not null)
             {
                 throw new InvalidOperationException("WorkerHost 이미 실행 중 — StopAsync 후 재시작");
             }
 
-            // If the build throws, _resources stays null and the gate is released, so a later
+            // If the build throws, _session stays null and the gate is released, so a later
             // StartAsync can retry.
-            var resources = await _buildPipeline(args, ct).ConfigureAwait(false);
-            _resources = resources;
+            var session = await _buildPipeline(args, ct).ConfigureAwait(false);
+            _session = session;
             Volatile.Write(ref _running, 1);
             _log.Information(
                 "WorkerHost 시작 완료 room={Room} peer={Peer} audio={Audio}",
@@ -853,11 +853,11 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
     /// <inheritdoc />
     public Task SetTracksAsync(bool pinned, CancellationToken ct)
     {
-        // This takes no gate. It reads _resources once, so a concurrent stop either sees the old
+        // This takes no gate. It reads _session once, so a concurrent stop either sees the old
         // session or returns early.
         ObjectDisposedException.ThrowIf(_disposed, this);
 
-        var snapshot = _resources;
+        var snapshot = _session;
         if (snapshot is null)
         {
             _log.Debug("WorkerHost.SetTracksAsync: 실행 중 아님 — 무시 (pinned={Pinned})", pinned);
@@ -915,7 +915,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
     /// <summary><see cref="StopAsync"/>/<see cref="DisposeAsync"/>의 공통 — 역순 dispose.</summary>
     private async Task StopCoreAsync()
     {
-        var snapshot = _resources;
+        var snapshot = _session;
         if (snapshot is null)
         {
             return;
@@ -923,7 +923,7 @@ public sealed class WorkerHost : AlvaTo.ScreenShare.Worker.Commands.IWorkerHost,
 
         // The field is cleared before disposal so a second stop finds nothing, even if this
         // disposal throws.
-        _resources = null;
+        _session = null;
         Volatile.Write(ref _running, 0);
 
         await snapshot.DisposeAsync().ConfigureAwait(false);

@@ -152,9 +152,9 @@ public sealed class MediasoupRtpParameters
             }
 
             m = Regex.Match(rawLine, @"^a=rtcp-fb:(\d+) (.+)");
-            if (m.Success && dict.TryGetValue(int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), out var existing2))
+            if (m.Success && dict.TryGetValue(int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), out var feedbackCodec))
             {
-                existing2.Feedback.Add(m.Groups[2].Value.Trim());
+                feedbackCodec.Feedback.Add(m.Groups[2].Value.Trim());
                 continue;
             }
         }

@@ -125,14 +125,14 @@ public static class PcmConverter
             throw new NotSupportedException($"channels={channels} 는 지원되지 않음 (mono/stereo 만).");
         }
 
-        short[] int16Co = bitsPerSample switch
+        short[] int16Samples = bitsPerSample switch
         {
             32 => Float32ToInt16(samples),
             16 => MemoryMarshal.Cast<byte, short>(samples).ToArray(),
             _ => throw new NotSupportedException($"bitsPerSample={bitsPerSample} 지원 안 함 (16/32 만).")
         };
 
-        var mono = channels == 1 ? int16Co : DownmixStereoToMono(int16Co);
+        var mono = channels == 1 ? int16Samples : DownmixStereoToMono(int16Samples);
         return ResampleMonoTo48k(mono, sampleRate);
     }
 }

@@ -235,7 +235,7 @@ public sealed class CameraFrameTextureSource : IAsyncDisposable
     private Vortice.Direct3D11.ID3D11Texture2D CreateBgraTexture(CameraFrame frame)
     {
         var device = _device.Device;
-        var desc = new Vortice.Direct3D11.Texture2DDescription
+        var stagingDesc = new Vortice.Direct3D11.Texture2DDescription
         {
             Width = (uint)frame.Width,
             Height = (uint)frame.Height,
@@ -249,7 +249,7 @@ public sealed class CameraFrameTextureSource : IAsyncDisposable
             MiscFlags = Vortice.Direct3D11.ResourceOptionFlags.None,
         };
 
-        var staging = device.CreateTexture2D(desc);
+        var staging = device.CreateTexture2D(stagingDesc);
         var ctx = _device.Device.ImmediateContext!;
         var mapResult = ctx.Map(staging, 0, Vortice.Direct3D11.MapMode.Write, Vortice.Direct3D11.MapFlags.None, out var mapped);
         mapResult.CheckError();
@@ -267,7 +267,7 @@ public sealed class CameraFrameTextureSource : IAsyncDisposable
         try
         {
             var device2 = _device.Device;
-            var desc2 = new Vortice.Direct3D11.Texture2DDescription
+            var outputDesc = new Vortice.Direct3D11.Texture2DDescription
             {
                 Width = (uint)frame.Width,
                 Height = (uint)frame.Height,
@@ -280,7 +280,7 @@ public sealed class CameraFrameTextureSource : IAsyncDisposable
                 CPUAccessFlags = Vortice.Direct3D11.CpuAccessFlags.None,
                 MiscFlags = Vortice.Direct3D11.ResourceOptionFlags.None,
             };
-            dst = device2.CreateTexture2D(desc2);
+            dst = device2.CreateTexture2D(outputDesc);
             ctx.CopyResource(dst, staging);
             return dst;
         }

@@ -1056,23 +1056,23 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
     /// </summary>
     private void AttachDxgiDeviceManager(IMFTransform transform)
     {
-        IMFDXGIDeviceManager resetToken = MFCreateDXGIDeviceManager();
-        // resetToken is set to null after being moved into _deviceManager, so the finally block
+        IMFDXGIDeviceManager deviceManager = MFCreateDXGIDeviceManager();
+        // deviceManager is set to null after being moved into _deviceManager, so the finally block
         // disposes the manager only when ResetDevice or the message failed.
         try
         {
-            resetToken.ResetDevice(_device).CheckError();
+            deviceManager.ResetDevice(_device).CheckError();
             // The manager is passed as a raw pointer in the message parameter, so it must stay
             // alive for as long as the transform. ReleaseTransform disposes it after the
             // transform.
-            transform.ProcessMessage(TMessageType.SetD3DManager, (nuint)((CppObject)resetToken).NativePointer);
+            transform.ProcessMessage(TMessageType.SetD3DManager, (nuint)((CppObject)deviceManager).NativePointer);
             // 매니저는 transform 과 동일 라이프사이클 유지 (`ReleaseTransform` 의 `_deviceManager?.Dispose()`).
-            _deviceManager = resetToken;
-            resetToken = null;
+            _deviceManager = deviceManager;
+            deviceManager = null;
         }
         finally
         {
-            resetToken?.Dispose();
+            deviceManager?.Dispose();
         }
     }
 

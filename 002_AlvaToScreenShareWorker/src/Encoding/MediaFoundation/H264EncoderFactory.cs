@@ -39,10 +39,10 @@ public static class H264EncoderFactory
 
         // Only the software-forcing switch matters here; the OpenH264 disable variable is not
         // read, because this synchronous path never tries OpenH264 at all.
-        bool envForceSw = IsForceSoftware(forceSoftware);
+        bool forceSw = IsForceSoftware(forceSoftware);
         // 동기 factory 에서는 OpenH264 를 시도하지 않고 HW/SW MFT 만 생성한다.
         // OpenH264 는 <see cref="CreateAndStartAsync"/> 에서만 시도.
-        return new H264Encoder(device, layer, logger, !envForceSw);
+        return new H264Encoder(device, layer, logger, !forceSw);
     }
 
     /// <summary>
