@@ -65,9 +65,9 @@ public sealed class MediasoupRtpParameters
         {
             // mediasoup-client `RtpEncodingParameters.ssrc?: number`:
             // ssrc가 없으면 필드 자체를 생략 — 'ssrc': null 회피.
-            return (object)(e.Ssrc.HasValue
+            return e.Ssrc.HasValue
                 ? (object)new { rid = e.Rid, ssrc = e.Ssrc.Value, scalabilityMode = e.ScalabilityMode }
-                : new { rid = e.Rid, scalabilityMode = e.ScalabilityMode });
+                : new { rid = e.Rid, scalabilityMode = e.ScalabilityMode };
         }).ToArray(),
         rtcp = new { cname = Cname ?? "fp-fallback", reducedSize = true },
     };

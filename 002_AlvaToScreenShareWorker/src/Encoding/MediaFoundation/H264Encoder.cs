@@ -181,7 +181,7 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
                     }
 
                     // QI IMFMediaEventGenerator (캐시 + event loop 시작).
-                    nint transformPtr = ((CppObject)_transform).NativePointer;
+                    nint transformPtr = _transform.NativePointer;
                     Guid iidEventGen = AsyncMftInterop.IID_IMFMediaEventGenerator;
                     if (Marshal.QueryInterface(transformPtr, in iidEventGen, out nint egenPtr) == 0
                         && egenPtr != IntPtr.Zero)
@@ -690,7 +690,7 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
                 {
                     // A missing CleanPoint attribute throws and leaves isKey false, and the IDR
                     // scan below then decides.
-                    isKey = ((IMFAttributes)outSample).GetUInt32(SampleAttributeKeys.CleanPoint) != 0;
+                    isKey = outSample.GetUInt32(SampleAttributeKeys.CleanPoint) != 0;
                 }
                 catch
                 {
@@ -1065,7 +1065,7 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
             // The manager is passed as a raw pointer in the message parameter, so it must stay
             // alive for as long as the transform. ReleaseTransform disposes it after the
             // transform.
-            transform.ProcessMessage(TMessageType.SetD3DManager, (nuint)((CppObject)deviceManager).NativePointer);
+            transform.ProcessMessage(TMessageType.SetD3DManager, (nuint)deviceManager.NativePointer);
             // 매니저는 transform 과 동일 라이프사이클 유지 (`ReleaseTransform` 의 `_deviceManager?.Dispose()`).
             _deviceManager = deviceManager;
             deviceManager = null;
