@@ -152,8 +152,7 @@ public static class Program
             // simulcast layer 는 모니터 원본 해상도 기준으로 산출.
             var layers = SimulcastLayerSpec.DefaultLayers(capture.MonitorWidth, capture.MonitorHeight);
             // 하드웨어 우선은 끄고 인코더 cascade 를 사용한다.
-            AlvaTo.ScreenShare.Worker.Encoding.EncoderPipeline? pipeline = null;
-            pipeline = new EncoderPipeline(device.Device, layers, Log.Logger,
+            var pipeline = new EncoderPipeline(device.Device, layers, Log.Logger,
                 forceSoftware: true);
             await using (pipeline.ConfigureAwait(false))
             {

@@ -266,7 +266,6 @@ public sealed class CameraFrameTextureSource : IAsyncDisposable
         Vortice.Direct3D11.ID3D11Texture2D? dst = null;
         try
         {
-            var device2 = _device.Device;
             var outputDesc = new Vortice.Direct3D11.Texture2DDescription
             {
                 Width = (uint)frame.Width,
@@ -280,7 +279,7 @@ public sealed class CameraFrameTextureSource : IAsyncDisposable
                 CPUAccessFlags = Vortice.Direct3D11.CpuAccessFlags.None,
                 MiscFlags = Vortice.Direct3D11.ResourceOptionFlags.None,
             };
-            dst = device2.CreateTexture2D(outputDesc);
+            dst = device.CreateTexture2D(outputDesc);
             ctx.CopyResource(dst, staging);
             return dst;
         }

@@ -1159,8 +1159,7 @@ public sealed class H264Encoder : IVideoEncoder, IAsyncDisposable
         {
             try
             {
-                bool keyResult = _codecApi.TryForceNextKeyFrame();
-                if (keyResult)
+                if (_codecApi.TryForceNextKeyFrame())
                 {
                     if (!_loggedCodecApiKeyframe)
                     {

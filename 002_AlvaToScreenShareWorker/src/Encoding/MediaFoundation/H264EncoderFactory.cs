@@ -101,8 +101,7 @@ public static class H264EncoderFactory
         }
 
         // HW MFT (2차).
-        bool tryHw = !forceSw;
-        if (tryHw)
+        if (!forceSw)
         {
             H264Encoder? hwEncoder = null;
             try
