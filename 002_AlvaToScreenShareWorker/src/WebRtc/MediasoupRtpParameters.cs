@@ -65,9 +65,9 @@ public sealed class MediasoupRtpParameters
         {
             // mediasoup-client `RtpEncodingParameters.ssrc?: number`:
             // ssrc가 없으면 필드 자체를 생략 — 'ssrc': null 회피.
-            return (object)(e.Ssrc.HasValue
+            return e.Ssrc.HasValue
                 ? (object)new { rid = e.Rid, ssrc = e.Ssrc.Value, scalabilityMode = e.ScalabilityMode }
-                : new { rid = e.Rid, scalabilityMode = e.ScalabilityMode });
+                : new { rid = e.Rid, scalabilityMode = e.ScalabilityMode };
         }).ToArray(),
         rtcp = new { cname = Cname ?? "fp-fallback", reducedSize = true },
     };
@@ -152,9 +152,9 @@ public sealed class MediasoupRtpParameters
             }
 
             m = Regex.Match(rawLine, @"^a=rtcp-fb:(\d+) (.+)");
-            if (m.Success && dict.TryGetValue(int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), out var existing2))
+            if (m.Success && dict.TryGetValue(int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), out var feedbackCodec))
             {
-                existing2.Feedback.Add(m.Groups[2].Value.Trim());
+                feedbackCodec.Feedback.Add(m.Groups[2].Value.Trim());
                 continue;
             }
         }
