@@ -328,8 +328,8 @@ public sealed class UiModeController : IDisposable
 
         // Exchange tells whether proctoring had been announced, so the session is cleared only
         // once when the policy reports another mode.
-        var cleared = Interlocked.Exchange(ref _proctoringModeAnnounced, modeNullable.Value == UiMode.Proctoring ? 1 : 0) != 0;
-        if (modeNullable.Value != UiMode.Proctoring && cleared)
+        var wasAnnounced = Interlocked.Exchange(ref _proctoringModeAnnounced, modeNullable.Value == UiMode.Proctoring ? 1 : 0) != 0;
+        if (modeNullable.Value != UiMode.Proctoring && wasAnnounced)
         {
             var sessionId = Volatile.Read(ref _currentProctoringSessionId);
             if (sessionId is not null)
