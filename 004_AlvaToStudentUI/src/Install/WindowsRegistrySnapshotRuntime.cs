@@ -108,7 +108,7 @@ internal static class WindowsRegistrySnapshotRuntime
         using var privilege = WindowsSecurityPrivilege.Acquire();
         ValidateName(serviceName, nameof(serviceName));
         ArgumentNullException.ThrowIfNull(tree);
-        var phases = CreateServiceTreeRestorePlan(tree);
+        var plan = CreateServiceTreeRestorePlan(tree);
         var expectedPaths = tree.Keys
             .Select(state => state.RelativePath)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -116,7 +116,7 @@ internal static class WindowsRegistrySnapshotRuntime
 
         // Phases run in the order the plan gives them, and all registry state is flushed each time
         // the phase changes, so a crash leaves at most one phase partly applied.
-        foreach (var operation in phases)
+        foreach (var operation in plan)
         {
             if (currentPhase is not null && currentPhase != operation.Phase)
                 FlushServiceRegistryForRestore(serviceName, currentPhase.Value);
@@ -379,7 +379,7 @@ internal static class WindowsRegistrySnapshotRuntime
     private static bool IsRegistrySymbolicLink(SafeRegistryHandle key)
     {
         var bufferBytes = 0u;
-        var length = RegQueryValueEx(
+        var result = RegQueryValueEx(
             key,
             "SymbolicLinkValue",
             0,
@@ -387,12 +387,12 @@ internal static class WindowsRegistrySnapshotRuntime
             null,
             ref bufferBytes
         );
-        if (length == ErrorFileNotFound)
+        if (result == ErrorFileNotFound)
             return false;
         // ERROR_MORE_DATA is expected here whenever the value exists, because no buffer is passed;
         // only other errors mean the check itself failed.
-        if (length != ErrorSuccess && length != ErrorMoreData)
-            throw new Win32Exception(length, "Unable to inspect registry symbolic-link metadata.");
+        if (result != ErrorSuccess && result != ErrorMoreData)
+            throw new Win32Exception(result, "Unable to inspect registry symbolic-link metadata.");
         return type == RegLink;
     }
 
@@ -562,12 +562,12 @@ internal static class WindowsRegistrySnapshotRuntime
         // Validation is repeated here because this method can be called on its own, without the
         // batch check.
         ValidateMachineEnvironmentVariableRestoreWithinKey(key, variable);
-        var sameNameEnumerations = ResolveValueName(key.GetValueNames(), variable.Name);
+        var existingName = ResolveValueName(key.GetValueNames(), variable.Name);
 
         if (variable.Value is null)
         {
-            if (sameNameEnumerations is not null)
-                key.DeleteValue(sameNameEnumerations, throwOnMissingValue: true);
+            if (existingName is not null)
+                key.DeleteValue(existingName, throwOnMissingValue: true);
             return;
         }
         SetRawValue(key, variable.Value);
@@ -580,7 +580,7 @@ internal static class WindowsRegistrySnapshotRuntime
         ArgumentNullException.ThrowIfNull(key);
         ArgumentNullException.ThrowIfNull(variable);
         ValidateName(variable.Name, nameof(variable));
-        var sameNameEnumerations = ResolveValueName(key.GetValueNames(), variable.Name);
+        var existingName = ResolveValueName(key.GetValueNames(), variable.Name);
         if (variable.Value is null)
             return;
         ValidateName(variable.Value.Name, nameof(variable));
@@ -590,11 +590,11 @@ internal static class WindowsRegistrySnapshotRuntime
             );
         // RegSetValueEx keeps the existing name's casing when a value already exists, so a casing
         // mismatch could never be restored and is refused.
-        if (sameNameEnumerations is not null &&
-            !string.Equals(sameNameEnumerations, variable.Value.Name, StringComparison.Ordinal))
+        if (existingName is not null &&
+            !string.Equals(existingName, variable.Value.Name, StringComparison.Ordinal))
             throw new InvalidOperationException(
                 $"Machine environment '{variable.Name}' has non-restorable value-name casing drift " +
-                $"(actual '{sameNameEnumerations}', expected '{variable.Value.Name}').");
+                $"(actual '{existingName}', expected '{variable.Value.Name}').");
     }
 
     private static void CaptureKey(
