@@ -524,7 +524,7 @@ internal static class WindowsRegistrySnapshotRuntime
         RestoreMachineEnvironmentVariablesWithinKey(environment, variables);
         // A return of zero from RegFlushKey means success; any other value is a Win32 error code.
         var flush = RegFlushKey(environment.Handle);
-        if (flush != 0)
+        if (flush != ErrorSuccess)
             throw new Win32Exception(flush, "Unable to durably flush machine environment rollback state.");
         // Each variable is read back from a fresh key and compared, including exact name casing,
         // before other processes are notified of the change.
