@@ -176,7 +176,7 @@ public sealed class FpHostChannel : IDisposable
         try
         {
             var incomingJson = e.WebMessageAsJson;
-            // v0.1.1 boundary fix: WebView2 page relay sends canonical envelopes as JSON
+            // WebView2 page relay sends canonical envelopes as JSON
             // strings. Unwrap only at this outer transport boundary; preserve strict
             // envelope and method validation in DispatchAsync.
             try

@@ -6,7 +6,7 @@ using Serilog;
 namespace AlvaTo.Student.UI.Tray;
 
 /// <summary>
-/// PLAN v3.1 §7.5.6 — Host 가 push 하는 tamper.process.blocked 를 트레이 풍선으로 표시.
+/// Host 가 push 하는 tamper.process.blocked 를 트레이 풍선으로 표시.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows5.1.2600")]
 public sealed class BlockToastController : IDisposable

@@ -8,7 +8,7 @@ using Serilog;
 namespace AlvaTo.Student.UI.Tray;
 
 /// <summary>
-/// Patch 161: portal quick time controls use dedicated proctoring countdown
+/// Portal quick time controls use dedicated proctoring countdown
 /// channels. Supervisor stages those payloads as screen-only timer updates; this
 /// controller keeps the tray surface as a passive mirror.
 /// </summary>

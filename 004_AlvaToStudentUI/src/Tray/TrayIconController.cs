@@ -7,10 +7,10 @@ using Serilog;
 namespace AlvaTo.Student.UI.Tray;
 
 /// <summary>
-/// Patch 57: Manages the student-app's notification-area icon and context
+/// Manages the student-app's notification-area icon and context
 /// menu.
 ///
-/// <para>Tray visibility rule (locked by Patch 57 architecture approval):</para>
+/// <para>Tray visibility rule:</para>
 /// <list type="bullet">
 ///   <item><description>
 ///     Tray icon is ALWAYS shown on app startup. Students can recover the
@@ -24,7 +24,7 @@ namespace AlvaTo.Student.UI.Tray;
 /// </list>
 /// </summary>
 /// <remarks>
-/// Patch 57 refactor: the factory (which constructs a new window) is
+/// The factory (which constructs a new window) is
 /// injected as a <c>Func&lt;Window&gt;</c> and the controller keeps a
 /// reference to exactly one window for its lifetime.
 /// </remarks>
@@ -169,7 +169,7 @@ public sealed class TrayIconController : IDisposable
     }
 
     /// <summary>
-    /// Patch 158: the tooltip reports proctoring screen-frame capture health
+    /// The tooltip reports proctoring screen-frame capture health
     /// alongside the connection mode. Pass <c>null</c> when no proctoring
     /// stream is active — the tooltip then collapses back to just the mode row.
     /// </summary>

@@ -20,7 +20,7 @@ public static class SeatStepPolicy
 
     /// <summary>
     /// 저장된 preflight 스냅샷이 "현재 응시 세션"의 단계로 유효한지 판정한다
-    /// (WP2: 좌석 배정 1회성·세션 한정 — 세션 불일치/배정됨/설정없음/프록터-선정은 숨김).
+    /// (좌석 배정 1회성·세션 한정 — 세션 불일치/배정됨/설정없음/프록터-선정은 숨김).
     /// </summary>
     public static bool ShouldShow(SeatPreflight? preflight, string? currentSessionId)
     {
