@@ -1764,9 +1764,9 @@ public partial class CheckinWindow : Window, ICheckinWindow
         BreathingPanel.Visibility = Visibility.Visible;
         _meditationPhase = MeditationPhase.Breathing;
         _breathingClock.Restart();
-        BreathingScale.ScaleX = 0.72;
-        BreathingScale.ScaleY = 0.72;
-        BreathingCircle.Opacity = MeditationPolicy.OpacityForScale(0.72);
+        BreathingScale.ScaleX = MeditationPolicy.BreathingScaleRest;
+        BreathingScale.ScaleY = MeditationPolicy.BreathingScaleRest;
+        BreathingCircle.Opacity = MeditationPolicy.OpacityForScale(MeditationPolicy.BreathingScaleRest);
         _breathingLoop = BreathingAnimationFactory.Build();
         _breathingLoop.Begin(this, isControllable: true);
         _breathingTimer = new DispatcherTimer(DispatcherPriority.Normal, Dispatcher)

@@ -10,7 +10,7 @@ namespace AlvaTo.Student.UI.Checkin.Gaze
         /// </summary>
         public static double[]? Fit(IReadOnlyList<Sample> samples) {
             ArgumentNullException.ThrowIfNull(samples);
-            if (samples.Count < 6) {
+            if (samples.Count < GazeCalibrationConstants.MinimumFitSamples) {
                 return null;
             }
 

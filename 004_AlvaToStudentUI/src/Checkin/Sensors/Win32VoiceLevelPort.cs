@@ -161,7 +161,7 @@ public sealed class Win32VoiceLevelPort : IVoiceLevelPort, IDisposable
         {
             // producer별 event 해제가 drain 대기 중 도착하던 late callback을 자연 차단한다.
             if (_disposed || !ReferenceEquals(_producer, producer) || !producer.IsStarted ||
-                chunk.SampleRate != 16_000 || chunk.Pcm16 is null || chunk.Pcm16.Length != 320) { return; }
+                chunk.SampleRate != WasapiAudioFrameProducer.TargetSampleRate || chunk.Pcm16 is null || chunk.Pcm16.Length != WasapiAudioFrameProducer.ChunkSamples) { return; }
             // Only 16 kHz chunks of exactly 320 samples (20 ms) reach the observation and
             // analyzer.
             _samples.TryObserve(generation, MemoryMarshal.AsBytes(chunk.Pcm16.AsSpan()), VoicePcmFormat.Pcm16);
