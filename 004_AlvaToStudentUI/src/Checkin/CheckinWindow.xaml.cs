@@ -629,7 +629,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
             return;
         }
         TypingStrip.Visibility = Visibility.Visible;
-        const string expected = "집중해서 끝까지 최선을 다하겠습니다";
+        const string expected = CheckinInputPolicy.TypingPrompt;
         var typed = PrimaryInput.Text ?? "";
         if (TypingChars.Children.Count != expected.Length)
         {
@@ -1422,7 +1422,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
         HeadPoseBody.Text = content.Body;
         HeadPoseHint.Text = "";
         HeadPoseProgress.Text = "";
-        ShowHeadPoseActions("시작", canProceed: false);
+        ShowHeadPoseActions(AlvaTo.Student.UI.Checkin.HeadPose.HeadNeutralStepPolicy.StartLabel, canProceed: false);
     }
 
     /// <summary>Leaving the step (back/next) cancels the service measurement and stops polling.</summary>
@@ -1478,7 +1478,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
             HeadPoseProgress.Text = view.Progress;
             if (!view.Completed && !view.CanRetry) return;
             StopStepTimer();
-            ShowHeadPoseActions(view.CanRetry ? "다시 시도" : null,
+            ShowHeadPoseActions(view.CanRetry ? AlvaTo.Student.UI.Checkin.HeadPose.HeadNeutralStepPolicy.RetryLabel : null,
                 view.CanProceed);
             _logger.Information(
                 "체크인 정면 자세 시도 종료 completed={Completed} retry={CanRetry} proceed={CanProceed}",
@@ -1490,7 +1490,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
     {
         HeadPoseStartButton.Content = startLabel ?? "";
         HeadPoseStartButton.Visibility = startLabel is null ? Visibility.Collapsed : Visibility.Visible;
-        HeadPoseNextButton.Content = "다음";
+        HeadPoseNextButton.Content = AlvaTo.Student.UI.Checkin.HeadPose.HeadNeutralStepPolicy.NextLabel;
         HeadPoseNextButton.Visibility = canProceed ? Visibility.Visible : Visibility.Collapsed;
     }
 
@@ -1723,7 +1723,7 @@ public partial class CheckinWindow : Window, ICheckinWindow
         if (path is null)
         {
             // 자산이 없어도 치명적이지 않다 — 호흡으로 바로 간다.
-            _logger.Warning("명상 영상을 찾지 못함 ({Relative}) — 호흡 화면으로 진행", "Assets\\Media\\proctoring_meditation.mp4");
+            _logger.Warning("명상 영상을 찾지 못함 ({Relative}) — 호흡 화면으로 진행", MeditationAsset.RelativePath);
             return false;
         }
         try
