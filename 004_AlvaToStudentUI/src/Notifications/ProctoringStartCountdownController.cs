@@ -21,11 +21,11 @@ public sealed class ProctoringStartCountdownController : IDisposable
     private string? _waitingSession;
     private string? _finishedSession;
     private string? _cueId;
-    private string? _connection;
+    private string? _connectionNonce;
     private JsonElement _cue;
     private long _startedAt;
     private int _seconds;
-    private int? _visible;
+    private int? _shownSeconds;
     private long _revision;
     private bool _disposed;
 
@@ -137,7 +137,7 @@ public sealed class ProctoringStartCountdownController : IDisposable
             _cue = payload.Clone();
             // Records the connection the cue arrived on. A reconnect changes the nonce, and Tick
             // then cancels.
-            _connection = _pipe.HandshakeNonce;
+            _connectionNonce = _pipe.HandshakeNonce;
             _seconds = seconds;
             _startedAt = _time.GetTimestamp();
             Publish(seconds);
@@ -153,13 +153,13 @@ public sealed class ProctoringStartCountdownController : IDisposable
     {
         lock (_gate)
         {
-            if (_disposed || _visible is null)
+            if (_disposed || _shownSeconds is null)
             {
                 return;
             }
             // Losing the connection or the session drops the waiting state too, so a new "waiting"
             // is needed before another cue is accepted.
-            if (!_pipe.IsConnected || _pipe.HandshakeNonce != _connection || !_isCurrentSession(_cue))
+            if (!_pipe.IsConnected || _pipe.HandshakeNonce != _connectionNonce || !_isCurrentSession(_cue))
             {
                 _waitingSession = null;
                 Cancel();
@@ -189,11 +189,11 @@ public sealed class ProctoringStartCountdownController : IDisposable
     /// </summary>
     private void Publish(int? value)
     {
-        if (_visible == value)
+        if (_shownSeconds == value)
         {
             return;
         }
-        _visible = value;
+        _shownSeconds = value;
         var revision = ++_revision;
         _dispatch(() =>
         {
@@ -207,7 +207,7 @@ public sealed class ProctoringStartCountdownController : IDisposable
                 }
                 // The connection and session are checked again on the UI thread, because they may
                 // have changed since the value was queued.
-                if (value is not null && (!_pipe.IsConnected || _pipe.HandshakeNonce != _connection || !_isCurrentSession(_cue)))
+                if (value is not null && (!_pipe.IsConnected || _pipe.HandshakeNonce != _connectionNonce || !_isCurrentSession(_cue)))
                 {
                     Cancel();
                     return;

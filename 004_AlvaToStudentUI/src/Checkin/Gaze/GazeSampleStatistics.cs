@@ -55,7 +55,7 @@ public static class GazeSampleStatistics
     public static double Rmse(
         IReadOnlyList<double> coefficientsX,
         IReadOnlyList<double> coefficientsY,
-        IReadOnlyList<(double Feature0, double Feature1, GazePoint Actual)> validationSamples)
+        IReadOnlyList<(double IrisX, double IrisY, GazePoint Actual)> validationSamples)
     {
         ArgumentNullException.ThrowIfNull(coefficientsX);
         ArgumentNullException.ThrowIfNull(coefficientsY);
@@ -65,10 +65,10 @@ public static class GazeSampleStatistics
         if (validationSamples.Count == 0) return double.PositiveInfinity;
 
         double errorSquared = 0;
-        foreach (var (feature0, feature1, actual) in validationSamples)
+        foreach (var (irisX, irisY, actual) in validationSamples)
         {
-            var predictedX = GazePolynomialFit.Predict(coefficientsX, feature0, feature1);
-            var predictedY = GazePolynomialFit.Predict(coefficientsY, feature0, feature1);
+            var predictedX = GazePolynomialFit.Predict(coefficientsX, irisX, irisY);
+            var predictedY = GazePolynomialFit.Predict(coefficientsY, irisX, irisY);
             var dx = predictedX - actual.X;
             var dy = predictedY - actual.Y;
             errorSquared += dx * dx + dy * dy;
