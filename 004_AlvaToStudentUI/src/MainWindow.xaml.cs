@@ -62,7 +62,7 @@ public partial class MainWindow : Window, IMainWindow
         FpHostInfo.CreateDefault(NativeClientIdentity.FromAssembly(typeof(MainWindow).Assembly)));
 
     public MainWindow()
-        : this(UiConfig.FromEnvironment(), (Logger)SerilogBootstrap.Configure("ui"))
+        : this(UiConfig.FromEnvironment(), SerilogBootstrap.Configure("ui"))
     {
     }
 
