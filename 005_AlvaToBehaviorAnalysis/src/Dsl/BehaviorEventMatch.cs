@@ -2,7 +2,7 @@ namespace AlvaTo.BehaviorAnalysis.Dsl;
 
 /// <summary>
 /// rule engine 이 BehaviorRule 평가 후 발행하는 행동 이벤트.
-/// Phase 4 ResponseDispatcher 가 이 단위로 응답 실행.
+/// ResponseDispatcher 가 이 단위로 응답 실행.
 /// </summary>
 /// <param name="RuleId">매칭된 규칙 ID (ex: "intervention.matcher.idle_return")</param>
 /// <param name="RuleVersion">매칭 시점 규칙 버전 (audit/replay 용)</param>

@@ -2,10 +2,10 @@ namespace AlvaTo.BehaviorAnalysis.Dsl;
 
 /// <summary>
 /// Behavior Analysis 규칙 1건 — 양자화 상태 시퀀스 + 시그널 + 패턴 → 응답.
-/// 정의: 03_behavior_analysis_dsl.md §2.4 (V1 32 룰의 운반체; 값만 갈아끼우기 §31.3 불변).
+/// V1 32 룰의 운반체; 값만 갈아끼우기 불변.
 /// </summary>
 /// <param name="Id">규칙 고유 ID (예: "intervention.matcher.idle_return")</param>
-/// <param name="Version">SLID-12 (Proposed-Codex) — 매칭 이력의 version-at-match 박제</param>
+/// <param name="Version">매칭 이력의 version-at-match 박제</param>
 /// <param name="Priority">우선순위 1~4 (RulePriority enum)</param>
 /// <param name="Applies">규칙이 적용되는 맥락 (플랫폼·EXAM 모드·페르소나)</param>
 /// <param name="WindowSec">윈도우 시간 (초 단위)</param>
