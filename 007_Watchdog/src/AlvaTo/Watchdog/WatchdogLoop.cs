@@ -233,14 +233,14 @@ public sealed class WatchdogLoop : IAsyncDisposable
             || cause is OperationCanceledException
             || cause is IOException io && (io.HResult & 0xffff) != 5)
         {
-            bool recoveryInProgress = false;
+            bool serviceRunning = false;
             try
             {
-                recoveryInProgress =
+                serviceRunning =
                     await this._serviceController.IsRunningAsync(ct).ConfigureAwait(false);
                 // If the service is running but unreachable, it is restarted. Otherwise it is only
                 // started.
-                await (recoveryInProgress
+                await (serviceRunning
                         ? this._serviceController.RestartAsync(ct)
                         : this._serviceController.StartAsync(ct))
                     .ConfigureAwait(false);
@@ -266,9 +266,9 @@ public sealed class WatchdogLoop : IAsyncDisposable
 
             this._logger.Warning(
                 "Watchdog: requested service recovery restart={Restart} (reason: {Reason})",
-                recoveryInProgress,
+                serviceRunning,
                 connectFailure ? "pipe connect failure" : "health.ping failure");
-            return recoveryInProgress
+            return serviceRunning
                 ? WatchdogAction.RestartedService
                 : connectFailure ? WatchdogAction.StartedService : WatchdogAction.HealthFailedStartedService;
         }
