@@ -91,16 +91,16 @@ public sealed record BehaviorEventMatchAdapter(BehaviorEventMatch Match) : IBeha
                 using var document = JsonDocument.Parse(entry[ContextSnapshotPrefix.Length..]);
                 var root = document.RootElement;
                 var gazeSummary = ReadGazeSummary(root);
-                var processNames = ReadProcessNames(root, "foregroundApps", "process");
-                var activeProcesses = ReadProcessNames(root, "processTree", "name");
+                var foregroundApps = ReadProcessNames(root, "foregroundApps", "process");
+                var processStarts = ReadProcessNames(root, "processTree", "name");
 
                 return new BehaviorObservationContextSummary(
                     gazeSummary.SampleCount,
                     gazeSummary.DominantDirection,
-                    processNames.TotalCount,
-                    processNames.Names,
-                    activeProcesses.TotalCount,
-                    activeProcesses.Names);
+                    foregroundApps.TotalCount,
+                    foregroundApps.Names,
+                    processStarts.TotalCount,
+                    processStarts.Names);
             }
             catch (JsonException)
             {
