@@ -234,7 +234,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
         replayCts.CancelAfter(timeout);
 
         List<RpcEnvelope>? replay = null;
-        long? syncId = null;
+        long? revision = null;
 
         while (true)
         {
@@ -259,15 +259,15 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
                 && string.Equals(envelope.Method, "ipc.replay.begin", StringComparison.Ordinal))
             {
                 replay = new List<RpcEnvelope>();
-                syncId = TryGetReplayRevision(envelope.Params);
+                revision = TryGetReplayRevision(envelope.Params);
                 continue;
             }
 
             if (envelope.Kind == "event"
                 && string.Equals(envelope.Method, "ipc.replay.end", StringComparison.Ordinal))
             {
-                var endSyncId = TryGetReplayRevision(envelope.Params);
-                if (replay is null || syncId is null || endSyncId != syncId)
+                var endRevision = TryGetReplayRevision(envelope.Params);
+                if (replay is null || revision is null || endRevision != revision)
                 {
                     throw new InvalidDataException(
                         "Pipe returned a malformed or mismatched authoritative replay transaction.");
@@ -548,7 +548,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
             }
 
             List<RpcEnvelope>? replayBuffer = null;
-            long? replaySyncId = null;
+            long? replayRevision = null;
 
             while (!stopToken.IsCancellationRequested)
             {
@@ -589,7 +589,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
 
                 // Frames between ipc.replay.begin and ipc.replay.end are buffered and not
                 // dispatched live, so subscribers see a complete replay or none.
-                if (TryHandleReplayFrame(envelope, ref replayBuffer, ref replaySyncId))
+                if (TryHandleReplayFrame(envelope, ref replayBuffer, ref replayRevision))
                 {
                     continue;
                 }
@@ -665,7 +665,7 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
     private bool TryHandleReplayFrame(
         RpcEnvelope envelope,
         ref List<RpcEnvelope>? replayBuffer,
-        ref long? replaySyncId)
+        ref long? replayRevision)
     {
         if (envelope.Kind == "event"
             && string.Equals(envelope.Method, "ipc.replay.begin", StringComparison.Ordinal))
@@ -673,23 +673,23 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
             // A second begin before an end drops whatever was buffered and starts over with the
             // new revision.
             replayBuffer = new List<RpcEnvelope>();
-            replaySyncId = TryGetReplayRevision(envelope.Params);
+            replayRevision = TryGetReplayRevision(envelope.Params);
             return true;
         }
 
         if (envelope.Kind == "event"
             && string.Equals(envelope.Method, "ipc.replay.end", StringComparison.Ordinal))
         {
-            var endSyncId = TryGetReplayRevision(envelope.Params);
+            var endRevision = TryGetReplayRevision(envelope.Params);
             var buffered = replayBuffer;
             // A replay commits only when both begin and end carry the same numeric revision; a
             // missing revision on either side discards the whole batch.
             var committed = buffered is not null
-                            && replaySyncId is not null
-                            && endSyncId == replaySyncId;
+                            && replayRevision is not null
+                            && endRevision == replayRevision;
 
             replayBuffer = null;
-            replaySyncId = null;
+            replayRevision = null;
 
             if (committed)
             {
@@ -727,14 +727,14 @@ public sealed class PipeClient : IPipeClient, IAsyncDisposable
     private static long? TryGetReplayRevision(JsonElement payload)
     {
         if (payload.ValueKind != JsonValueKind.Object
-            || !payload.TryGetProperty("revision", out var syncElement)
-            || syncElement.ValueKind != JsonValueKind.Number
-            || !syncElement.TryGetInt64(out var syncId))
+            || !payload.TryGetProperty("revision", out var revisionElement)
+            || revisionElement.ValueKind != JsonValueKind.Number
+            || !revisionElement.TryGetInt64(out var revision))
         {
             return null;
         }
 
-        return syncId;
+        return revision;
     }
 
     private void DispatchEnvelope(RpcEnvelope envelope)
