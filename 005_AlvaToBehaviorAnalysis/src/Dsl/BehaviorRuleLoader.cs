@@ -22,7 +22,7 @@ public static class BehaviorRuleLoader
     {
         // Comment skipping and trailing commas only relax reading; output never contains either,
         // so written rules still parse under stricter readers.
-        var options = new JsonSerializerOptions
+        return new JsonSerializerOptions
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
@@ -35,8 +35,6 @@ public static class BehaviorRuleLoader
                 new StateSequenceElementConverter(),
             },
         };
-
-        return options;
     }
 
     /// <summary>從 JSON 字串讀取 rule；格式不符合 DSL 時丟 <see cref="JsonException"/>。</summary>
