@@ -709,6 +709,7 @@ public sealed class Win32WfpNetworkGuard : IWfpEngine, IDisposable, IModeAwareGu
         {
             _logger.Warning(ex, "Win32WfpNetworkGuard.InstallFromBuilder threw; aborting transaction.");
             FwpmTransactionAbort0(_engineHandle);
+            _installTxFailed = true;
             return 0;
         }
 
