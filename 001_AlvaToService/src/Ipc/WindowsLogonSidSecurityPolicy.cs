@@ -1,5 +1,5 @@
 // 책임: Windows Named Pipe 클라이언트가 Interactive SID 멤버인지 검사.
-//   - 서버 DACL: SYSTEM(Full) + Interactive SID(Read|Write|CreateNewInstance) — Administrator 제거.
+//   - 서버 DACL: SYSTEM(Full) + Interactive SID(Read|Write) — Administrator 제거.
 //   - 연결 후: NamedPipeServerStream.RunAsClient 로 impersonation context 획득해
 //     WindowsIdentity.GetCurrent() 로 클라이언트 User SID 를 조회 → Interactive SID 멤버십 검사.
 //   - 로컬 개발: ALVATO_IPC_DEV_BYPASS=1 환경에서 SID 검사 건너뜀.
@@ -35,7 +35,6 @@ public sealed class WindowsLogonSidSecurityPolicy : ILocalIpcSecurityPolicy
             new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
             PipeAccessRights.ReadData
                 | PipeAccessRights.WriteData
-                | PipeAccessRights.CreateNewInstance
                 | PipeAccessRights.ReadExtendedAttributes
                 | PipeAccessRights.WriteExtendedAttributes
                 | PipeAccessRights.ReadAttributes
