@@ -209,10 +209,11 @@ public sealed class CheckinConsentState : IDisposable
                 current.ClientId != _permissionClientId))
                 Clear();
             sessionId = _sessionId;
+            // Keep rejecting stale evidence across rapid consecutive sessions,
+            // even if an intermediate observation does not finish reconciling.
+            // Checked under the gate, so a confirmation recorded meanwhile is not cleared.
+            if (sessionId is not null && !IsConfirmed(sessionId)) Clear();
         }
-        // Keep rejecting stale evidence across rapid consecutive sessions,
-        // even if an intermediate observation does not finish reconciling.
-        if (sessionId is not null && !IsConfirmed(sessionId)) Clear();
     }
 
     /// <summary>
