@@ -124,6 +124,23 @@ public class EncoderPipelineTests
     }
 
     [Fact]
+    public async Task An_inactive_layer_takes_no_frames_and_restarts_from_a_keyframe()
+    {
+        var (pipeline, encoder) = await StartAsync();
+        await using var _ = pipeline;
+
+        pipeline.SetActive(false);
+        pipeline.HandleEncoderControl(new WebRtcFactory.EncoderControlRequest("r0", RequestKeyframe: false, 500_000, 10));
+        await FrameAt(pipeline, 0);            // inactive: the layer does not take the frame
+        Assert.Empty(encoder.Rates);
+
+        pipeline.SetActive(true);              // reactivation asks for a keyframe
+        Assert.Equal(1, encoder.KeyframeRequests);
+        await FrameAt(pipeline, 10);           // taken: the rates are applied now
+        Assert.Equal([(500_000, 10)], encoder.Rates);
+    }
+
+    [Fact]
     public async Task Every_layer_works_on_a_live_frame_that_is_released_once_after_all_layers()
     {
         var (pipeline, encoders) = await StartLayersAsync([Layer, Layer with { Rid = "r1" }, Layer with { Rid = "r2" }]);

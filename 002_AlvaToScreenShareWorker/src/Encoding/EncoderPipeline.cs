@@ -305,7 +305,8 @@ public sealed class EncoderPipeline : IAsyncDisposable
             }
 
             var encoder = _encoders[layerIndex];
-            if (encoder is null)
+            // An inactive layer encodes nothing; reactivation requests a keyframe.
+            if (encoder is null || Volatile.Read(ref _layerActive[layerIndex]) == 0)
             {
                 return;
             }
@@ -374,7 +375,7 @@ public sealed class EncoderPipeline : IAsyncDisposable
             var encoder = _encoders[i];
             // Read without the gate only as a quick filter; it is read again after acquiring it.
             var texture = _lastNv12[i];
-            if (encoder is null || texture is null)
+            if (encoder is null || texture is null || Volatile.Read(ref _layerActive[i]) == 0)
             {
                 continue;
             }
