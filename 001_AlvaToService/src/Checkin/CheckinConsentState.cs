@@ -199,7 +199,6 @@ public sealed class CheckinConsentState : IDisposable
 
     private void OnSessionChanged(object? sender, EventArgs e)
     {
-        string? sessionId;
         lock (_gate)
         {
             var current = _sessions.Current;
@@ -208,11 +207,10 @@ public sealed class CheckinConsentState : IDisposable
                 !IsOpen(current.State) || current.SessionId != _permissionSessionId ||
                 current.ClientId != _permissionClientId))
                 Clear();
-            sessionId = _sessionId;
             // Keep rejecting stale evidence across rapid consecutive sessions,
             // even if an intermediate observation does not finish reconciling.
             // Checked under the gate, so a confirmation recorded meanwhile is not cleared.
-            if (sessionId is not null && !IsConfirmed(sessionId)) Clear();
+            if (_sessionId is { } sessionId && !IsConfirmed(sessionId)) Clear();
         }
     }
 
